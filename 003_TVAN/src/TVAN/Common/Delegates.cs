@@ -1,0 +1,5 @@
+namespace TVAN.Common
+{
+    // Represents a function.
+    public delegate T Function<T>();
+}
