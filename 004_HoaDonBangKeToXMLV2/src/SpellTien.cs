@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using Common;
+using EINVOICENET.SERVICE.SIGNING;
 
 namespace HoaDonBangKeToXML_V2
 {

@@ -40,9 +40,8 @@ namespace TELLAREX.LOGGER
             roller.AppendToFile = true;
             roller.Encoding = Encoding.UTF8;
             var executed = System.Reflection.Assembly.GetExecutingAssembly().Location;
-            // Cuts the file name off at the last backslash, so the path must be a Windows path
-            // with at least one separator.
-            executed = executed.Substring(0, executed.LastIndexOf("\\"));
+            // The folder of the logger's DLL, on Windows or Linux.
+            executed = Path.GetDirectoryName(executed);
             roller.File = Path.Combine(executed, "VNLogs\\Log.txt");
             roller.Layout = patternLayout;
             // Size rolling keeps at most 9 backups of 10MB plus the active file, about 100MB in
@@ -94,7 +93,7 @@ namespace TELLAREX.LOGGER
         {
             var nameConfig = "log4netConf.xml";
             var executedLib = System.Reflection.Assembly.GetExecutingAssembly().Location;
-            executedLib = executedLib.Substring(0, executedLib.LastIndexOf("\\"));
+            executedLib = Path.GetDirectoryName(executedLib);
             nameConfig = Path.Combine(executedLib, nameConfig);
 
             // The embedded template is written only when no file exists, so edits to an existing
