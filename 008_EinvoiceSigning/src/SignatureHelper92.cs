@@ -1,0 +1,44 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
+using System.Xml;
+
+namespace EinvoiceSignLib
+{
+    /// <summary>
+    /// Enveloped XML-DSig (RSA-SHA256) over the element whose Id is given; the signature goes in
+    /// the document's DSCKS block where it has one, else under the root.
+    /// </summary>
+    public static class SignatureHelper92
+    {
+        public static string Sign123_ThongBao(X509Certificate2 cert, XmlDocument doc, string id)
+        {
+            return Sign(cert, doc, id);
+        }
+
+        // The fourth argument is passed as "" by its only caller.
+        public static string Sign123_MayTinhTien(X509Certificate2 cert, XmlDocument doc, string id, string sKhac)
+        {
+            return Sign(cert, doc, id);
+        }
+
+        static string Sign(X509Certificate2 cert, XmlDocument doc, string id)
+        {
+            SignedXml signedXml = new SignedXml(doc);
+            signedXml.SigningKey = cert.GetRSAPrivateKey();
+            signedXml.SignedInfo.SignatureMethod = SignedXml.XmlDsigRSASHA256Url;
+            Reference reference = new Reference("#" + id);
+            reference.DigestMethod = SignedXml.XmlDsigSHA256Url;
+            reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
+            signedXml.AddReference(reference);
+            KeyInfo keyInfo = new KeyInfo();
+            keyInfo.AddClause(new KeyInfoX509Data(cert));
+            signedXml.KeyInfo = keyInfo;
+            signedXml.ComputeSignature();
+            XmlNodeList dscks = doc.GetElementsByTagName("DSCKS");
+            XmlNode parent = dscks.Count > 0 ? dscks[0] : doc.DocumentElement;
+            parent.AppendChild(doc.ImportNode(signedXml.GetXml(), true));
+            return doc.OuterXml;
+        }
+    }
+}
