@@ -1,4 +1,6 @@
 using System;
+using System.Configuration;
+using System.IO;
 
 namespace EINVOICENET.SERVICE.SIGNING
 {
@@ -7,6 +9,24 @@ namespace EINVOICENET.SERVICE.SIGNING
     /// </summary>
     public static class Common
     {
+        // Settings of the signing run, read by LoadApp from the program's appSettings (TestConsole's
+        // App.config); relative paths are taken from the program's folder.
+        public static string FileXML, IdKy, FileCert, MatKhauCert, FileKetQua;
+
+        public static void LoadApp()
+        {
+            FileXML = DuongDan("FileXML");
+            IdKy = CheckNullString(ConfigurationManager.AppSettings["IdKy"]);
+            FileCert = DuongDan("FileCert");
+            MatKhauCert = CheckNullString(ConfigurationManager.AppSettings["MatKhauCert"]);
+            FileKetQua = DuongDan("FileKetQua");
+        }
+
+        static string DuongDan(string key)
+        {
+            return Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, CheckNullString(ConfigurationManager.AppSettings[key])));
+        }
+
         public static string CheckNullString(object value)
         {
             if (value == null || value == DBNull.Value)
