@@ -1,6 +1,5 @@
 using System;
 using TVAN.Common;
-using QuariLix.Utility;
 
 namespace TVAN.Common
 {
