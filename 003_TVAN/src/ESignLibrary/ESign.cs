@@ -33,6 +33,14 @@ namespace ESignLibrary
 
     public class ESign
     {
+        static ESign()
+        {
+            // A serif with Vietnamese glyphs: Times New Roman from Windows' font folder, else
+            // DejaVu Serif (Debian's fonts-dejavu-core).
+            FontFactory.RegisterDirectories();
+            FontFactory.RegisterDirectory("/usr/share/fonts/truetype/dejavu");
+        }
+
         // Fills the receipt template, renders it to PDF and signs the PDF with the certificate in the .pfx.
         public static byte[] CreateTVAN_TO_DN_PDF(TVAN_To_DN_Pdf obj, string pfxPath, string pfxPass)
         {
@@ -44,10 +52,8 @@ namespace ESignLibrary
 
         static byte[] Render(string html)
         {
-            // A serif with Vietnamese glyphs: Times New Roman on Windows, Liberation Serif elsewhere.
-            FontFactory.RegisterDirectories();
             var styles = new StyleSheet();
-            styles.LoadTagStyle("body", "face", "Times New Roman, Liberation Serif");
+            styles.LoadTagStyle("body", "face", "Times New Roman, DejaVu Serif");
             styles.LoadTagStyle("body", "encoding", BaseFont.IDENTITY_H);
             var output = new MemoryStream();
             var document = new Document(PageSize.A4, 50, 50, 50, 50);
