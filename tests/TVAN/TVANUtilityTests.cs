@@ -107,11 +107,10 @@ public class TVANUtilityTests
     [Fact]
     public void SystemError_reports_message_escaped()
     {
-        Exception ex = Record.Exception(() => throw new Exception("a & b"));
-        string xml = TVANUtility.SystemError("00001", "Lỗi", ex);
-        Assert.StartsWith("<Root Err='yes:system' TrangThai='no'>Lỗi", xml);
-        Assert.Equal("Lỗi\n========================\na & b\n========================\n" + ex.StackTrace.Trim(),
-            Load(xml).DocumentElement.InnerText.Replace(Environment.NewLine, "\n"));
+        Exception ex = Record.Exception(new Action(() => throw new Exception("a & b")));
+        string sep = Environment.NewLine + "========================" + Environment.NewLine;
+        Assert.Equal("<Root Err='yes:system' TrangThai='no'>Lỗi" + sep + "a &amp; b" + sep + ex.StackTrace.Trim().Replace("&", "&amp;") + "</Root>",
+            TVANUtility.SystemError("00001", "Lỗi", ex));
     }
 
     [Fact]

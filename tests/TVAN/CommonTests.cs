@@ -1,0 +1,139 @@
+using System;
+using System.Collections.Specialized;
+using System.Configuration;
+using System.Data;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using CommonLog;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Spreadsheet;
+using NLog;
+using NLog.Targets;
+using TVAN.Common;
+using Xunit;
+
+public class CommonTests
+{
+    [Fact]
+    public void ExcelUtility_reads_cells_of_the_active_sheet()
+    {
+        string path = TestCerts.TempDir() + "a.xlsx";
+        using (var doc = SpreadsheetDocument.Create(path, DocumentFormat.OpenXml.SpreadsheetDocumentType.Workbook))
+        {
+            WorkbookPart wb = doc.AddWorkbookPart();
+            wb.AddNewPart<SharedStringTablePart>().SharedStringTable = new SharedStringTable(new SharedStringItem(new Text("Mã số thuế")));
+            var sheets = new Sheets();
+            wb.Workbook = new Workbook(new BookViews(new WorkbookView { ActiveTab = 1 }), sheets);
+            foreach (string value in new[] { "1", "2" })
+            {
+                var ws = wb.AddNewPart<WorksheetPart>();
+                ws.Worksheet = new Worksheet(new SheetData(new Row(
+                    new Cell { CellReference = "A1", DataType = CellValues.SharedString, CellValue = new CellValue("0") },
+                    new Cell { CellReference = "C1", CellValue = new CellValue(value + "500000.5") },
+                    new Cell { CellReference = "AA3", DataType = CellValues.Boolean, CellValue = new CellValue("1") })));
+                sheets.Append(new Sheet { Id = wb.GetIdOfPart(ws), SheetId = uint.Parse(value), Name = "S" + value });
+            }
+        }
+        var excel = new ExcelUtility(path);
+        Assert.Equal("Mã số thuế", excel.GetValue(1, 1));
+        Assert.Equal(2500000.5, excel.GetValue(1, 3));
+        Assert.Equal(true, excel.GetValue(3, 27));
+        Assert.Null(excel.GetValue(1, 2));
+        excel.Close();
+        Assert.ThrowsAny<Exception>(() => new ExcelUtility(path + ".missing"));
+    }
+
+    [Theory]
+    [InlineData("1005000", "1.005.000")]
+    [InlineData("1234.5", "1.235")]
+    [InlineData("abc", "abc")]
+    [InlineData("", "")]
+    public void StrHandle_ValueFormat_groups_thousands_with_dots(string value, string expected)
+    {
+        CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
+        try { Assert.Equal(expected, StrHandle.ValueFormat(value)); }
+        finally { Thread.CurrentThread.CurrentCulture = culture; }
+    }
+
+    static MemoryTarget Capture(string debugMode)
+    {
+        NameValueCollection settings = ConfigurationManager.AppSettings;
+        typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(settings, false);
+        settings["Debug_Mode"] = debugMode;
+        var target = new MemoryTarget { Layout = "${level}|${message}" };
+        var config = new NLog.Config.LoggingConfiguration();
+        config.AddRuleForAllLevels(target);
+        NLogLogger.Logger = new LogFactory(config).GetLogger("tvan");
+        return target;
+    }
+
+    [Theory]
+    [InlineData("debug", true)]
+    [InlineData("RELEASE", false)]
+    public void NLogLogger_Info_logs_only_in_debug_mode(string debugMode, bool logged)
+    {
+        MemoryTarget target = Capture(debugMode);
+        NLogLogger.Info("x");
+        NLogLogger.MIRALIO("m {0}");
+        NLogLogger.PELVORA("p {0}");
+        NLogLogger.Fatal("f");
+        var expected = new[] { "Info|m {0}", "Info|p 1", "Fatal|f" };
+        if (logged)
+            expected = new[] { "Info|CommonTests.NLogLogger_Info_logs_only_in_debug_mode:\tx" }.Concat(expected).ToArray();
+        Assert.Equal(expected, target.Logs);
+    }
+
+    [Fact]
+    public void SessionUtility_and_Config_Message_work_in_a_page()
+    {
+        string site = TestCerts.TempDir();
+        Directory.CreateDirectory(site + "bin");
+        File.Copy(typeof(SessionUtility).Assembly.Location, site + "bin/TVAN.dll");
+        File.WriteAllText(site + "Default.aspx", @"<%@ Page Language=""C#"" %>
+<script runat=""server"">
+protected void Page_Load(object sender, EventArgs e) {
+    var s = new TVAN.Common.SessionUtility();
+    s.SetValue(""k"", ""v1""); s.SetValue(""k"", ""v2"");
+    string v = s.GetValue(""k""); s.Remove(""k"");
+    Response.Write(""["" + v + ""|"" + s.GetValue(""k"") + ""]"");
+    TVAN.Common.Config.Message(this, ""Sai mật khẩu 'x'"", ""Lỗi"");
+    TVAN.Common.Config.Message(this, ""second"", """");
+}
+</script>
+<html><body><form runat=""server""><asp:ScriptManager runat=""server"" /></form></body></html>", Encoding.UTF8);
+        int port = AspNetSite.FreePort();
+        using (new AspNetSite(port, "/", site))
+        {
+            string page = new WebClient { Encoding = Encoding.UTF8 }.DownloadString($"http://127.0.0.1:{port}/Default.aspx");
+            Assert.StartsWith("[v2|]", page);
+            Assert.Contains("alert('Sai mật khẩu \\u0027x\\u0027', 'Lỗi');", page);
+            Assert.DoesNotContain("second", page);
+        }
+    }
+
+    [Fact]
+    public void ServiceFromBank_gets_transactions_between_dates()
+    {
+        using (new AspNetSite(52346, "/WS_BankTransactionsLog", AspNetSite.RepoFolder("stubs/WS_BankTransactionsLog")))
+        {
+            var service = new ServiceFromBank { Timeout = 60000 };
+            DataSet ds = service.GetTransaction("2024-03-01", "31/03/2024");
+            Assert.Equal(new[] { "GD0001", "GD0002" }, ds.Tables[0].Rows.Cast<DataRow>().Select(r => (string)r["TransactionId"]));
+
+            DataSet async = null;
+            Exception error = null;
+            var done = new ManualResetEventSlim();
+            service.GetTransactionCompleted += (s, e) => { error = e.Error; if (e.Error == null) async = e.Result; done.Set(); };
+            service.GetTransactionAsync("2024-03-02", "2024-04-30");
+            Assert.True(done.Wait(60000));
+            Assert.Null(error);
+            Assert.Equal(new[] { "GD0002", "GD0003" }, async.Tables[0].Rows.Cast<DataRow>().Select(r => (string)r["TransactionId"]));
+        }
+    }
+}
