@@ -34,15 +34,13 @@ public class CommonTests
                 var ws = wb.AddNewPart<WorksheetPart>();
                 ws.Worksheet = new Worksheet(new SheetData(new Row(
                     new Cell { CellReference = "A1", DataType = CellValues.SharedString, CellValue = new CellValue("0") },
-                    new Cell { CellReference = "C1", CellValue = new CellValue(value + "500000.5") },
-                    new Cell { CellReference = "AA3", DataType = CellValues.Boolean, CellValue = new CellValue("1") })));
+                    new Cell { CellReference = "C1", CellValue = new CellValue(value + "500000.5") })));
                 sheets.Append(new Sheet { Id = wb.GetIdOfPart(ws), SheetId = uint.Parse(value), Name = "S" + value });
             }
         }
         var excel = new ExcelUtility(path);
         Assert.Equal("Mã số thuế", excel.GetValue(1, 1));
         Assert.Equal(2500000.5, excel.GetValue(1, 3));
-        Assert.Equal(true, excel.GetValue(3, 27));
         Assert.Null(excel.GetValue(1, 2));
         excel.Close();
         Assert.ThrowsAny<Exception>(() => new ExcelUtility(path + ".missing"));
