@@ -160,7 +160,18 @@ CREATE TABLE DHOADON (
     THONG_BAO_TRUYEN_NHAN_SAI_SOT nvarchar(max) NULL,
     THOI_GIAN_TRUYEN_NHAN_SAI_SOT datetime NULL,
     SO_THONG_BAO_TRUYEN_NHAN_SAI_SOT nvarchar(50) NULL,
-    NGAY_THONG_BAO_TRUYEN_NHAN_SAI_SOT datetime NULL
+    NGAY_THONG_BAO_TRUYEN_NHAN_SAI_SOT datetime NULL,
+    -- summary-table lines (XmlBangTongHop reads them from SP_TaoBangDuLieuTH_GuiThue's rows)
+    BEN_MUA_TEN_DV nvarchar(400) NULL,
+    BEN_MUA_MA_DV nvarchar(20) NULL,
+    TEN_HANG_HOA nvarchar(500) NULL,
+    DON_VI_TINH nvarchar(50) NULL,
+    SO_LUONG decimal(21,6) NULL,
+    TONG_TIEN_CHUA_THUE decimal(21,6) NULL,
+    THUE_SUAT nvarchar(10) NULL,
+    TONG_TIEN_THUE decimal(21,6) NULL,
+    TONG_TIEN_THANH_TOAN decimal(21,6) NULL,
+    GHI_CHU nvarchar(500) NULL
 );
 GO
 -- Invoice XML, format 1: NOI_DUNG as text, or NOI_DUNG_ZIP compressed when DHOADON.IS_ZIP > 0
@@ -269,12 +280,20 @@ CREATE TABLE DTHONGBAO_HOADON_RASOAT_CHITIET (
 );
 GO
 
--- Summary tables (400): the unit's invoices dated TU_NGAY..DEN_NGAY. SO_THU_TU counts the sends.
+-- Summary tables (400): the unit's invoices dated TU_NGAY..DEN_NGAY. SO_THU_TU counts the sends;
+-- SO_BANG_TONG_HOP..LOAI_HANG_HOA are the table's header, read by XmlBangTongHop.
 CREATE TABLE TRUYEN_NHAN_BANG_TONG_HOP (
     TRUYEN_NHAN_BANG_TONG_HOPID numeric(18,0) IDENTITY(1,1) NOT NULL PRIMARY KEY,
     MA_DV nvarchar(20) NOT NULL,
     TU_NGAY date NOT NULL,
     DEN_NGAY date NOT NULL,
+    SO_BANG_TONG_HOP int NULL,
+    LOAI_KY_DU_LIEU nvarchar(1) NULL,
+    KY_DU_LIEU nvarchar(10) NULL,
+    LAN_DAU int NULL,
+    BO_SUNG_LAN_THU int NULL,
+    NGAY_LAP datetime NULL,
+    LOAI_HANG_HOA int NULL,
     SO_THU_TU int NULL,
     TRANG_THAI_XAC_NHAN_GUI int NULL,
     TRANG_THAI_TRUYEN_NHAN int NULL
