@@ -1,7 +1,8 @@
 -- SQL Server schema for 005_TruyenNhanTVAN (TruyenNhanBusiness): every table and column its
 -- queries read or write, the message-type rows and the two stored procedures it calls.
 -- Run once in an empty database:  sqlcmd -S <server> -d <database> -i TruyenNhan.sql
--- IDs are numeric(18,0) because the code carries them as decimal.
+-- IDs are numeric(18,0) because the code carries them as decimal. Times are datetime2: the code
+-- writes them as 'yyyy-MM-dd HH:mm:ss' text, which datetime2 reads alike under every DATEFORMAT.
 
 -- Unit (MA_DV = tax code) and tax authority
 CREATE TABLE SDONVI (
@@ -86,7 +87,7 @@ CREATE TABLE TRUYEN_NHAN_TRANSACTION (
     MA_DV nvarchar(20) NOT NULL,
     MA_LOAI_THONG_DIEP int NOT NULL,
     NGUOI_XU_LY nvarchar(100) NULL,
-    NGAY_XU_LY datetime NULL,
+    NGAY_XU_LY datetime2 NULL,
     TRANG_THAI int NULL
 );
 GO
@@ -100,18 +101,18 @@ CREATE TABLE TRUYEN_NHAN_THONG_BAO_GUI (
     MA_THONG_DIEP_THAM_CHIEU nvarchar(50) NULL,
     SO_LUONG int NULL,
     DUNG_LUONG decimal(18,3) NULL,
-    THOI_GIAN_GUI datetime NULL,
+    THOI_GIAN_GUI datetime2 NULL,
     TRANG_THAI_GUI int NULL,
     TRANG_THAI_PHAN_HOI int NULL,
     THONG_BAO_PHAN_HOI nvarchar(max) NULL,
     PHIEN_BAN_TD nvarchar(20) NULL,
     PHIEN_BAN_NOI_DUNG nvarchar(max) NULL,
     NOI_DUNG_GUI_THUE varbinary(max) NULL,
-    THOI_GIAN_PH_THUE_KT datetime NULL,
+    THOI_GIAN_PH_THUE_KT datetime2 NULL,
     NOI_DUNG_PH_THUE_KT varbinary(max) NULL,
-    THOI_GIAN_PH_THUE_TIEP_NHAN datetime NULL,
+    THOI_GIAN_PH_THUE_TIEP_NHAN datetime2 NULL,
     NOI_DUNG_PH_THUE_TIEP_NHAN varbinary(max) NULL,
-    THOI_GIAN_PH_THUE_CHAP_NHAN datetime NULL,
+    THOI_GIAN_PH_THUE_CHAP_NHAN datetime2 NULL,
     NOI_DUNG_PH_THUE_CHAP_NHAN varbinary(max) NULL
 );
 GO
@@ -136,7 +137,7 @@ CREATE TABLE DHOADON (
     MAU_SO nvarchar(20) NULL,
     KY_HIEU nvarchar(20) NULL,
     SO_HOA_DON int NULL,
-    NGAY_HOA_DON datetime NULL,
+    NGAY_HOA_DON datetime2 NULL,
     TRANG_THAI int NULL,
     TRANG_THAI_HOA_DON int NULL,
     TRANG_THAI_DIEU_CHINH int NULL,
@@ -151,16 +152,16 @@ CREATE TABLE DHOADON (
     MAU_SO_GOC nvarchar(20) NULL,
     KY_HIEU_GOC nvarchar(20) NULL,
     SO_HOA_DON_GOC nvarchar(20) NULL,
-    NGAY_HOA_DON_GOC datetime NULL,
+    NGAY_HOA_DON_GOC datetime2 NULL,
     TRANG_THAI_TRUYEN_NHAN int NULL,
     THONG_BAO_TRUYEN_NHAN nvarchar(max) NULL,
-    THOI_GIAN_TRUYEN_NHAN datetime NULL,
+    THOI_GIAN_TRUYEN_NHAN datetime2 NULL,
     XAC_NHAN_GUI_LAI int NULL,
     TRANG_THAI_TRUYEN_NHAN_SAI_SOT int NULL,
     THONG_BAO_TRUYEN_NHAN_SAI_SOT nvarchar(max) NULL,
-    THOI_GIAN_TRUYEN_NHAN_SAI_SOT datetime NULL,
+    THOI_GIAN_TRUYEN_NHAN_SAI_SOT datetime2 NULL,
     SO_THONG_BAO_TRUYEN_NHAN_SAI_SOT nvarchar(50) NULL,
-    NGAY_THONG_BAO_TRUYEN_NHAN_SAI_SOT datetime NULL,
+    NGAY_THONG_BAO_TRUYEN_NHAN_SAI_SOT datetime2 NULL,
     -- summary-table lines (XmlBangTongHop reads them from SP_TaoBangDuLieuTH_GuiThue's rows)
     BEN_MUA_TEN_DV nvarchar(400) NULL,
     BEN_MUA_MA_DV nvarchar(20) NULL,
@@ -185,7 +186,7 @@ CREATE TABLE DHOADON_DIEN_TU (
     MAU_SO_GOC nvarchar(20) NULL,
     KY_HIEU_GOC nvarchar(20) NULL,
     SO_HOA_DON_GOC nvarchar(20) NULL,
-    NGAY_HOA_DON_GOC datetime NULL
+    NGAY_HOA_DON_GOC datetime2 NULL
 );
 GO
 -- Invoice XML, format 2: NOI_DUNG compressed
@@ -202,8 +203,8 @@ CREATE TABLE DHOADON_CAPMA_LOI (
     KY_HIEU nvarchar(20) NULL,
     BEN_BAN_MA_DV nvarchar(20) NULL,
     SO_HOA_DON int NULL,
-    NGAY_HOA_DON datetime NULL,
-    NGAY_LOI datetime NULL,
+    NGAY_HOA_DON datetime2 NULL,
+    NGAY_LOI datetime2 NULL,
     TRANG_THAI_TRUYEN_NHAN int NULL
 );
 GO
@@ -241,10 +242,10 @@ CREATE TABLE DDKSD_VOI_CQTHUE (
     THONG_BAO_TRUYEN_NHAN nvarchar(max) NULL,
     NOI_DUNG_XML_THUE_TIEP_NHAN nvarchar(max) NULL,
     SO_THONG_BAO_THUE_TIEP_NHAN nvarchar(50) NULL,
-    NGAY_THONG_BAO_THUE_TIEP_NHAN datetime NULL,
+    NGAY_THONG_BAO_THUE_TIEP_NHAN datetime2 NULL,
     NOI_DUNG_XML_THUE_CHAP_NHAN nvarchar(max) NULL,
     SO_THONG_BAO_THUE_CHAP_NHAN nvarchar(50) NULL,
-    NGAY_THONG_BAO_THUE_CHAP_NHAN datetime NULL
+    NGAY_THONG_BAO_THUE_CHAP_NHAN datetime2 NULL
 );
 GO
 
@@ -253,10 +254,10 @@ CREATE TABLE DTHONG_BAO_SAI_SOT (
     DTHONG_BAO_SAI_SOTID numeric(18,0) IDENTITY(1,1) NOT NULL PRIMARY KEY,
     MA_DV nvarchar(20) NOT NULL,
     TRANG_THAI_TRUYEN_NHAN int NULL,
-    THOI_GIAN_TRUYEN_NHAN datetime NULL,
+    THOI_GIAN_TRUYEN_NHAN datetime2 NULL,
     THONG_BAO_TRUYEN_NHAN nvarchar(max) NULL,
     SO_THONG_BAO nvarchar(50) NULL,
-    NGAY_THONG_BAO datetime NULL,
+    NGAY_THONG_BAO datetime2 NULL,
     MA_GIAO_DICH_DIEN_TU nvarchar(50) NULL
 );
 GO
@@ -270,7 +271,7 @@ GO
 CREATE TABLE DTHONGBAO_HOADON_RASOAT (
     DTHONGBAO_HOADON_RASOATID numeric(18,0) IDENTITY(1,1) NOT NULL PRIMARY KEY,
     SO_THONG_BAO nvarchar(50) NULL,
-    NGAY_THONG_BAO datetime NULL
+    NGAY_THONG_BAO datetime2 NULL
 );
 GO
 CREATE TABLE DTHONGBAO_HOADON_RASOAT_CHITIET (
@@ -292,7 +293,7 @@ CREATE TABLE TRUYEN_NHAN_BANG_TONG_HOP (
     KY_DU_LIEU nvarchar(10) NULL,
     LAN_DAU int NULL,
     BO_SUNG_LAN_THU int NULL,
-    NGAY_LAP datetime NULL,
+    NGAY_LAP datetime2 NULL,
     LOAI_HANG_HOA int NULL,
     SO_THU_TU int NULL,
     TRANG_THAI_XAC_NHAN_GUI int NULL,
