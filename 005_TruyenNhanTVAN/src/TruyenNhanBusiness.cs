@@ -11,6 +11,7 @@ using System.Security.Cryptography.X509Certificates;
 using Newtonsoft.Json;
 using EinvoiceSignLib;
 using EVTARO.ValidXML;
+using EINVOICENET.SERVICE.SIGNING;
 
 namespace TruyenNhanTVAN
 {
@@ -329,6 +330,8 @@ namespace TruyenNhanTVAN
                 // including ones made without an input object.
                 if (GuiTDInput != null)
                     _KhongSDTransaction = GuiTDInput.KhongSDTransaction;
+                if (GuiTDInput == null)
+                    GuiTDInput = new clsGuiThongDiepInput();
                 //Ki?m tra dang nh?p
                 LayCauHinh_TVAN(MaSoThue, connection);                
                 if (String.IsNullOrEmpty(sUrl))
@@ -400,7 +403,8 @@ namespace TruyenNhanTVAN
                         break;
                     }
                     iLanTaoXMLGui = iLanTaoXMLGui + 1;
-                    GuiTDOutput.MaThongDiep = new List<string>();
+                    if (GuiTDOutput.MaThongDiep == null)
+                        GuiTDOutput.MaThongDiep = new List<string>();
                     GuiTDOutput.MaThongDiep.Add(objThongDiep.MTDiep);
                     // The message and its detail rows are recorded in the database before sending,
                     // so a failed send still leaves a row that can be marked -1 and resent later.
@@ -1288,8 +1292,8 @@ namespace TruyenNhanTVAN
                             drNew = dt.Select("GIAI_TRINH=1");
                             if (drNew.Length != 0)
                             {
-                                IEnumerable<IEnumerable<char>> ss = drNew.Select(x => x.Field<string>("SO_THONG_BAO").Distinct());
-                                foreach (IEnumerable<char> item in ss)
+                                IEnumerable<string> ss = drNew.Select(x => x.Field<string>("SO_THONG_BAO")).Distinct();
+                                foreach (string item in ss)
                                 {
                                     DataRow[] drNew2 = dt.Select("GIAI_TRINH=1 and SO_THONG_BAO='" + item + "'");
                                     sXMLChiTiet = Xml_ThongBaoHDDTCoSaiSot.TaoXML_ThongBaoHoaDonDienTuCoSaiSot(2,MaSoThue, drNew2, dtBenBan.Rows[0], dtKyHieu.Rows[0], LoaiThongDiep,glbDtLOAI_TD);

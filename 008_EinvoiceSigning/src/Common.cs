@@ -25,5 +25,29 @@ namespace EINVOICENET.SERVICE.SIGNING
             decimal result;
             return decimal.TryParse(CheckNullString(value), out result) ? result : 0;
         }
+
+        // Customer plug-ins: the handler loaded for the tax code MaSoThue.
+        public static string MaSoThue = "";
+        public static ICustomize objCustomize = null;
+
+        /// <summary>
+        /// Loads the ICustomize configured for the tax code: the appSettings key "Customize_" + mst
+        /// holds "assembly file;type name" (the file relative to the application's folder).
+        /// Returns null when none is configured or it cannot be loaded (error then says why).
+        /// </summary>
+        public static ICustomize GetInstanceObject(string mst, ref string error)
+        {
+            try
+            {
+                string sCauHinh = System.Configuration.ConfigurationManager.AppSettings["Customize_" + mst];
+                if (string.IsNullOrEmpty(sCauHinh))
+                    return null;
+                string[] sPhan = sCauHinh.Split(';');
+                System.Reflection.Assembly asm = System.Reflection.Assembly.LoadFrom(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, sPhan[0].Trim()));
+                return (ICustomize)Activator.CreateInstance(asm.GetType(sPhan[1].Trim(), true));
+            }
+            catch (Exception ex) { error = ex.Message + "_GetInstanceObject"; }
+            return null;
+        }
     }
 }
