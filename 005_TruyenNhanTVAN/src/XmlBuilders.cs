@@ -36,18 +36,12 @@ namespace TruyenNhanTVAN
             {
                 DataRow dr = drHoaDon[i];
                 int iDieuChinh = Common.CheckNullInt(dr["TRANG_THAI_DIEU_CHINH"]);
-                // A replacing (3) or adjusting (5) invoice whose original is an e-invoice in the
-                // database reports the original, as the detail rows of the caller do.
-                bool bGoc = (iDieuChinh == 3 || iDieuChinh == 5) && XmlGhi.Cot(dr, "MAU_SO_GOC").Length == 1
-                            && Common.CheckNullNumberD(dr["DHOADONID_GOC"]) > 0;
-                string sGoc = bGoc ? "_GOC" : "";
                 XElement xHDon = new XElement("HDon", new XElement("STT", i + 1));
-                if (!bGoc)
-                    XmlGhi.Them(xHDon, "MCQTCap", XmlGhi.Cot(dr, "SO_XAC_THUC"));
-                xHDon.Add(new XElement("KHMSHDon", XmlGhi.Cot(dr, "MAU_SO" + sGoc)),
-                    new XElement("KHHDon", XmlGhi.Cot(dr, "KY_HIEU" + sGoc)),
-                    new XElement("SHDon", XmlGhi.Cot(dr, "SO_HOA_DON" + sGoc)),
-                    new XElement("Ngay", XmlGhi.Ngay(dr, "NGAY_HOA_DON" + sGoc)),
+                XmlGhi.Them(xHDon, "MCQTCap", XmlGhi.Cot(dr, "SO_XAC_THUC"));
+                xHDon.Add(new XElement("KHMSHDon", XmlGhi.Cot(dr, "MAU_SO")),
+                    new XElement("KHHDon", XmlGhi.Cot(dr, "KY_HIEU")),
+                    new XElement("SHDon", XmlGhi.Cot(dr, "SO_HOA_DON")),
+                    new XElement("Ngay", XmlGhi.Ngay(dr, "NGAY_HOA_DON")),
                     // 1: invoice under Decree 123 (IS_TT68), 3: an earlier e-invoice regime.
                     new XElement("LADHDDT", Common.CheckNullInt(dr["IS_TT68"]) > 0 ? 1 : 3),
                     // 1 cancel, 2 adjust, 3 replace, 4 explanation.
