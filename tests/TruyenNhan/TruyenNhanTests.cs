@@ -15,7 +15,9 @@ using K4os.Compression.LZ4;
 using TruyenNhanTVAN;
 using Xunit;
 
-// TruyenNhanBusiness keeps its state in static fields, so its tests share one class (run in turn).
+// TruyenNhanBusiness and clsValidXML keep their state in static fields: one class, in the
+// clsValidXML collection, so these tests run in turn and never beside 006's.
+[Collection("clsValidXML")]
 public class TruyenNhanTests
 {
     const string Mst = "0101234567-001";
