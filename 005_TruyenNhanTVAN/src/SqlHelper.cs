@@ -21,12 +21,13 @@ namespace TruyenNhanTVAN
         static DataSet Fill(SqlCommand command, string tableName)
         {
             DataSet ds = new DataSet();
+            using (command)
             using (SqlDataAdapter da = new SqlDataAdapter(command))
             {
                 if (tableName == null) da.Fill(ds);
                 else da.Fill(ds, tableName);
+                command.Parameters.Clear();
             }
-            command.Parameters.Clear();
             return ds;
         }
 
