@@ -852,10 +852,10 @@ namespace TruyenNhanTVAN
                 DanhSachOut = new List<clsChiTietThongDiep>();
                 DataSet ds = null;
                 StringBuilder builder = new StringBuilder("");
-                // The 206 body carries an Id attribute. The 206 signing step in TaoThongDiepGui
-                // passes the id argument "dataMTT" to the signer.
+                // The 206 body carries the Id "dataMTT" that the 206 signing step in TaoThongDiepGui
+                // signs.
                 if (LoaiThongDiep == 206)
-                    builder.Append("<DLieu Id='dataMTT123'>");
+                    builder.Append("<DLieu Id='dataMTT'>");
                 else
                     builder.Append("<DLieu>");
                 if (connection.State != ConnectionState.Open)
