@@ -1,0 +1,167 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Xml;
+using TruyenNhanTVAN;
+using Xunit;
+
+// Starts a copy of the stand-in T-VAN service (stubs/TVanService) on a free localhost port for the
+// tests of this class and stops it at the end.
+public sealed class TVanServer : IDisposable
+{
+    public readonly string Site = Path.Combine(Path.GetTempPath(), "tvan-" + Guid.NewGuid().ToString("N"));
+    public readonly string Url;
+    readonly Process process;
+
+    public TVanServer()
+    {
+        string src = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(src, "stubs", "TVanService", "Service.asmx")))
+            src = Path.GetDirectoryName(src.TrimEnd(Path.DirectorySeparatorChar)) ?? throw new InvalidOperationException("stubs/TVanService not found");
+        src = Path.Combine(src, "stubs", "TVanService");
+        Directory.CreateDirectory(Path.Combine(Site, "bin"));
+        foreach (var f in new[] { "Service.asmx", "web.config" })
+            File.Copy(Path.Combine(src, f), Path.Combine(Site, f));
+        foreach (var f in Directory.GetFiles(Path.Combine(src, "bin")))
+            File.Copy(f, Path.Combine(Site, "bin", Path.GetFileName(f)));
+
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        Url = "http://127.0.0.1:" + port + "/Service.asmx";
+        process = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Site, "bin", "TVanService.exe") + "\" --address 127.0.0.1 --port " + port)
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+        process.OutputDataReceived += (s, e) => { };
+        process.ErrorDataReceived += (s, e) => { };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        for (var until = DateTime.Now.AddSeconds(90); ; Thread.Sleep(500))
+        {
+            try
+            {
+                var req = (HttpWebRequest)WebRequest.Create(Url + "?wsdl");
+                req.Timeout = 30000;
+                using (req.GetResponse()) return;
+            }
+            catch (WebException) when (DateTime.Now < until && !process.HasExited) { }
+        }
+    }
+
+    public void Dispose()
+    {
+        try { process.Kill(); process.WaitForExit(10000); } catch (InvalidOperationException) { }
+        try { Directory.Delete(Site, true); } catch (IOException) { }
+    }
+}
+
+[Collection("TruyenNhanBusiness")]
+public class TVanServiceTests : IClassFixture<TVanServer>
+{
+    const string MST = "0100000001";
+    readonly TVanServer server;
+
+    public TVanServiceTests(TVanServer server)
+    {
+        this.server = server;
+        TruyenNhanBusiness.sUrl = server.Url;
+        TruyenNhanBusiness.TVANT_Username = "tvan_user";   // the account in stubs/TVanService/web.config
+        TruyenNhanBusiness.TVANT_Password = "tvan_pass";
+        TruyenNhanBusiness.TaiKhoan_MST = 0;
+        TruyenNhanBusiness.Proxy_Loai = 0;
+    }
+
+    // A packed 200 message carrying one invoice, as GuiThongDiep builds it.
+    static byte[] ThongDiep200(string soHoaDon, out clsThongTinThongDiep td, out string xml)
+    {
+        string err = "";
+        td = null;
+        xml = TruyenNhanBusiness.DongGoiThongDiep(200, 1, MST, "0101300842",
+            "<DLieu><HDon><DLHDon Id=\"data\"><TTChung><PBan>2.0.0</PBan><KHHDon>C26TAA</KHHDon><SHDon>" + soHoaDon
+            + "</SHDon></TTChung></DLHDon><DSCKS /></HDon></DLieu>", ref td, ref err);
+        byte[] data = TruyenNhanBusiness.NenThongDiepLZ4(xml, ref err);
+        Assert.Equal("", err);
+        return data;
+    }
+
+    string DaLuu(string maThongDiep)
+    {
+        string f = Path.Combine(server.Site, "App_Data", maThongDiep + ".xml");
+        return File.Exists(f) ? File.ReadAllText(f) : null;
+    }
+
+    [Fact]
+    public void GuiThongDiep_Tvan_GuiThongDiepDaNen()
+    {
+        byte[] data = ThongDiep200("1", out var td, out var xml);
+        string err = "";
+        Assert.Equal(1, TruyenNhanBusiness.GuiThongDiep_Tvan(data, MST, td, ref err));
+        Assert.Equal(xml, DaLuu(td.MTDiep));
+        // The same code again is refused on a first send, with the service's message.
+        Assert.Equal(-1, TruyenNhanBusiness.GuiThongDiep_Tvan(data, MST, td, ref err));
+        Assert.Contains("đã được tiếp nhận", err);
+    }
+
+    [Fact]
+    public void GuiThongDiep_Tvan_GuiLai_GuiVaChapNhanThongDiepDaNhan()
+    {
+        byte[] data = ThongDiep200("2", out var td, out var xml);
+        string err = "";
+        Assert.Equal(1, TruyenNhanBusiness.GuiThongDiep_Tvan_GuiLai(data, MST, td, ref err));
+        Assert.Equal(xml, DaLuu(td.MTDiep));
+        Assert.Equal(1, TruyenNhanBusiness.GuiThongDiep_Tvan_GuiLai(data, MST, td, ref err));
+        Assert.Equal("", err);
+    }
+
+    [Fact]
+    public void GuiThongDiep_Tvan_SaiMatKhau_BaoLoiCuaDichVu()
+    {
+        byte[] data = ThongDiep200("3", out var td, out _);
+        TruyenNhanBusiness.TVANT_Password = "sai";
+        string err = "";
+        Assert.Equal(-1, TruyenNhanBusiness.GuiThongDiep_Tvan(data, MST, td, ref err));
+        Assert.Equal("Lỗi gửi dữ liệu TVAN Sai tên đăng nhập hoặc mật khẩu _ P" + MST, err);
+        Assert.Null(DaLuu(td.MTDiep));
+    }
+
+    [Fact]
+    public void LayPhanHoiTVAN_Doc999Va202CoMaCQT()
+    {
+        byte[] data = ThongDiep200("4", out var td, out _);
+        string err = "";
+        Assert.Equal(1, TruyenNhanBusiness.GuiThongDiep_Tvan(data, MST, td, ref err));
+
+        var kq = new clsDanhSachThongDiepTraVe();
+        int trangThai = 0;
+        Assert.Equal(1, TruyenNhanBusiness.LayPhanHoiTVAN(EnumLoaiThongDiep.GuiHoaDonCapMa, MST, td.MTDiep, ref err, ref kq, ref trangThai));
+        Assert.Equal("", err);
+        Assert.Equal(new[] { 999, 202 }, kq.ThongDiep.ConvertAll(x => x.MLTDiep));
+        Assert.All(kq.ThongDiep, x => Assert.Equal(td.MTDiep, x.MTDTChieu));
+        var kt = new XmlDocument();
+        kt.LoadXml(kq.ThongDiep[0].XmlData);
+        Assert.Equal("0", kt.SelectSingleNode("TDiep/DLieu/TBao/TTTNhan").InnerText);
+        var hd = new XmlDocument();
+        hd.LoadXml(kq.ThongDiep[1].XmlData);
+        Assert.Equal("4", hd.SelectSingleNode("TDiep/DLieu/HDon/DLHDon/TTChung/SHDon").InnerText);
+        Assert.Matches("^[0-9A-F]{34}$", hd.SelectSingleNode("TDiep/DLieu/HDon/MCCQT").InnerText);
+    }
+
+    // Refusals: the service's text is reported, and its code becomes the state to store
+    // (an unknown message goes back to -1, to be sent again; a refused account keeps the state, 1).
+    [Theory]
+    [InlineData("tvan_pass", "P0100000001KHONGCO", -1, "Không tìm thấy thông điệp P0100000001KHONGCO")]
+    [InlineData("sai", "P0100000001KHONGCO", 1, "Sai tên đăng nhập hoặc mật khẩu")]
+    public void LayPhanHoiTVAN_BiTuChoi(string matKhau, string maThongDiep, int trangThaiMoi, string thongBao)
+    {
+        TruyenNhanBusiness.TVANT_Password = matKhau;
+        var kq = new clsDanhSachThongDiepTraVe();
+        string err = "";
+        int trangThai = 0;
+        Assert.Equal(-1, TruyenNhanBusiness.LayPhanHoiTVAN(EnumLoaiThongDiep.GuiHoaDonCapMa, MST, maThongDiep, ref err, ref kq, ref trangThai));
+        Assert.Equal(trangThaiMoi, trangThai);
+        Assert.Equal(thongBao, err);
+    }
+}
