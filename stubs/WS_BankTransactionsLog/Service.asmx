@@ -1,6 +1,6 @@
 <%@ WebService Language="C#" Class="Service" %>
 // Stand-in for the bank-transactions web service that TVAN.Common.ServiceFromBank calls (the bank's
-// server can't be had here). Hosted by Mono's xsp4 at
+// server can't be had here). Hosted by stubs/AspNetHost (xsp4's stand-in) at
 // http://localhost:52346/WS_BankTransactionsLog/Service.asmx; GetTransaction returns the rows of
 // App_Data/Transactions.xml whose TransactionDate lies between the two dates (inclusive).
 // Dates are given as yyyy-MM-dd or dd/MM/yyyy.
