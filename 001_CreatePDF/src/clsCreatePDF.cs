@@ -172,7 +172,8 @@ namespace CreatePDF
                 {
                     return "File " + sPathPDF + " đang mở." + Environment.NewLine + "Bạn phải đóng các file đang mở trước khi thực hiện";
                 }
-                PdfWriter writer = PdfWriter.GetInstance(document, new FileStream(sPathPDF, FileMode.Create));
+                FileStream fsPDF = new FileStream(sPathPDF, FileMode.Create);
+                PdfWriter writer = PdfWriter.GetInstance(document, fsPDF);
                 PageEventHelper PageEventHelper = new PageEventHelper();
                 writer.PageEvent = PageEventHelper;
                 document.Open();
@@ -361,6 +362,7 @@ namespace CreatePDF
                 }
                 int cLastPage = document.PageNumber;
                 document.Close();
+                fsPDF.Dispose();
 
 
                 if (sendTypecheck != "G10;180")
@@ -558,7 +560,7 @@ namespace CreatePDF
                     sHMTLContent = AddFieldToContentHTML(writer, strPosition, strValue, sHMTLContent);
                 }
                 StringReader sr = new StringReader(sHMTLContent);
-                List<IElement> p = HTMLWorker.ParseToList(sr, null);
+                List<IElement> p = HtmlWorker.ParseToList(sr, null);
                 foreach (IElement element in p)
                 {
                     document.Add(element);
@@ -684,7 +686,7 @@ namespace CreatePDF
                     sHMTLContent = AddFieldToContentHTML(writer, strPosition, strValue, sHMTLContent, typetokhai, typephuluc, isPhuLuc);
                 }
                 StringReader sr = new StringReader(sHMTLContent);
-                List<IElement> p = HTMLWorker.ParseToList(sr, null);
+                List<IElement> p = HtmlWorker.ParseToList(sr, null);
                 foreach (IElement element in p)
                 {
                     document.Add(element);
@@ -871,7 +873,7 @@ namespace CreatePDF
             {
                 string content = AddFieldToContentHTML(writer, sFieldName, sFieldValue, sHTML);
                 TextReader reader = new StringReader(content);
-                List<IElement> p = HTMLWorker.ParseToList(reader, null);
+                List<IElement> p = HtmlWorker.ParseToList(reader, null);
                 foreach (IElement element in p)
                 {
                     document.Add(element);
@@ -1070,6 +1072,24 @@ namespace CreatePDF
                 {
                     imagePart.FeedData(stream);
                 }
+                long cx, cy;
+                using (System.Drawing.Image picture = System.Drawing.Image.FromFile(fileName))
+                {
+                    cx = picture.Width * 9525L;
+                    cy = picture.Height * 9525L;
+                }
+                string ext = "cx=\"" + cx + "\" cy=\"" + cy + "\"";
+                int id = wordprocessingDocument.MainDocumentPart.ImageParts.Count();
+                wordprocessingDocument.MainDocumentPart.Document.Body.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Paragraph(
+                    new DocumentFormat.OpenXml.Wordprocessing.Run(new DocumentFormat.OpenXml.Wordprocessing.Drawing(
+                    "<w:drawing xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\">"
+                    + "<wp:inline xmlns:wp=\"http://schemas.openxmlformats.org/drawingml/2006/wordprocessingDrawing\"><wp:extent " + ext + "/>"
+                    + "<wp:docPr id=\"" + id + "\" name=\"Picture " + id + "\"/>"
+                    + "<a:graphic xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\"><a:graphicData uri=\"http://schemas.openxmlformats.org/drawingml/2006/picture\">"
+                    + "<pic:pic xmlns:pic=\"http://schemas.openxmlformats.org/drawingml/2006/picture\"><pic:nvPicPr><pic:cNvPr id=\"0\" name=\"Picture\"/><pic:cNvPicPr/></pic:nvPicPr>"
+                    + "<pic:blipFill><a:blip xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\" r:embed=\"" + wordprocessingDocument.MainDocumentPart.GetIdOfPart(imagePart) + "\"/><a:stretch><a:fillRect/></a:stretch></pic:blipFill>"
+                    + "<pic:spPr><a:xfrm><a:off x=\"0\" y=\"0\"/><a:ext " + ext + "/></a:xfrm><a:prstGeom prst=\"rect\"><a:avLst/></a:prstGeom></pic:spPr></pic:pic>"
+                    + "</a:graphicData></a:graphic></wp:inline></w:drawing>"))));
             }
         }
 
@@ -1226,7 +1246,7 @@ namespace CreatePDF
             }
             if (nuomBarcode < soTrang)
             {
-                maxBarcodeLength = (barcodeLen + headerLen) / soTrang;
+                maxBarcodeLength = (barcodeLen + soTrang - 1) / soTrang + headerLen;
                 nuomBarcode = soTrang;
             }
             else
@@ -1245,6 +1265,7 @@ namespace CreatePDF
 
             }
             int tempValue = barCodeValue.Count;
+            int n = 0;//so thu tu barcode
             for (int i = tempValue + 1; i <= soTrang + tempValue; i++)
             {
                 PDFBarCodeValue iTransferBarCodeValue;
@@ -1259,12 +1280,13 @@ namespace CreatePDF
                     for (int k = 0; k < maxBarcodeLength - headerLen; k++)
                     {
 
-                        if (((i + j - 1 - tempValue) * maxBarcodeLength + k) >= barcodeLen)
+                        if ((n * (maxBarcodeLength - headerLen) + k) >= barcodeLen)
                         {
                             break;
                         }
-                        strBarCode = strBarCode + barCode[(i + j - 1 - tempValue) * (maxBarcodeLength - headerLen) + k];
+                        strBarCode = strBarCode + barCode[n * (maxBarcodeLength - headerLen) + k];
                     }
+                    n++;
 
 
                     BarCodeImage ibarCode = new BarCodeImage();
@@ -1317,7 +1339,8 @@ namespace CreatePDF
             PdfReader reader = new PdfReader(fileName);
             try
             {
-                PdfStamper stamper = new PdfStamper(reader, new FileStream("temp.pdf", FileMode.Create));
+                FileStream fsTemp = new FileStream("temp.pdf", FileMode.Create);
+                PdfStamper stamper = new PdfStamper(reader, fsTemp);
 
                 int page = 1;
                 int totalBarcode = 0;
@@ -1351,8 +1374,8 @@ namespace CreatePDF
                         page++;
                         string barcodeValue = barCodeValue[i].Value[j].Header;
                         barcodeValue = barcodeValue.Substring(0, 32) + sp + tb + (barcodeValue.Length < 38 ? "" : barcodeValue.Substring(38));
-                        BarcodePDF417 pdf417 = new BarcodePDF417();
-                        pdf417.Options = BarcodePDF417.PDF417_FIXED_RECTANGLE;
+                        BarcodePdf417 pdf417 = new BarcodePdf417();
+                        pdf417.Options = BarcodePdf417.PDF417_FIXED_RECTANGLE;
                         pdf417.CodeRows = 32;
                         pdf417.CodeColumns = 7;
                         pdf417.SetText(barcodeValue + barCodeValue[i].Value[j].Value);
@@ -1368,6 +1391,7 @@ namespace CreatePDF
                 }
 
                 stamper.Close();
+                fsTemp.Dispose();
                 reader.Close();
                 System.IO.File.Copy("temp.pdf", fileName, true);
                 return true;
@@ -1383,13 +1407,15 @@ namespace CreatePDF
             PdfReader reader = new PdfReader(fileName);
             try
             {
-                PdfStamper stamper = new PdfStamper(reader, new FileStream("temp.pdf", FileMode.Create));
+                FileStream fsTemp = new FileStream("temp.pdf", FileMode.Create);
+                PdfStamper stamper = new PdfStamper(reader, fsTemp);
                 if (reader.NumberOfPages < pageNumber)
                 {
                     AddNewPageWithText(fontPath, "temp1.pdf", fileName, tenHD);
                     reader = new PdfReader("temp1.pdf");
                     stamper.Close();
-                    stamper = new PdfStamper(reader, new FileStream("temp.pdf", FileMode.Create));
+                    fsTemp.Dispose();
+                    stamper = new PdfStamper(reader, fsTemp = new FileStream("temp.pdf", FileMode.Create));
                 }
                 PdfContentByte over = stamper.GetOverContent(pageNumber);
                 float w = reader.GetPageSizeWithRotation(pageNumber).Width;
@@ -1420,6 +1446,7 @@ namespace CreatePDF
                 over.ClosePath();
 
                 stamper.Close();
+                fsTemp.Dispose();
                 reader.Close();
                 System.IO.File.Copy("temp.pdf", fileName, true);
                 return true;
@@ -1441,7 +1468,8 @@ namespace CreatePDF
                 int n = reader.NumberOfPages;
 
                 Document document = new Document(reader.GetPageSizeWithRotation(1));
-                PdfWriter writer = PdfWriter.GetInstance(document, new FileStream(destinationFile, FileMode.Create));
+                FileStream fsDest = new FileStream(destinationFile, FileMode.Create);
+                PdfWriter writer = PdfWriter.GetInstance(document, fsDest);
                 PageEventHelper PageEventHelper = new PageEventHelper();
                 writer.PageEvent = PageEventHelper;
                 document.Open();
@@ -1470,13 +1498,14 @@ namespace CreatePDF
 
                 iTextSharp.text.Font font1 = new iTextSharp.text.Font(BaseFont.CreateFont(
                  fontPath, BaseFont.IDENTITY_H,
-                BaseFont.NOT_EMBEDDED), 15, iTextSharp.text.Font.BOLD, BaseColor.BLACK);
+                BaseFont.NOT_EMBEDDED), 15, iTextSharp.text.Font.BOLD, BaseColor.Black);
                 Paragraph pradd = new Paragraph(0, new iTextSharp.text.Chunk("" + text + "\n", font1));
                 document.NewPage();
                 document.SetPageSize(PageSize.A4);
                 document.Add(pradd);
                 document.Add(new Chunk());
                 document.Close();
+                fsDest.Dispose();
             }
             catch (Exception ex)
             {
@@ -1510,16 +1539,18 @@ namespace CreatePDF
               sourcePdfPath,
               FileMode.Open);
 
-            PdfConcatenate pdfConc =  new PdfConcatenate(
+            Document pdfDoc = new Document();
+            PdfCopy pdfConc = new PdfCopy(pdfDoc,
               new FileStream(outputPdfPath, FileMode.Create));
+            pdfDoc.Open();
 
             var reader = new PdfReader(fs);
             reader.SelectPages(neededPages);
 
-            pdfConc.AddPages(reader);
+            for (int i = 1; i <= reader.NumberOfPages; i++) pdfConc.AddPage(pdfConc.GetImportedPage(reader, i));
             reader.Close();
 
-            pdfConc.Close();
+            pdfDoc.Close();
         }
         #endregion
     }
