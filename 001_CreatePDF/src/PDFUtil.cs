@@ -50,7 +50,6 @@ namespace EVTAROUtilC
     {
         public Certificate(string subject)
         {
-            Subject = subject;
             int i = subject.IndexOf("MST:");
             if (i >= 0)
             {
@@ -64,7 +63,6 @@ namespace EVTAROUtilC
             }
         }
 
-        public string Subject;
         /// <summary>The tax code in the subject, without its "MST:" prefix.</summary>
         public string DN_MST;
     }

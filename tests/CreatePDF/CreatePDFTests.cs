@@ -74,10 +74,12 @@ public class CreatePDFTests
         psi.EnvironmentVariables["MONO_IOMAP"] = "all";
         using (var p = System.Diagnostics.Process.Start(psi))
         {
+            var output = p.StandardOutput.ReadToEndAsync();
             var err = p.StandardError.ReadToEndAsync();
-            string output = p.StandardOutput.ReadToEnd();
-            Assert.True(p.WaitForExit(120000) && p.ExitCode == 0, output + err.Result);
-            return (output + "\n").Split('\n');
+            bool done = p.WaitForExit(120000);
+            if (!done) p.Kill();
+            Assert.True(done && p.ExitCode == 0, output.Result + err.Result);
+            return (output.Result + "\n").Split('\n');
         }
     }
 
