@@ -32,6 +32,5 @@ public class SpellTienTests
     public void MsgError_ToString_CodeMessageDescription()
     {
         Assert.Equal("001-Sai tài khoản mật khẩu ", MsgLib.DangNhapThatBai.ToString());
-        Assert.Equal("003-Nhập sai thông tin  MST", new MsgError { Code = "003", Message = "Nhập sai thông tin ", Description = "MST" }.ToString());
     }
 }

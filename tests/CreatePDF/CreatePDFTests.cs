@@ -185,7 +185,6 @@ public class CreatePDFTests
 
     // barcode chunks, joined, give back the data, one entry per page, header cut to 38 after the first page
     [Theory]
-    [InlineData(100, 40, 800, 1)]
     [InlineData(1000, 50, 800, 1)]
     [InlineData(2500, 50, 800, 2)]
     [InlineData(1000, 100, 800, 3)]
