@@ -57,16 +57,28 @@ public class CommonTests
         finally { Thread.CurrentThread.CurrentCulture = culture; }
     }
 
-    static MemoryTarget Capture(string debugMode)
+    // Runs the logger in a new application domain whose configuration file sets Debug_Mode, so
+    // NLogLogger reads it as it would in a program.
+    static string[] LogWithDebugMode(string debugMode)
     {
-        NameValueCollection settings = ConfigurationManager.AppSettings;
-        typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(settings, false);
-        settings["Debug_Mode"] = debugMode;
+        string conf = TestCerts.TempDir() + "app.config";
+        File.WriteAllText(conf, "<configuration><appSettings><add key=\"Debug_Mode\" value=\"" + debugMode + "\" /></appSettings></configuration>");
+        var domain = AppDomain.CreateDomain("nlog", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = conf });
+        domain.DoCallBack(WriteLogs);
+        return (string[])domain.GetData("logs");
+    }
+
+    static void WriteLogs()
+    {
         var target = new MemoryTarget { Layout = "${level}|${message}" };
         var config = new NLog.Config.LoggingConfiguration();
         config.AddRuleForAllLevels(target);
         NLogLogger.Logger = new LogFactory(config).GetLogger("tvan");
-        return target;
+        NLogLogger.Info("x");
+        NLogLogger.MIRALIO("m {0}");
+        NLogLogger.PELVORA("p {0}");
+        NLogLogger.Fatal("f");
+        AppDomain.CurrentDomain.SetData("logs", target.Logs.ToArray());
     }
 
     [Theory]
@@ -74,15 +86,10 @@ public class CommonTests
     [InlineData("RELEASE", false)]
     public void NLogLogger_Info_logs_only_in_debug_mode(string debugMode, bool logged)
     {
-        MemoryTarget target = Capture(debugMode);
-        NLogLogger.Info("x");
-        NLogLogger.MIRALIO("m {0}");
-        NLogLogger.PELVORA("p {0}");
-        NLogLogger.Fatal("f");
         var expected = new[] { "Info|m {0}", "Info|p 1", "Fatal|f" };
         if (logged)
-            expected = new[] { "Info|CommonTests.NLogLogger_Info_logs_only_in_debug_mode:\tx" }.Concat(expected).ToArray();
-        Assert.Equal(expected, target.Logs);
+            expected = new[] { "Info|CommonTests.WriteLogs:\tx" }.Concat(expected).ToArray();
+        Assert.Equal(expected, LogWithDebugMode(debugMode));
     }
 
     [Fact]
