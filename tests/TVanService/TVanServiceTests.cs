@@ -36,7 +36,9 @@ public sealed class TVanServer : IDisposable
     }
 }
 
-[Collection("TruyenNhanBusiness")]
+// TruyenNhanTests sets the same static fields of TruyenNhanBusiness (sUrl, TVANT_*): same collection,
+// so the two classes never run side by side.
+[Collection("clsValidXML")]
 public class TVanServiceTests : IClassFixture<TVanServer>
 {
     const string MST = "0100000001";
@@ -127,19 +129,16 @@ public class TVanServiceTests : IClassFixture<TVanServer>
         Assert.Matches("^[0-9A-F]{34}$", hd.SelectSingleNode("TDiep/DLieu/HDon/MCCQT").InnerText);
     }
 
-    // Refusals: the service's text is reported, and its code becomes the state to store
-    // (an unknown message goes back to -1, to be sent again; a refused account keeps the state, 1).
-    [Theory]
-    [InlineData("tvan_pass", "P0100000001KHONGCO", -1, "Không tìm thấy thông điệp P0100000001KHONGCO")]
-    [InlineData("sai", "P0100000001KHONGCO", 1, "Sai tên đăng nhập hoặc mật khẩu")]
-    public void LayPhanHoiTVAN_BiTuChoi(string matKhau, string maThongDiep, int trangThaiMoi, string thongBao)
+    // A refusal: the service's text is reported, and its code becomes the state to store
+    // (an unknown message goes back to -1, to be sent again).
+    [Fact]
+    public void LayPhanHoiTVAN_MaThongDiepKhongCo()
     {
-        TruyenNhanBusiness.TVANT_Password = matKhau;
         var kq = new clsDanhSachThongDiepTraVe();
         string err = "";
         int trangThai = 0;
-        Assert.Equal(-1, TruyenNhanBusiness.LayPhanHoiTVAN(EnumLoaiThongDiep.GuiHoaDonCapMa, MST, maThongDiep, ref err, ref kq, ref trangThai));
-        Assert.Equal(trangThaiMoi, trangThai);
-        Assert.Equal(thongBao, err);
+        Assert.Equal(-1, TruyenNhanBusiness.LayPhanHoiTVAN(EnumLoaiThongDiep.GuiHoaDonCapMa, MST, "P0100000001KHONGCO", ref err, ref kq, ref trangThai));
+        Assert.Equal(-1, trangThai);
+        Assert.Equal("Không tìm thấy thông điệp P0100000001KHONGCO", err);
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Drawing;
@@ -9,6 +10,7 @@ using System.Security.Cryptography.Xml;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
+using EINVOICENET.SERVICE.SIGNING;
 using EinvoiceSignLib;
 using EVTARO.ValidXML;
 using K4os.Compression.LZ4;
@@ -95,6 +97,23 @@ public class TruyenNhanTests
         using (var cn = new SqlConnection("Server=127.0.0.1,1;User Id=sa;Password=x;Connect Timeout=2"))
             Assert.Equal(0, TruyenNhanBusiness.GuiThongDiep(EnumLoaiThongDiep.GuiHoaDonCapMa, Mst, cn, new System.Collections.Generic.List<decimal> { 1 }, ref output));
         Assert.EndsWith("_TaoTransactionTruyenNhan", output.error);
+    }
+
+    // The plug-in named for a tax code in the settings (Common.GetInstanceObject) runs after coding;
+    // a tax code with none runs nothing. Run in a domain of its own, whose settings name the plug-in.
+    [Fact]
+    public void EventChangeAfter_GetMCQT_runs_the_plugin_configured_for_the_tax_code()
+    {
+        string cfg = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".config");
+        File.WriteAllText(cfg, "<configuration><appSettings><add key='Customize_0109999999' value='Tests.dll;KhachHangMau'/></appSettings></configuration>");
+        AppDomain domain = AppDomain.CreateDomain("plugin", null,
+            new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = cfg });
+        try
+        {
+            domain.DoCallBack(KhachHangMau.Chay);
+            Assert.Equal("False 0109999999:5,7 | True ", domain.GetData("kq"));
+        }
+        finally { AppDomain.Unload(domain); File.Delete(cfg); }
     }
 
     static string ThongBao(int loai)
@@ -185,5 +204,23 @@ public class TruyenNhanTests
         }
         Assert.Equal("", clsBarQRCode.GenBarcode("", ref error));
         Assert.NotEqual("", error);
+    }
+}
+
+// A customer's plug-in, as a customer's own assembly supplies it.
+public class KhachHangMau : ICustomize
+{
+    public static void Chay()
+    {
+        string e1 = "", e2 = "";
+        bool r1 = TruyenNhanBusiness.EventChangeAfter_GetMCQT("0109999999", new List<decimal> { 5, 7 }, null, ref e1);
+        bool r2 = TruyenNhanBusiness.EventChangeAfter_GetMCQT("0108888888", new List<decimal> { 5 }, null, ref e2);
+        AppDomain.CurrentDomain.SetData("kq", r1 + " " + e1 + " | " + r2 + " " + e2);
+    }
+
+    public bool EventChangeAfter_GetMCQT(string sMaSoThue, List<decimal> sListID, SqlConnection connection, ref string sError)
+    {
+        sError = sMaSoThue + ":" + string.Join(",", sListID);
+        return false;
     }
 }
