@@ -7,7 +7,7 @@ namespace EinvoiceSignLib
 {
     /// <summary>
     /// Enveloped XML-DSig (RSA-SHA256) over the element whose Id is given; the signature goes in
-    /// the document's DSCKS block where it has one, else under the root.
+    /// the root's own DSCKS block where it has one (not one of a document it carries), else under the root.
     /// </summary>
     public static class SignatureHelper92
     {
@@ -35,8 +35,7 @@ namespace EinvoiceSignLib
             keyInfo.AddClause(new KeyInfoX509Data(cert));
             signedXml.KeyInfo = keyInfo;
             signedXml.ComputeSignature();
-            XmlNodeList dscks = doc.GetElementsByTagName("DSCKS");
-            XmlNode parent = dscks.Count > 0 ? dscks[0] : doc.DocumentElement;
+            XmlNode parent = doc.DocumentElement["DSCKS"] ?? doc.DocumentElement;
             parent.AppendChild(doc.ImportNode(signedXml.GetXml(), true));
             return doc.OuterXml;
         }

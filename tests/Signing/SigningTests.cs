@@ -88,7 +88,7 @@ public class SigningTests
     public void Sign123_MayTinhTien_VerifiesUnderRoot_AndTamperedDocDoesNot()
     {
         var doc = new XmlDocument();
-        doc.LoadXml("<TDiep><TTChung><MLTDiep>206</MLTDiep></TTChung><DLieu Id='dataMTT'><HDon><SHDon>7</SHDon></HDon></DLieu></TDiep>");
+        doc.LoadXml("<TDiep><TTChung><MLTDiep>206</MLTDiep></TTChung><DLieu Id='dataMTT'><HDon><SHDon>7</SHDon><DSCKS /></HDon></DLieu></TDiep>");
         var signed = new XmlDocument { PreserveWhitespace = true };
         signed.LoadXml(SignatureHelper92.Sign123_MayTinhTien(Cert, doc, "dataMTT", ""));
         Assert.Equal("TDiep", signed.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl)[0].ParentNode.Name);
