@@ -35,9 +35,11 @@ public class SigningTests
         psi.EnvironmentVariables["LANG"] = "C.UTF-8";
         using (var p = Process.Start(psi))
         {
-            string output = p.StandardOutput.ReadToEnd();
-            Assert.True(p.WaitForExit(60000));
-            return output.Trim();
+            var output = p.StandardOutput.ReadToEndAsync();
+            bool exited = p.WaitForExit(60000);
+            if (!exited) p.Kill();
+            Assert.True(exited);
+            return output.Result.Trim();
         }
     }
 
