@@ -35,9 +35,11 @@ public class SigningTests
         psi.EnvironmentVariables["LANG"] = "C.UTF-8";
         using (var p = Process.Start(psi))
         {
-            string output = p.StandardOutput.ReadToEnd();
-            Assert.True(p.WaitForExit(60000));
-            return output.Trim();
+            var output = p.StandardOutput.ReadToEndAsync();
+            bool exited = p.WaitForExit(60000);
+            if (!exited) p.Kill();
+            Assert.True(exited);
+            return output.Result.Trim();
         }
     }
 
@@ -88,7 +90,7 @@ public class SigningTests
     public void Sign123_MayTinhTien_VerifiesUnderRoot_AndTamperedDocDoesNot()
     {
         var doc = new XmlDocument();
-        doc.LoadXml("<TDiep><TTChung><MLTDiep>206</MLTDiep></TTChung><DLieu Id='dataMTT'><HDon><SHDon>7</SHDon></HDon></DLieu></TDiep>");
+        doc.LoadXml("<TDiep><TTChung><MLTDiep>206</MLTDiep></TTChung><DLieu Id='dataMTT'><HDon><SHDon>7</SHDon><DSCKS /></HDon></DLieu></TDiep>");
         var signed = new XmlDocument { PreserveWhitespace = true };
         signed.LoadXml(SignatureHelper92.Sign123_MayTinhTien(Cert, doc, "dataMTT", ""));
         Assert.Equal("TDiep", signed.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl)[0].ParentNode.Name);
