@@ -28,8 +28,8 @@ public class ValidXMLTests
     static string Bth(string ldau)
     {
         return "<BTHDLieu><DLBTHop Id=\"data\"><TTChung><PBan>2.0.0</PBan><MSo>01/TH-HĐĐT</MSo><SBTHDLieu>1</SBTHDLieu><LKDLieu>T</LKDLieu>"
-            + "<KDLieu>05/2022</KDLieu>" + ldau + "<NLap>2022-06-01</NLap><MST>0100109106</MST></TTChung><NDBTHDLieu><DSDLieu><DLieu>"
-            + "<STT>1</STT><KHMSHDon>1</KHMSHDon><KHHDon>C22TAA</KHHDon><SHDon>5</SHDon></DLieu></DSDLieu></NDBTHDLieu></DLBTHop><DSCKS><NNT/></DSCKS></BTHDLieu>";
+            + "<KDLieu>05/2022</KDLieu>" + ldau + "<NLap>2022-06-01</NLap><TNNT>Công ty A</TNNT><MST>0100109106</MST></TTChung><NDBTHDLieu><DSDLieu><DLieu>"
+            + "<STT>1</STT><KHMSHDon>1</KHMSHDon><KHHDon>C22TAA</KHHDon><SHDon>5</SHDon><NLap>2022-05-10</NLap><TThai>0</TThai></DLieu></DSDLieu></NDBTHDLieu></DLBTHop><DSCKS><NNT/></DSCKS></BTHDLieu>";
     }
 
     const string CoMa = "<MCQTCap>00A1B2C3D4E5F6</MCQTCap><KHMSHDon>1</KHMSHDon><KHHDon>C22TAA</KHHDon><SHDon>5</SHDon><Ngay>2022-05-01</Ngay>";
