@@ -10,18 +10,11 @@ using Xunit;
 
 public class SigningTests
 {
-    static readonly string Root = FindRoot();
+    static readonly string Root = Path.GetDirectoryName(AspNetSite.RepoFolder("002_TestConsole"));
     static readonly string Exe = Path.Combine(Root, "002_TestConsole", "bin",
         new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48", "TestConsole.exe");
     static readonly string Pfx = Path.Combine(Root, "stubs", "SigningSample", "test-signer.pfx");
     static readonly X509Certificate2 Cert = new X509Certificate2(Pfx, "123456");
-
-    static string FindRoot()
-    {
-        var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-        while (!File.Exists(Path.Combine(d.FullName, "EnterpriseApplications.sln"))) d = d.Parent;
-        return d.FullName;
-    }
 
     // Runs the program as the README does: mono <exe> from the repo root.
     static string Run(string exe)

@@ -24,19 +24,11 @@ public class SchemaScriptTests
         @"|@""(?<lit>(?:[^""]|"""")*)""|""(?<lit>(?:[^""\\\n]|\\.)*)""|'(?:[^'\\\n]|\\.)'|(?<end>[;{}])", RegexOptions.Singleline);
     static readonly Regex Member = new Regex(@"^[ \t]*(?:public|private|protected|internal|static)\b[^;={\n]*\(", RegexOptions.Multiline);
 
-    static string Root()
-    {
-        var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "EnterpriseApplications.sln")))
-            dir = dir.Parent ?? throw new DirectoryNotFoundException("EnterpriseApplications.sln not found above the test assembly");
-        return dir.FullName;
-    }
-
-    static string Code() => File.ReadAllText(Path.Combine(Root(), "005_TruyenNhanTVAN", "src", "TruyenNhanBusiness.cs"));
+    static string Code() => File.ReadAllText(Path.Combine(AspNetSite.RepoFolder("005_TruyenNhanTVAN"), "src", "TruyenNhanBusiness.cs"));
 
     static List<TSqlStatement> Script()
     {
-        var sql = File.ReadAllText(Path.Combine(Root(), "005_TruyenNhanTVAN", "Database", "TruyenNhan.sql"));
+        var sql = File.ReadAllText(Path.Combine(AspNetSite.RepoFolder("005_TruyenNhanTVAN"), "Database", "TruyenNhan.sql"));
         var script = (TSqlScript)new TSql160Parser(true).Parse(new StringReader(sql), out IList<ParseError> errors);
         Assert.True(errors.Count == 0, "TruyenNhan.sql does not parse: " + string.Join("; ", errors.Select(e => $"line {e.Line}: {e.Message}")));
         return script.Batches.SelectMany(b => b.Statements).ToList();

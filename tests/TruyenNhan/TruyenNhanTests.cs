@@ -26,9 +26,7 @@ public class TruyenNhanTests
 
     static X509Certificate2 Cert()
     {
-        var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-        while (!File.Exists(Path.Combine(d.FullName, "EnterpriseApplications.sln"))) d = d.Parent;
-        return new X509Certificate2(Path.Combine(d.FullName, "stubs", "SigningSample", "test-signer.pfx"), "123456");
+        return new X509Certificate2(Path.Combine(AspNetSite.RepoFolder("stubs/SigningSample"), "test-signer.pfx"), "123456");
     }
 
     static DataTable Bang(string cols, params object[][] rows)
