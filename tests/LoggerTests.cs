@@ -9,8 +9,7 @@ public class LoggerTests
     // constructor runs again and writes beside that copy of the DLL.
     private static string RunLogger(string existingConf)
     {
-        var dir = Path.Combine(Path.GetTempPath(), "logger-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
+        var dir = TestCerts.TempDir();
         foreach (var dll in new[] { "TELLAREX.LOGGER.dll", "log4net.dll", "Tests.dll" })
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, dll), Path.Combine(dir, dll));
         if (existingConf != null)

@@ -60,8 +60,7 @@ public class SigningTests
     [InlineData("BangTongHop.xml", "wrong", "Không mở được chứng thư số (sai mật khẩu?): ")]
     public void Start_BadInput_PrintsErrorAndWritesNothing(string xml, string password, string expected)
     {
-        string dir = Path.Combine(Path.GetTempPath(), "signing-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
+        string dir = TestCerts.TempDir();
         try
         {
             foreach (string f in new[] { "TestConsole.exe", "EINVOICENET.SERVICE.SIGNING.dll" })

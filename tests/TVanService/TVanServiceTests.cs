@@ -12,7 +12,7 @@ using Xunit;
 // tests of this class and stops it at the end.
 public sealed class TVanServer : IDisposable
 {
-    public readonly string Site = Path.Combine(Path.GetTempPath(), "tvan-" + Guid.NewGuid().ToString("N"));
+    public readonly string Site = TestCerts.TempDir();
     public readonly string Url;
     readonly AspNetSite host;
 

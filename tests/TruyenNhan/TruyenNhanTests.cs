@@ -102,7 +102,7 @@ public class TruyenNhanTests
     [Fact]
     public void EventChangeAfter_GetMCQT_runs_the_plugin_configured_for_the_tax_code()
     {
-        string cfg = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".config");
+        string cfg = TestCerts.TempDir() + "app.config";
         File.WriteAllText(cfg, "<configuration><appSettings><add key='Customize_0109999999' value='Tests.dll;KhachHangMau'/></appSettings></configuration>");
         AppDomain domain = AppDomain.CreateDomain("plugin", null,
             new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = cfg });
@@ -111,7 +111,7 @@ public class TruyenNhanTests
             domain.DoCallBack(KhachHangMau.Chay);
             Assert.Equal("False 0109999999:5,7 | True ", domain.GetData("kq"));
         }
-        finally { AppDomain.Unload(domain); File.Delete(cfg); }
+        finally { AppDomain.Unload(domain); Directory.Delete(Path.GetDirectoryName(cfg), true); }
     }
 
     static string ThongBao(int loai)
