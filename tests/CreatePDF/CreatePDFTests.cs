@@ -8,12 +8,6 @@ using CreatePDF;
 using DocumentFormat.OpenXml.Packaging;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
-using Org.BouncyCastle.Asn1.X509;
-using Org.BouncyCastle.Crypto.Generators;
-using Org.BouncyCastle.Crypto.Operators;
-using Org.BouncyCastle.Math;
-using Org.BouncyCastle.Security;
-using Org.BouncyCastle.X509;
 using Xunit;
 
 // 001: declarations to PDF. Each test writes its own database.xml, data XML and form template
@@ -244,28 +238,13 @@ public class CreatePDFTests
             Assert.Equal("[" + shown + "]", new clsCreatePDF().AddFieldToContentHTML(w, name, value, html));
     }
 
-    static X509Certificate Cert(string subject, out Org.BouncyCastle.Crypto.AsymmetricKeyParameter key)
-    {
-        var kp = new RsaKeyPairGenerator();
-        kp.Init(new Org.BouncyCastle.Crypto.KeyGenerationParameters(new SecureRandom(), 1024));
-        var pair = kp.GenerateKeyPair();
-        key = pair.Private;
-        var g = new X509V3CertificateGenerator();
-        g.SetSerialNumber(BigInteger.One);
-        g.SetIssuerDN(new X509Name(subject));
-        g.SetSubjectDN(new X509Name(subject));
-        g.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-        g.SetNotAfter(DateTime.UtcNow.AddDays(1));
-        g.SetPublicKey(pair.Public);
-        return g.Generate(new Asn1SignatureFactory("SHA256WITHRSA", pair.Private));
-    }
-
     static byte[] Sign(byte[] pdf, string subject)
     {
-        X509Certificate cert = Cert(subject, out var key);
+        var key = TestCerts.NewKey();
+        var cert = TestCerts.Issue(subject, key, null, null);
         var ms = new MemoryStream();
         PdfStamper st = PdfStamper.CreateSignature(new PdfReader(pdf), ms, '\0', null, true);
-        st.SignatureAppearance.SetCrypto(key, new[] { cert }, null, PdfSignatureAppearance.WincerSigned);
+        st.SignatureAppearance.SetCrypto(key.Private, new[] { cert }, null, PdfSignatureAppearance.WincerSigned);
         st.Close();
         return ms.ToArray();
     }
