@@ -90,14 +90,19 @@ public class CreatePDFTests
             .Sum(o => PdfName.Image.Equals(o.Get(PdfName.Subtype)) ? 1 : Images(o));
     }
 
-    static void Pdf(string path, string text)
+    // A PDF with one page per text.
+    static void Pdf(string path, params string[] pages)
     {
         var doc = new Document();
         using (var fs = new FileStream(path, FileMode.Create))
         {
             PdfWriter.GetInstance(doc, fs);
             doc.Open();
-            doc.Add(new Paragraph(text));
+            foreach (string text in pages)
+            {
+                doc.NewPage();
+                doc.Add(new Paragraph(text));
+            }
             doc.Close();
         }
     }
@@ -201,16 +206,7 @@ public class CreatePDFTests
     {
         string file = Root + "/T5/barcode.pdf";
         Directory.CreateDirectory(Root + "/T5");
-        var doc = new Document();
-        using (var fs = new FileStream(file, FileMode.Create))
-        {
-            PdfWriter.GetInstance(doc, fs);
-            doc.Open();
-            doc.Add(new Paragraph("1"));
-            doc.NewPage();
-            doc.Add(new Paragraph("2"));
-            doc.Close();
-        }
+        Pdf(file, "1", "2");
         var list = new List<clsCreatePDF.PDFBarCodeValue>();
         clsCreatePDF.CreateBarcode(new string('x', 500), new string('H', 40), 300, 2, ref list);
         Assert.True(clsCreatePDF.AddImage(file, list));
