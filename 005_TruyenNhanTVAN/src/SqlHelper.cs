@@ -51,9 +51,9 @@ namespace TruyenNhanTVAN
             return Fill(TaoCommand(transaction.Connection, transaction, CommandType.Text, selectSql, null), tableName);
         }
 
-        public static int ExecuteNonQuery(SqlConnection connection, CommandType commandType, string commandText, params SqlParameter[] commandParameters)
+        static int NonQuery(SqlCommand command)
         {
-            using (SqlCommand command = TaoCommand(connection, null, commandType, commandText, commandParameters))
+            using (command)
             {
                 int ret = command.ExecuteNonQuery();
                 command.Parameters.Clear();
@@ -61,14 +61,14 @@ namespace TruyenNhanTVAN
             }
         }
 
+        public static int ExecuteNonQuery(SqlConnection connection, CommandType commandType, string commandText, params SqlParameter[] commandParameters)
+        {
+            return NonQuery(TaoCommand(connection, null, commandType, commandText, commandParameters));
+        }
+
         public static int ExecuteNonQuery(SqlTransaction transaction, CommandType commandType, string commandText, params SqlParameter[] commandParameters)
         {
-            using (SqlCommand command = TaoCommand(transaction.Connection, transaction, commandType, commandText, commandParameters))
-            {
-                int ret = command.ExecuteNonQuery();
-                command.Parameters.Clear();
-                return ret;
-            }
+            return NonQuery(TaoCommand(transaction.Connection, transaction, commandType, commandText, commandParameters));
         }
 
         /// <summary>
