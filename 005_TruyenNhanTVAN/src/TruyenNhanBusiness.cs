@@ -330,7 +330,7 @@ namespace TruyenNhanTVAN
                 // including ones made without an input object.
                 if (GuiTDInput != null)
                     _KhongSDTransaction = GuiTDInput.KhongSDTransaction;
-                if (GuiTDInput == null)
+                else
                     GuiTDInput = new clsGuiThongDiepInput();
                 //Ki?m tra dang nh?p
                 LayCauHinh_TVAN(MaSoThue, connection);                
