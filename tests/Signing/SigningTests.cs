@@ -14,7 +14,7 @@ public class SigningTests
     static readonly string Exe = Path.Combine(Root, "002_TestConsole", "bin",
         new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48", "TestConsole.exe");
     static readonly string Pfx = Path.Combine(Root, "stubs", "SigningSample", "test-signer.pfx");
-    static readonly X509Certificate2 Cert = new X509Certificate2(Pfx, "123456");
+    internal static readonly X509Certificate2 Cert = new X509Certificate2(Pfx, "123456");
 
     // Runs the program as the README does: mono <exe> from the repo root.
     static string Run(string exe)
@@ -36,7 +36,8 @@ public class SigningTests
         }
     }
 
-    static bool Verifies(XmlDocument doc)
+    // The document's signature checks out against the sample signer's certificate.
+    internal static bool Verifies(XmlDocument doc)
     {
         var signed = new SignedXml(doc);
         signed.LoadXml((XmlElement)doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl)[0]);

@@ -5,8 +5,6 @@ using System.Data.SqlClient;
 using System.Drawing;
 using System.IO;
 using System.Reflection;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Cryptography.Xml;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
@@ -23,11 +21,6 @@ using Xunit;
 public class TruyenNhanTests
 {
     const string Mst = "0101234567-001";
-
-    static X509Certificate2 Cert()
-    {
-        return new X509Certificate2(Path.Combine(AspNetSite.RepoFolder("stubs/SigningSample"), "test-signer.pfx"), "123456");
-    }
 
     static DataTable Bang(string cols, params object[][] rows)
     {
@@ -155,13 +148,10 @@ public class TruyenNhanTests
         clsPhienBan pb = CommonFunction.Get_PhienBanXML(goc == "TBao" ? 300 : 400, xml);
         Assert.Equal(mso, pb.MaLoaiHoaDon);
         Assert.Equal("2.0.0", pb.PhienBan);
-        X509Certificate2 cert = Cert();
         doc.LoadXml(xml);
         var signed = new XmlDocument { PreserveWhitespace = true };
-        signed.LoadXml(SignatureHelper92.Sign123_ThongBao(cert, doc, "data"));
-        var sx = new SignedXml(signed);
-        sx.LoadXml((XmlElement)signed.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl)[0]);
-        Assert.True(sx.CheckSignature(cert, true));
+        signed.LoadXml(SignatureHelper92.Sign123_ThongBao(SigningTests.Cert, doc, "data"));
+        Assert.True(SigningTests.Verifies(signed));
         Assert.Equal("data", signed.DocumentElement.FirstChild.Attributes["Id"].Value);
     }
 
