@@ -1,12 +1,9 @@
 using System;
-using System.Collections.Specialized;
-using System.Configuration;
 using System.Data;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using CommonLog;
