@@ -4,7 +4,8 @@ using Xunit;
 public class SpellTienTests
 {
     [Theory]
-    [InlineData(1005000, "VND", "đồng", "", "", "", "Một triệu không trăm năm nghìn đồng")]
+    [InlineData(1005000, "VND", "đồng", "", "", "", "Một triệu không trăm linh năm nghìn đồng")]
+    [InlineData(1000000000000, "VND", "đồng", "", "", "", "Một nghìn tỷ đồng")]
     [InlineData(21, "VND", "đồng", "", "", "", "Hai mươi mốt đồng")]
     [InlineData(14, "VND", "đồng", "", "", "", "Mười bốn đồng")]
     [InlineData(0, "VND", "đồng", "", "", "", "Không đồng")]

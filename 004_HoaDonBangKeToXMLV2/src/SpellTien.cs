@@ -74,7 +74,7 @@ namespace HoaDonBangKeToXML_V2
                 string ab = Tiennguyen.Substring(0, 3);
                 // Only the leading non-zero group gets first=false, so its zero hundreds stay
                 // silent while later groups read "không trăm": 1005000 reads "một triệu không trăm
-                // năm nghìn".
+                // linh năm nghìn".
                 bool first = true;
                 if (ab != "000")
                 {
@@ -97,6 +97,8 @@ namespace HoaDonBangKeToXML_V2
                     }
                 }
                 str = str + SubSpellVN(Tiennguyen.Substring(0, 3), "tỷ ", glbDocZeroVND, glbDocSo4VND, first);
+                if (str != "" && ab == "000")
+                    str = str + "tỷ ";
                 Tiennguyen = Tiennguyen.Substring(4, Tiennguyen.Length - 4);
                 ab = Tiennguyen.Substring(0, 3);
                 first = true;
@@ -259,16 +261,18 @@ namespace HoaDonBangKeToXML_V2
                     s = s + "chín mươi ";
                     break;
                 case "0":
-                    // Zero tens before a non-zero unit add glbDocZeroVND only after a hundreds
-                    // word; otherwise nothing is added.
+                    // Zero tens before a non-zero unit add glbDocZeroVND, or "linh" when it is
+                    // not given, only after a hundreds word; otherwise nothing is added.
                     if (vStr.Substring(2, 1) != "0")
                     {
 
                         if (!string.IsNullOrEmpty(glbDocZeroVND))
+                        {
                             if (!string.IsNullOrEmpty(s))
                                 s = s + glbDocZeroVND.Trim() + " ";
-                            else
-                                s = s + ((s  == "") ? "" : "linh ");
+                        }
+                        else
+                            s = s + ((s  == "") ? "" : "linh ");
 
                     }
                     break;
