@@ -45,6 +45,7 @@ public class CommonTests
 
     [Theory]
     [InlineData("1005000", "1.005.000")]
+    [InlineData("5", "5")]
     [InlineData("abc", "abc")]
     public void StrHandle_ValueFormat_groups_thousands_with_dots(string value, string expected)
     {

@@ -107,10 +107,11 @@ public class TVANUtilityTests
     [Fact]
     public void SystemError_reports_message_escaped()
     {
-        Exception ex = Record.Exception(new Action(() => throw new Exception("a & b")));
+        Exception ex = Record.Exception(new Action(() => throw new Exception("SoTien <0 & b>")));
         string sep = Environment.NewLine + "========================" + Environment.NewLine;
-        Assert.Equal("<Root Err='yes:system' TrangThai='no'>Lỗi" + sep + "a &amp; b" + sep + ex.StackTrace.Trim().Replace("&", "&amp;") + "</Root>",
-            TVANUtility.SystemError("00001", "Lỗi", ex));
+        XmlDocument doc = Load(TVANUtility.SystemError("00001", "Lỗi", ex));
+        Assert.Equal("yes:system", doc.DocumentElement.GetAttribute("Err"));
+        Assert.Equal("Lỗi" + sep + "SoTien <0 & b>" + sep + ex.StackTrace.Trim(), doc.DocumentElement.InnerText);
     }
 
     [Fact]

@@ -731,7 +731,7 @@ namespace CommonLog
         private static string XMLData(string myValue)
         {
             string xMLDataRet = myValue.Trim();
-            xMLDataRet = xMLDataRet.Replace("&", "&amp;");
+            xMLDataRet = xMLDataRet.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
             return xMLDataRet;
         }
 

@@ -15,7 +15,7 @@ namespace TVAN.Common
                 double a = Convert.ToDouble(value);
                 if (!string.IsNullOrEmpty(value))
                 {
-                    res = string.Format("{0:0,0}", a);//EG = 1,005
+                    res = string.Format("{0:#,0}", a);//EG = 1,005
                     
                     int tmp = res.LastIndexOf('.');
                     //Thay thế dấu , thành .
