@@ -1722,7 +1722,7 @@ namespace TruyenNhanTVAN
                 {
                     sSQL = String.Format("UPDATE DDKSD_VOI_CQTHUE set TRANG_THAI_TRUYEN_NHAN ={1}  where DDKSD_VOI_CQTHUEID in ({0})", s1, iTrangThaiGui);
                 }
-                else if (LoaiThongDiep == 300)/*Thông báo sai sót*/
+                else if (LoaiThongDiep == 300 || LoaiThongDiep == 303)/*Thông báo sai sót*/
                 {
                     // Error notices write to the separate error-notice columns, so the invoice's
                     // own send state stays unchanged.
@@ -1778,7 +1778,7 @@ namespace TruyenNhanTVAN
                 {
                     sSQL = String.Format("UPDATE DDKSD_VOI_CQTHUE set TRANG_THAI_TRUYEN_NHAN ={1},THONG_BAO_TRUYEN_NHAN=N'{2}'  where DDKSD_VOI_CQTHUEID in ({0})", s1, iTrangThaiGui, sThongBaoLoiSQL);
                 }
-                else if (LoaiThongDiep == 300)/*Thông báo sai sót*/
+                else if (LoaiThongDiep == 300 || LoaiThongDiep == 303)/*Thông báo sai sót*/
                 {
                     sSQL = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN_SAI_SOT ={2},THOI_GIAN_TRUYEN_NHAN_SAI_SOT ='{0}',THONG_BAO_TRUYEN_NHAN_SAI_SOT=N'{3}' where DHOADONID in ({1})", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), s1, iTrangThaiGui, sThongBaoLoiSQL);
                 }
@@ -2340,7 +2340,7 @@ namespace TruyenNhanTVAN
                                 sThongBao = xDoc.SelectSingleNode("TDiep/DLieu/MTa").InnerText;
                                 if (LoaiThongDiep == EnumLoaiThongDiep.GuiToKhaiDangKy)
                                     sSQL1 = String.Format("UPDATE DDKSD_VOI_CQTHUE set TRANG_THAI_TRUYEN_NHAN ={0} ,THONG_BAO_TRUYEN_NHAN=N'{1}' where DDKSD_VOI_CQTHUEID in ({2})", iTrangThai, ChuanHoaChuoiSQL(sThongBao), s1);
-                                else if (LoaiThongDiep == EnumLoaiThongDiep.ThongBaoSaiSot)
+                                else if (LoaiThongDiep == EnumLoaiThongDiep.ThongBaoSaiSot || LoaiThongDiep == EnumLoaiThongDiep.ThongBaoSaiSot_MayTinhTien)
                                     sSQL1 = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN_SAI_SOT ={0} ,THONG_BAO_TRUYEN_NHAN_SAI_SOT=N'{1}',THOI_GIAN_TRUYEN_NHAN_SAI_SOT ='{2}' where DHOADONID in ({3})", iTrangThai, ChuanHoaChuoiSQL(sThongBao), dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), s1);
                                 else
                                     sSQL1 = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN ={0} ,THONG_BAO_TRUYEN_NHAN=N'{1}',THOI_GIAN_TRUYEN_NHAN ='{2}' where DHOADONID in ({3})", iTrangThai, ChuanHoaChuoiSQL(sThongBao), dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), s1);
@@ -2379,7 +2379,7 @@ namespace TruyenNhanTVAN
                                     }
                                     if (LoaiThongDiep == EnumLoaiThongDiep.GuiToKhaiDangKy)
                                         sSQL1 = String.Format("UPDATE DDKSD_VOI_CQTHUE set TRANG_THAI_TRUYEN_NHAN ={0} ,THONG_BAO_TRUYEN_NHAN=N'{1}' where DDKSD_VOI_CQTHUEID in ({2})", iTrangThai, ChuanHoaChuoiSQL(sThongBao), s1);
-                                    else if (LoaiThongDiep == EnumLoaiThongDiep.ThongBaoSaiSot)
+                                    else if (LoaiThongDiep == EnumLoaiThongDiep.ThongBaoSaiSot || LoaiThongDiep == EnumLoaiThongDiep.ThongBaoSaiSot_MayTinhTien)
                                         sSQL1 = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN_SAI_SOT ={0} ,THONG_BAO_TRUYEN_NHAN_SAI_SOT=N'{1}',THOI_GIAN_TRUYEN_NHAN_SAI_SOT ='{2}' where DHOADONID in ({3})", iTrangThai, ChuanHoaChuoiSQL(sThongBao), dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), s1);
                                     else
                                         sSQL1 = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN ={0} ,THONG_BAO_TRUYEN_NHAN=N'{1}',THOI_GIAN_TRUYEN_NHAN ='{2}' where DHOADONID in ({3})", iTrangThai, ChuanHoaChuoiSQL(sThongBao), dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), s1);
@@ -2592,7 +2592,6 @@ namespace TruyenNhanTVAN
                                     // in the message is marked -7.
                                     if (iLoaiTD == 4) /// th tb loi
                                     {
-                                        iKetQuaTraVe = 0;
                                         _iKetQuaThongBaoBangTH = -7;
                                         string sThongBao2 = "";
                                         XmlNode xNodeLoi = xNode.SelectSingleNode("DLTBao/LBTHKXDau/DSBTHop/BTHop");
@@ -3216,7 +3215,7 @@ namespace TruyenNhanTVAN
        public static List<decimal> LayDanhSachIDNghiepVu(EnumLoaiThongDiep LoaiThongDiep, string MaSoThue, SqlConnection connection, string sMaThongDiep)
         {
             string sSQL = "";
-            if(LoaiThongDiep == EnumLoaiThongDiep.ThongBaoSaiSot)
+            if(LoaiThongDiep == EnumLoaiThongDiep.ThongBaoSaiSot || LoaiThongDiep == EnumLoaiThongDiep.ThongBaoSaiSot_MayTinhTien)
                 sSQL = String.Format("SELECT NGHIEP_VUID from TRUYEN_NHAN_THONG_BAO_GUI_CHI_TIET  where MA_LOAI ={0} AND TRUYEN_NHAN_THONG_BAO_GUIID in(select TRUYEN_NHAN_THONG_BAO_GUIID from TRUYEN_NHAN_THONG_BAO_GUI where MA_DV='{1}' and MA_THONG_DIEP='{2}') and  isnull(NGHIEP_VU_GUID,'')<>'350' ", (int)LoaiThongDiep, ChuanHoaChuoiSQL(MaSoThue), ChuanHoaChuoiSQL(sMaThongDiep));
             else if (LoaiThongDiep == EnumLoaiThongDiep.BangDuLieuTongHop)
                 sSQL = String.Format("SELECT NGHIEP_VUID from TRUYEN_NHAN_THONG_BAO_GUI_CHI_TIET  where MA_LOAI ={0} AND TRUYEN_NHAN_THONG_BAO_GUIID in(select TRUYEN_NHAN_THONG_BAO_GUIID from TRUYEN_NHAN_THONG_BAO_GUI where MA_DV='{1}' and MA_THONG_DIEP='{2}')  and  isnull(NGHIEP_VU_GUID,'')<>'450'", (int)LoaiThongDiep, ChuanHoaChuoiSQL(MaSoThue), ChuanHoaChuoiSQL(sMaThongDiep));
@@ -3343,7 +3342,10 @@ namespace TruyenNhanTVAN
                // The custom handler object is cached for the last tax code and reloaded when the
                // code changes.
                if (Common.objCustomize == null || Common.MaSoThue != sMaSoThue)
+               {
                    Common.objCustomize = Common.GetInstanceObject(sMaSoThue, ref sError);
+                   Common.MaSoThue = sMaSoThue;
+               }
                if (Common.objCustomize != null)
                {
                    // A false result from the custom handler is passed back as-is so the caller can
@@ -3351,7 +3353,6 @@ namespace TruyenNhanTVAN
                    if (Common.objCustomize.EventChangeAfter_GetMCQT(sMaSoThue, sListID, connection, ref sError) == false)
                        return false;//Lỗi tự định nghĩa: dừng giao diện trả về cho người dùng
                }
-               Common.MaSoThue = sMaSoThue;
            }
            catch (Exception ex) { sError = ex.Message + "_EventChangeAfter_GetMCQT"; return false; }
            return true;

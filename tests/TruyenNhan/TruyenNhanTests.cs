@@ -91,7 +91,8 @@ public class TruyenNhanTests
     }
 
     // The plug-in named for a tax code in the settings (Common.GetInstanceObject) runs after coding;
-    // a tax code with none runs nothing. Run in a domain of its own, whose settings name the plug-in.
+    // a tax code with none runs nothing, also after another code's plug-in refused. Run in a domain
+    // of its own, whose settings name the plug-in.
     [Fact]
     public void EventChangeAfter_GetMCQT_runs_the_plugin_configured_for_the_tax_code()
     {
@@ -201,6 +202,7 @@ public class KhachHangMau : ICustomize
     public static void Chay()
     {
         string e1 = "", e2 = "";
+        TruyenNhanBusiness.EventChangeAfter_GetMCQT("0108888888", new List<decimal> { 5 }, null, ref e2);
         bool r1 = TruyenNhanBusiness.EventChangeAfter_GetMCQT("0109999999", new List<decimal> { 5, 7 }, null, ref e1);
         bool r2 = TruyenNhanBusiness.EventChangeAfter_GetMCQT("0108888888", new List<decimal> { 5 }, null, ref e2);
         AppDomain.CurrentDomain.SetData("kq", r1 + " " + e1 + " | " + r2 + " " + e2);
