@@ -221,7 +221,7 @@ namespace EVTARO.ValidXML
                                     int vitriEnd = item.IndexOf(">");
                                     // This takes the text from the first '<' through the first '>'
                                     // to name the tag in the message.
-                                    strNodeError = item.Substring(vitriStart, vitriEnd + 1);
+                                    strNodeError = item.Substring(vitriStart, vitriEnd - vitriStart + 1);
                                     if (strError.Contains("\r") || strError.Contains("\n"))
                                         strError = "Nội dung thẻ " + strNodeError + " có chứa ký tự xuống dòng";
                                     else

@@ -120,8 +120,7 @@ namespace EVTARO.ValidXML
         /// Sets the static loaiTB from the form number (mauso 1, 2, 5) and the fourth character of
         /// the six-character series. "M" selects the _MTT schemas. For form 1, a buyer block
         /// holding both SHChieu and QTich selects HDGTGT_KIEM_TKHT. The method always returns true.
-        /// With other inputs loaiTB is left at whatever it held before, possibly from an earlier
-        /// call.
+        /// With other inputs loaiTB is left as ValidationXML reset it, at default(LoaiTB).
         /// </summary>
         public static bool GetXSDFileName(string inputXML, string mauso, string kyhieu)
         {
@@ -532,6 +531,7 @@ namespace EVTARO.ValidXML
                 }
             }
             strError = "";
+            loaiTB = default(LoaiTB);
             string strKHMSHDon = string.Empty;
             string strKHHDon = string.Empty;
             // Only these exact declaration spellings are removed. Any other declaration stays in
@@ -616,9 +616,8 @@ namespace EVTARO.ValidXML
                 }
                 #endregion
                 // Forms 1, 2 and 5 go through GetXSDFileName. Form 6 picks a delivery-note schema
-                // from the fourth character of the series. For a bad series length or an unknown
-                // form, Error is set but execution continues, so that message is kept only if no
-                // XSD is found. If schema validation runs afterwards, Error is overwritten.
+                // from the fourth character of the series. A bad series length or an unknown form
+                // returns false with its message.
                 if (!String.IsNullOrEmpty(strKHMSHDon) && strKHMSHDon == "1")
                 {
                     GetXSDFileName(refXML, strKHMSHDon, strKHHDon);
@@ -653,10 +652,16 @@ namespace EVTARO.ValidXML
                         }
                     }
                     else
+                    {
                         Error = "Ký hiệu phiếu xuất kho không đúng định dạng: " + strKHHDon;
+                        return false;
+                    }
                 }
                 else
+                {
                     Error = "ValidationXML: Không tìm thấy mẫu số tương ứng theo TT78: " + strKHMSHDon;
+                    return false;
+                }
             }
             else if (refXML.Contains("<TBao xmlns =\"http://www.w3.org/2001/XMLSchema\">"))
             {
@@ -862,8 +867,7 @@ namespace EVTARO.ValidXML
         {
             // The same pipeline as the two-argument overload, but errorcode is set to "1" on every
             // failure path. Differences from that overload: there is no exchange-rate check, no
-            // single-character form-number check, and no MCQTCap check for notices. The LDau
-            // failure returns without setting errorcode.
+            // single-character form-number check, and no MCQTCap check for notices.
             if (string.IsNullOrEmpty(refXML))
             {
                 Error = "Nội dung XML trống.";
@@ -881,6 +885,7 @@ namespace EVTARO.ValidXML
                 }
             }
             strError = "";
+            loaiTB = default(LoaiTB);
             string strKHMSHDon = string.Empty;
             string strKHHDon = string.Empty;
             refXML = refXML.Replace("<?xml version='1.0' encoding='utf-8'?>", "");
@@ -989,12 +994,14 @@ namespace EVTARO.ValidXML
                     {
                         Error = "Ký hiệu phiếu xuất kho không đúng định dạng: " + strKHHDon;
                         errorcode = "1";
+                        return false;
                     }
                 }
                 else
                 {
                     Error = "ValidationXML: Không tìm thấy mẫu số tương ứng theo TT78: " + strKHMSHDon;
                     errorcode = "1";
+                    return false;
                 }
             }
             else if (refXML.Contains("<TBao xmlns =\"http://www.w3.org/2001/XMLSchema\">"))
@@ -1096,6 +1103,7 @@ namespace EVTARO.ValidXML
                         else
                         {
                             Error = "Lỗi dữ liệu xml";
+                            errorcode = "1";
                             return false;
                         }
                         break;
@@ -1183,16 +1191,14 @@ namespace EVTARO.ValidXML
 
         #region CalBack
         /// <summary>
-        /// Validation event handler for the reader. TryParseEnum is called on the literal "Error",
-        /// so type is always XmlSeverityType.Error and the Warning branch below never runs. Every
-        /// event, warnings included, is reported as "ERROR:" with a translated message and sets
-        /// checkXML to false. Only the last event's message survives in strError.
+        /// Validation event handler for the reader. An error is reported as "ERROR:" with a
+        /// translated message, a warning as "WARNING:" with the reader's message; both set checkXML
+        /// to false. Only the last event's message survives in strError.
         /// </summary>
         private static void ValidationCallBack(object sender, ValidationEventArgs args)
         {
             XmlSeverityType type = XmlSeverityType.Warning;
-            // The parse result depends on the constant string "Error", not on args.Severity.
-            if (TryParseEnum<XmlSeverityType>("Error", out type))
+            if (TryParseEnum<XmlSeverityType>(args.Severity.ToString(), out type))
             {
                 if (type == XmlSeverityType.Error)
                 {

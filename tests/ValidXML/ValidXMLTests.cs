@@ -10,9 +10,9 @@ public class ValidXMLTests
     const string Ban = "<NBan><Ten>Công ty A</Ten><MST>0100109106</MST><DChi>Hà Nội</DChi></NBan>";
     const string Mua = "<NMua><Ten>Công ty B</Ten><MST>0312345673</MST><DChi>TP HCM</DChi></NMua>";
 
-    static string HDon(string mau, string kh, string tt = "<TGia>1</TGia>", string nd = Ban + Mua, string sau = "")
+    static string HDon(string mau, string kh, string tt = "<TGia>1</TGia>", string nd = Ban + Mua, string sau = "", string dl = "<DLHDon Id=\"data\">")
     {
-        return "<HDon><DLHDon Id=\"data\"><TTChung><PBan>2.0.0</PBan><KHMSHDon>" + mau + "</KHMSHDon><KHHDon>" + kh
+        return "<HDon>" + dl + "<TTChung><PBan>2.0.0</PBan><KHMSHDon>" + mau + "</KHMSHDon><KHHDon>" + kh
             + "</KHHDon><SHDon>5</SHDon><NLap>2022-05-01</NLap><DVTTe>VND</DVTTe>" + tt + "</TTChung><NDHDon>" + nd
             + "<DSHHDVu><HHDVu><STT>1</STT><THHDVu>Hàng</THHDVu></HHDVu></DSHHDVu><TToan><TgTTTBSo>1100</TgTTTBSo></TToan></NDHDon>"
             + sau + "</DLHDon><DSCKS><NBan/></DSCKS></HDon>";
@@ -87,11 +87,15 @@ public class ValidXMLTests
         Assert.False(clsValidXML.ValidationXML(xml, ref error2, ref code));
         Assert.Equal(error, error2);
         Assert.Equal("1", code);
+        code = "0";
+        Assert.False(clsValidXML.ValidationXML(Bth("<LDau>2</LDau>"), ref error2, ref code));
+        Assert.Equal("1", code);
     }
 
     [Theory]
     [InlineData("", "Nội dung XML trống.")]
     [InlineData("tab", "Nội dung thẻ <Ten> có chứa ký tự đặc biệt:\t(9)")]
+    [InlineData("gach", "Nội dung thẻ </Ten> có chứa ký tự đặc biệt:\t(9)")]
     [InlineData("ttkhac", "<DLHDon>: Độ dài thẻ <TTKhac> vượt quá 500 ký tự ( Số ký tự vượt quá: 20 )")]
     [InlineData("tgia0", "Tỷ giá phải lớn hơn 0 : Tỷ giá '0'")]
     [InlineData("nam", "Năm của ký hiệu hóa đơn không phù hợp.")]
@@ -99,12 +103,17 @@ public class ValidXMLTests
     [InlineData("khongma", "Hóa đơn có số '5', ký hiệu 'C22TAA' chưa có mã của CQT cấp")]
     [InlineData("ldau2", "Lỗi dữ liệu xml")]
     [InlineData("ngay", "ERROR:Thẻ 'Ngay' không hợp lệ  - Giá trị  'x' không hợp lệ theo kiểu dữ liệu")]
+    [InlineData("mau2kh5", "ERROR:The value of the 'http://www.w3.org/2001/XMLSchema:KHMSHDon' element does not equal its fixed value.")]
+    [InlineData("mau6kh7", "Ký hiệu phiếu xuất kho không đúng định dạng: C22BAAA")]
+    [InlineData("mau7", "ValidationXML: Không tìm thấy mẫu số tương ứng theo TT78: 7")]
+    [InlineData("canhbao", "WARNING:Cannot load the schema for the namespace 'urn:x'")]
     public void RuleViolationFails(string loi, string thongBao)
     {
         var xml = new Dictionary<string, string>
         {
             [""] = "",
             ["tab"] = HDon("1", "C22TAA").Replace("Công ty B", "Công\tty B"),
+            ["gach"] = HDon("1", "C22TAA").Replace("Công ty B", "Công ty CP|Mua\tHàng"),
             ["ttkhac"] = HDon("1", "C22TAA", sau: "<TTKhac>" + new string('x', 520) + "</TTKhac>"),
             ["tgia0"] = HDon("1", "C22TAA", tt: "<TGia>0</TGia>"),
             ["nam"] = HDon("1", "C23TAA"),
@@ -112,8 +121,14 @@ public class ValidXMLTests
             ["khongma"] = TBao(KhongMa),
             ["ldau2"] = Bth("<LDau>2</LDau>"),
             ["ngay"] = TBao(CoMa.Replace("<Ngay>2022-05-01", "<Ngay>x")),
+            ["mau2kh5"] = HDon("2", "C22TA"),
+            ["mau6kh7"] = HDon("6", "C22BAAA"),
+            ["mau7"] = HDon("7", "C22TAA"),
+            ["canhbao"] = HDon("1", "C22TAA", dl: "<DLHDon Id=\"data\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:schemaLocation=\"urn:x missing.xsd\">"),
         }[loi];
         string error = "";
+        // after a valid form-2 invoice: nothing of that call carries over into this one
+        clsValidXML.ValidationXML(Docs["HDBH"], ref error);
         Assert.False(clsValidXML.ValidationXML(xml, ref error));
         Assert.StartsWith(thongBao, error);
     }
