@@ -7,7 +7,8 @@ namespace EinvoiceSignLib
 {
     /// <summary>
     /// Enveloped XML-DSig (RSA-SHA256) over the element whose Id is given; the signature goes in
-    /// the root's own DSCKS block where it has one (not one of a document it carries), else under the root.
+    /// the taxpayer's NNT of the root's own DSCKS block (not one of a document it carries), else in
+    /// that DSCKS, else under the root.
     /// </summary>
     public static class SignatureHelper92
     {
@@ -35,7 +36,8 @@ namespace EinvoiceSignLib
             keyInfo.AddClause(new KeyInfoX509Data(cert));
             signedXml.KeyInfo = keyInfo;
             signedXml.ComputeSignature();
-            XmlNode parent = doc.DocumentElement["DSCKS"] ?? doc.DocumentElement;
+            XmlElement dscks = doc.DocumentElement["DSCKS"];
+            XmlNode parent = dscks == null ? doc.DocumentElement : dscks["NNT"] ?? dscks;
             parent.AppendChild(doc.ImportNode(signedXml.GetXml(), true));
             return doc.OuterXml;
         }

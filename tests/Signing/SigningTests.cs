@@ -45,14 +45,14 @@ public class SigningTests
     }
 
     [Fact]
-    public void Start_SignsSampleIntoDSCKS_AndSignatureVerifies()
+    public void Start_SignsSampleIntoNNTOfDSCKS_AndSignatureVerifies()
     {
         string output = Run(Exe);
         string file = Path.Combine(Path.GetDirectoryName(Exe), "BangTongHop_DaKy.xml");
         Assert.Equal("Đã ký: " + file, output);
         var doc = new XmlDocument { PreserveWhitespace = true };
         doc.Load(file);
-        Assert.Equal("DSCKS", doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl)[0].ParentNode.Name);
+        Assert.Same(doc.SelectSingleNode("/BTHDLieu/DSCKS/NNT"), doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl)[0].ParentNode);
         Assert.True(Verifies(doc));
     }
 
