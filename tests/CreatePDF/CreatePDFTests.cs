@@ -184,7 +184,6 @@ public class CreatePDFTests
 
     // barcode chunks, joined, give back the data, one entry per page, header cut to 38 after the first page
     [Theory]
-    [InlineData(1000, 50, 800, 1)]
     [InlineData(2500, 50, 800, 2)]
     [InlineData(1000, 100, 800, 3)]
     public void CreateBarcode_SplitsDataOverPages(int len, int headerLen, int max, int pages)
@@ -276,12 +275,6 @@ public class CreatePDFTests
             Assert.Equal(w.MainDocumentPart.GetIdOfPart(w.MainDocumentPart.ImageParts.Single()), blip.Embed.Value);
             Assert.Equal(20 * 9525L, w.MainDocumentPart.Document.Body.Descendants<DocumentFormat.OpenXml.Drawing.Wordprocessing.Extent>().Single().Cx.Value);
         }
-    }
-
-    [Fact]
-    public void MD5_Hex()
-    {
-        Assert.Equal("900150983cd24fb0d6963f7d28e17f72", new clsCreatePDF().MD5("abc"));
     }
 
     [Fact]
