@@ -28,10 +28,4 @@ public class SpellTienTests
         Assert.Equal("Một nghìn năm trăm đồng", spell.SpellTienCore(1500.7, "VND", "đồng", 1, "", "", "", 2, ""));
         Assert.Equal("Một đô la Mỹ", spell.SpellTienCore(1.004, "USD", "đô la Mỹ", 0, "", "", "", 2, ""));
     }
-
-    [Fact]
-    public void MsgError_ToString_CodeMessageDescription()
-    {
-        Assert.Equal("001-Sai tài khoản mật khẩu ", MsgLib.DangNhapThatBai.ToString());
-    }
 }

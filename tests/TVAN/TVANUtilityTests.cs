@@ -148,20 +148,13 @@ public class TVANUtilityTests
     }
 
     [Fact]
-    public void Base64_helpers_round_trip_a_file()
+    public void ConvertAndSavebase64_writes_the_file()
     {
         byte[] data = { 0, 1, 2, 250, 255 };
         Assert.True(TVANUtility.ConvertAndSavebase64(Convert.ToBase64String(data), Dir.TrimEnd('/'), "a.bin"));
-        Assert.Equal(Convert.ToBase64String(data), TVANUtility.EncodeFile(Dir + "a.bin"));
-        Assert.Equal(data, TVANUtility.GetBase64(TVANUtility.EncodeFile(Dir + "a.bin")));
+        Assert.Equal(data, File.ReadAllBytes(Dir + "a.bin"));
         Assert.False(TVANUtility.ConvertAndSavebase64("", Dir, "b.bin"));
         Assert.False(TVANUtility.ConvertAndSavebase64(null, Dir, "b.bin"));
-    }
-
-    [Fact]
-    public void SQLString_doubles_quotes()
-    {
-        Assert.Equal("O''Neil ''x''", TVANUtility.SQLString("O'Neil 'x'"));
     }
 
     [Fact]

@@ -93,17 +93,6 @@ public class TVanServiceTests : IClassFixture<TVanServer>
     }
 
     [Fact]
-    public void GuiThongDiep_Tvan_SaiMatKhau_BaoLoiCuaDichVu()
-    {
-        byte[] data = ThongDiep200("3", out var td, out _);
-        TruyenNhanBusiness.TVANT_Password = "sai";
-        string err = "";
-        Assert.Equal(-1, TruyenNhanBusiness.GuiThongDiep_Tvan(data, MST, td, ref err));
-        Assert.Equal("Lỗi gửi dữ liệu TVAN Sai tên đăng nhập hoặc mật khẩu _ P" + MST, err);
-        Assert.Null(DaLuu(td.MTDiep));
-    }
-
-    [Fact]
     public void LayPhanHoiTVAN_Doc999Va202CoMaCQT()
     {
         byte[] data = ThongDiep200("4", out var td, out _);

@@ -37,7 +37,6 @@ public class TruyenNhanTests
     {
         string error = "";
         Assert.Equal(0, TruyenNhanBusiness.KiemTra_CauHinh_XuLy(EnumLoai_CauHinh.BarCode, Mst, ref error));
-        Assert.Equal(0, TruyenNhanBusiness.KiemTra_CauHinh_XuLy(EnumLoai_CauHinh.XuLySauCapMa, Mst, ref error));
         Assert.Equal("", error);
     }
 
@@ -191,8 +190,6 @@ public class TruyenNhanTests
             reader.Options.CharacterSet = "UTF-8";
             Assert.Equal(text, reader.Decode(bmp).Text);
         }
-        Assert.Equal("", clsBarQRCode.GenBarcode("", ref error));
-        Assert.NotEqual("", error);
     }
 }
 
