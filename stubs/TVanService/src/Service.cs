@@ -25,17 +25,11 @@ namespace TVanService
         public string Password;
         public string UserNameNCC;
         public string PasswordNCC;
-        public string AppSendCode;
-        public string PhienBanHoaDon;
     }
 
     public class SDoanhNghiepKhoiTaoDto
     {
         public string MaSoThue;
-        public string TenNNT;
-        public string Email;
-        public string DienThoaiLienHe;
-        public int IsDBDoanhNghiep;
     }
 
     public class Envelope
@@ -47,7 +41,6 @@ namespace TVanService
     public class EnvelopeInfo
     {
         public string MLTDiep;
-        public int SLuong;
         public string MNGui;
         public string MNNhan;
         public string MST;
@@ -78,7 +71,6 @@ namespace TVanService
         }
 
         static readonly Dictionary<string, ThongDiepDaNhan> DaNhan = new Dictionary<string, ThongDiepDaNhan>();
-        static readonly Dictionary<string, string> DoanhNghiep = new Dictionary<string, string>();
 
         [WebMethod]
         [SoapHeader("EnvelopeAuthorizeValue")]
@@ -88,7 +80,6 @@ namespace TVanService
             if (loi != null) return KetQua(false, 1, loi);
             if (doanhNghiep == null || string.IsNullOrEmpty(doanhNghiep.MaSoThue))
                 return KetQua(false, 2, "Thiếu mã số thuế doanh nghiệp");
-            lock (DoanhNghiep) DoanhNghiep[doanhNghiep.MaSoThue] = doanhNghiep.TenNNT;
             return KetQua(true, 0, "Đã đăng ký doanh nghiệp " + doanhNghiep.MaSoThue);
         }
 
