@@ -11,7 +11,6 @@ namespace EVTARO.ValidXML
         HDBHDTQG,
         PXKKVCNB,
         PXKKHGDL,
-        PXKKNCNB,
         XMLTOKHAI,
         TBHDDTCSS,
         BTHDLHD,

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Schema;
 using System.Linq;
@@ -11,23 +12,32 @@ namespace EVTARO.ValidXML
     public class clsValidXML
     {
         /// <summary>
-        /// Shared static state. ValidationXML resets it and ValidationCallBack writes to it, so
-        /// concurrent calls on different threads overwrite each other's result and message.
+        /// State of the current thread's call. ValidationXML resets it and ValidationCallBack writes
+        /// to it; each thread has its own, so concurrent calls keep their own result and message.
         /// </summary>
+        [ThreadStatic]
         private static string strError = "";
-        private static LoaiTB loaiTB;
+        /// <summary>
+        /// The schema chosen for the document; null (no schema) until a rule chooses one.
+        /// </summary>
+        [ThreadStatic]
+        private static LoaiTB? loaiTB;
         /// <summary>
         /// Overall result of the last ValidationXML call. It is set to true at the start of a call,
         /// cleared by the special-character check or by any validation event, and returned as the
         /// final result.
         /// </summary>
+        [ThreadStatic]
         private static bool checkXML = true;
+        [ThreadStatic]
         private static string strOutput = string.Empty;
+        [ThreadStatic]
         private static string strTheGocError = string.Empty;
         /// <summary>
         /// Number of characters beyond the 500 allowed in the first oversized TTKhac, filled in by
         /// CheckValidThongTinKhac.
         /// </summary>
+        [ThreadStatic]
         private static int SLVuotQua = 0;
         #region GetValueThe
         /// <summary>
@@ -120,7 +130,7 @@ namespace EVTARO.ValidXML
         /// Sets the static loaiTB from the form number (mauso 1, 2, 5) and the fourth character of
         /// the six-character series. "M" selects the _MTT schemas. For form 1, a buyer block
         /// holding both SHChieu and QTich selects HDGTGT_KIEM_TKHT. The method always returns true.
-        /// With other inputs loaiTB is left as ValidationXML reset it, at default(LoaiTB).
+        /// With other inputs loaiTB is left as ValidationXML reset it, at null, and no schema is found.
         /// </summary>
         public static bool GetXSDFileName(string inputXML, string mauso, string kyhieu)
         {
@@ -520,10 +530,9 @@ namespace EVTARO.ValidXML
                 GetValueThe(refXML, "<TGia>", "</TGia>", ref TGia);
                 if(!string.IsNullOrEmpty(TGia))
                 {
-                    // Convert.ToDecimal uses the current culture and throws on non-numeric text.
-                    // That exception is not caught here and reaches the caller.
-                    decimal value = Convert.ToDecimal(TGia);
-                    if (value<=0)
+                    // Parsed in the current culture; non-numeric text fails like a rate of 0.
+                    decimal value;
+                    if (!decimal.TryParse(TGia, out value) || value<=0)
                     {
                         Error = "Tỷ giá phải lớn hơn 0 : Tỷ giá '" + TGia + "'";
                         return false;
@@ -531,15 +540,17 @@ namespace EVTARO.ValidXML
                 }
             }
             strError = "";
-            loaiTB = default(LoaiTB);
+            loaiTB = null;
             string strKHMSHDon = string.Empty;
             string strKHHDon = string.Empty;
-            // Only these exact declaration spellings are removed. Any other declaration stays in
-            // place and can push the root tag past the 30-character check below.
+            // These declaration spellings are removed wherever they stand, and a leading
+            // declaration of any other spelling, so the root tag starts the text for the
+            // 30-character check below.
             refXML = refXML.Replace("<?xml version='1.0' encoding='utf-8'?>", "");
             refXML = refXML.Replace("<?xml version=\"1.0\" encoding=\"utf-8\"?>", "");
             refXML = refXML.Replace("<?xml version='1.0'>", "");
             refXML = refXML.Replace("<?xml version=\"1.0\">", "");
+            refXML = Regex.Replace(refXML, @"^\s*<\?xml[^>]*>", "");
 			// The root must begin within the first 30 characters to get the default namespace the
 			// schemas target. IndexOf returns -1 when the tag is absent, which also passes, and
 			// Replace is then a no-op. Replace rewrites every occurrence, not only the root.
@@ -637,9 +648,7 @@ namespace EVTARO.ValidXML
                         string value = strKHHDon.Substring(3, 1);
                         if (value == "N")
                         {
-                            // No case below matches PXKKNCNB, so this choice ends with "Không có
-                            // file xsd tương ứng".
-                            loaiTB = LoaiTB.PXKKNCNB;
+                            loaiTB = LoaiTB.PXKKVCNB;
                         }
                         else if (value == "B")
                         {
@@ -834,8 +843,9 @@ namespace EVTARO.ValidXML
                 schema.TargetNamespace = "http://www.w3.org/2001/XMLSchema";
                 settings.Schemas.Add(schema);
                 settings.ValidationType = System.Xml.ValidationType.Schema;
-                // ProcessSchemaLocation lets the document name schema locations, which are honored
-                // using the reader's default resolver.
+                // With no resolver, schema locations named by the document are not fetched: only
+                // the embedded schema applies.
+                settings.XmlResolver = null;
                 settings.ValidationFlags |= System.Xml.Schema.XmlSchemaValidationFlags.ProcessInlineSchema;
                 settings.ValidationFlags |= System.Xml.Schema.XmlSchemaValidationFlags.ProcessSchemaLocation;
                 settings.ValidationFlags |= System.Xml.Schema.XmlSchemaValidationFlags.ReportValidationWarnings;
@@ -885,13 +895,14 @@ namespace EVTARO.ValidXML
                 }
             }
             strError = "";
-            loaiTB = default(LoaiTB);
+            loaiTB = null;
             string strKHMSHDon = string.Empty;
             string strKHHDon = string.Empty;
             refXML = refXML.Replace("<?xml version='1.0' encoding='utf-8'?>", "");
             refXML = refXML.Replace("<?xml version=\"1.0\" encoding=\"utf-8\"?>", "");
             refXML = refXML.Replace("<?xml version='1.0'>", "");
             refXML = refXML.Replace("<?xml version=\"1.0\">", "");
+            refXML = Regex.Replace(refXML, @"^\s*<\?xml[^>]*>", "");
             if (refXML.IndexOf("<HDon>") < 30)
                 refXML = refXML.Replace("<HDon>", "<HDon xmlns =\"http://www.w3.org/2001/XMLSchema\">");
             if (refXML.IndexOf("<BTHDLieu>") < 30)
@@ -977,7 +988,7 @@ namespace EVTARO.ValidXML
                         string value = strKHHDon.Substring(3, 1);
                         if (value == "N")
                         {
-                            loaiTB = LoaiTB.PXKKNCNB;
+                            loaiTB = LoaiTB.PXKKVCNB;
                         }
                         else if (value == "B")
                         {
@@ -1165,6 +1176,7 @@ namespace EVTARO.ValidXML
                 schema.TargetNamespace = "http://www.w3.org/2001/XMLSchema";
                 settings.Schemas.Add(schema);
                 settings.ValidationType = System.Xml.ValidationType.Schema;
+                settings.XmlResolver = null;
                 settings.ValidationFlags |= System.Xml.Schema.XmlSchemaValidationFlags.ProcessInlineSchema;
                 settings.ValidationFlags |= System.Xml.Schema.XmlSchemaValidationFlags.ProcessSchemaLocation;
                 settings.ValidationFlags |= System.Xml.Schema.XmlSchemaValidationFlags.ReportValidationWarnings;

@@ -2,9 +2,6 @@ using System.Collections.Generic;
 using EVTARO.ValidXML;
 using Xunit;
 
-// clsValidXML keeps its result in static fields: every test class that calls ValidationXML joins
-// this collection so that no two run at once.
-[Collection("clsValidXML")]
 public class ValidXMLTests
 {
     const string Ban = "<NBan><Ten>Công ty A</Ten><MST>0100109106</MST><DChi>Hà Nội</DChi></NBan>";
@@ -45,6 +42,9 @@ public class ValidXMLTests
         ["TEMVE"] = HDon("5", "C22TVE"),
         ["TEMVE_MTT"] = HDon("5", "C22MVE"),
         ["PXKKHGDL"] = HDon("6", "C22BAA"),
+        ["PXKKVCNB"] = HDon("6", "C22NAA"),
+        ["KhaiBaoHoa"] = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" + HDon("1", "C22TAA"),
+        ["schemaLocation"] = HDon("1", "C22TAA", dl: "<DLHDon Id=\"data\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:schemaLocation=\"urn:x missing.xsd\">"),
         ["TBHDDTCSS"] = TBao(CoMa),
         ["BTHDLIEULD"] = Bth("<LDau>1</LDau>"),
         ["BTHDLIEUBS"] = Bth("<LDau>0</LDau><BSLThu>1</BSLThu>"),
@@ -63,6 +63,9 @@ public class ValidXMLTests
     [InlineData("TEMVE")]
     [InlineData("TEMVE_MTT")]
     [InlineData("PXKKHGDL")]
+    [InlineData("PXKKVCNB")]
+    [InlineData("KhaiBaoHoa")]
+    [InlineData("schemaLocation")]
     [InlineData("TBHDDTCSS")]
     [InlineData("BTHDLIEULD")]
     [InlineData("BTHDLIEUBS")]
@@ -98,15 +101,16 @@ public class ValidXMLTests
     [InlineData("gach", "Nội dung thẻ </Ten> có chứa ký tự đặc biệt:\t(9)")]
     [InlineData("ttkhac", "<DLHDon>: Độ dài thẻ <TTKhac> vượt quá 500 ký tự ( Số ký tự vượt quá: 20 )")]
     [InlineData("tgia0", "Tỷ giá phải lớn hơn 0 : Tỷ giá '0'")]
+    [InlineData("tgiachu", "Tỷ giá phải lớn hơn 0 : Tỷ giá 'abc'")]
     [InlineData("nam", "Năm của ký hiệu hóa đơn không phù hợp.")]
     [InlineData("mstban", "Mã số thuế bên bán sai định dạng dữ liệu: 0100109107")]
     [InlineData("khongma", "Hóa đơn có số '5', ký hiệu 'C22TAA' chưa có mã của CQT cấp")]
     [InlineData("ldau2", "Lỗi dữ liệu xml")]
     [InlineData("ngay", "ERROR:Thẻ 'Ngay' không hợp lệ  - Giá trị  'x' không hợp lệ theo kiểu dữ liệu")]
-    [InlineData("mau2kh5", "ERROR:The value of the 'http://www.w3.org/2001/XMLSchema:KHMSHDon' element does not equal its fixed value.")]
+    [InlineData("mau2kh5", "Không có file xsd tương ứng")]
     [InlineData("mau6kh7", "Ký hiệu phiếu xuất kho không đúng định dạng: C22BAAA")]
     [InlineData("mau7", "ValidationXML: Không tìm thấy mẫu số tương ứng theo TT78: 7")]
-    [InlineData("canhbao", "WARNING:Cannot load the schema for the namespace 'urn:x'")]
+    [InlineData("canhbao", "WARNING:Could not find schema information for the element 'DLieu'")]
     public void RuleViolationFails(string loi, string thongBao)
     {
         var xml = new Dictionary<string, string>
@@ -116,6 +120,7 @@ public class ValidXMLTests
             ["gach"] = HDon("1", "C22TAA").Replace("Công ty B", "Công ty CP|Mua\tHàng"),
             ["ttkhac"] = HDon("1", "C22TAA", sau: "<TTKhac>" + new string('x', 520) + "</TTKhac>"),
             ["tgia0"] = HDon("1", "C22TAA", tt: "<TGia>0</TGia>"),
+            ["tgiachu"] = HDon("1", "C22TAA", tt: "<TGia>abc</TGia>"),
             ["nam"] = HDon("1", "C23TAA"),
             ["mstban"] = HDon("1", "C22TAA", nd: Ban.Replace("0100109106", "0100109107") + Mua),
             ["khongma"] = TBao(KhongMa),
@@ -124,13 +129,26 @@ public class ValidXMLTests
             ["mau2kh5"] = HDon("2", "C22TA"),
             ["mau6kh7"] = HDon("6", "C22BAAA"),
             ["mau7"] = HDon("7", "C22TAA"),
-            ["canhbao"] = HDon("1", "C22TAA", dl: "<DLHDon Id=\"data\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:schemaLocation=\"urn:x missing.xsd\">"),
+            ["canhbao"] = "<DLieu>" + HDon("1", "C22TAA") + "</DLieu>",
         }[loi];
         string error = "";
         // after a valid form-2 invoice: nothing of that call carries over into this one
         clsValidXML.ValidationXML(Docs["HDBH"], ref error);
         Assert.False(clsValidXML.ValidationXML(xml, ref error));
         Assert.StartsWith(thongBao, error);
+    }
+
+    // Calls on several threads at once each get their own verdict and message.
+    [Fact]
+    public void ConcurrentCallsKeepTheirOwnResult()
+    {
+        string sai = HDon("1", "C22TAA", nd: Mua);
+        System.Threading.Tasks.Parallel.For(0, 400, i =>
+        {
+            string error = "";
+            Assert.Equal(i % 2 == 0, clsValidXML.ValidationXML(i % 2 == 0 ? Docs["HDBH"] : sai, ref error));
+            Assert.Equal(i % 2 == 0, error == "");
+        });
     }
 
     [Theory]
