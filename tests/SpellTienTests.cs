@@ -13,6 +13,7 @@ public class SpellTienTests
     [InlineData(-1500, "VND", "đồng", "", "", "trừ", "Trừ một nghìn năm trăm đồng")]
     [InlineData(12.34, "USD", "đô la Mỹ", "", "", "", "Mười hai đô la Mỹ và ba mươi tư cents")]
     [InlineData(0.5, "EUR", "euro", "xu", "", "", "Năm mươi xu")]
+    [InlineData(0.001, "USD", "đô la Mỹ", "", "", "", "Không đô la Mỹ")]
     [InlineData(204, "VND", "đồng", "", "linh", "", "Hai trăm linh tư đồng")]
     public void SpellTienCore_DocSoTien(double so, string ma, string ten, string phanLe, string docZero, string docAm, string expected)
     {

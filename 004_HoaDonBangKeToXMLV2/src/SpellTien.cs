@@ -41,8 +41,11 @@ namespace HoaDonBangKeToXML_V2
                 if (n != "VND")
                 {
                     // Foreign amounts are rounded to glbLamTronDocTien decimals before the sign
-                    // test, so the spoken cents match the rounded value.
+                    // test, so the spoken cents match the rounded value; one that rounds to zero
+                    // reads like zero.
                     Number = System.Math.Round(Number, glbLamTronDocTien, MidpointRounding.AwayFromZero);
+                    if (Number == 0)
+                        return "Không " + sTen;
                 }
 
                 if (n == "VND")
