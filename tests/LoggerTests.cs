@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
+using log4net;
+using log4net.Appender;
 using TELLAREX.LOGGER;
 using Xunit;
 
@@ -9,6 +12,12 @@ public class LoggerTests
     // constructor runs again and writes beside that copy of the DLL.
     private static string RunLogger(string existingConf)
     {
+        int held;
+        return RunLogger(existingConf, out held);
+    }
+
+    private static string RunLogger(string existingConf, out int held)
+    {
         var dir = TestCerts.TempDir();
         foreach (var dll in new[] { "TELLAREX.LOGGER.dll", "log4net.dll", "Tests.dll" })
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, dll), Path.Combine(dir, dll));
@@ -16,6 +25,7 @@ public class LoggerTests
             File.WriteAllText(Path.Combine(dir, "log4netConf.xml"), existingConf);
         var domain = AppDomain.CreateDomain("logger", null, new AppDomainSetup { ApplicationBase = dir });
         domain.DoCallBack(WriteLogs);
+        held = (int)domain.GetData("held");
         AppDomain.Unload(domain);
         return dir;
     }
@@ -24,12 +34,15 @@ public class LoggerTests
     {
         Logger.LogInfo("thông tin 1");
         Logger.LogErr("lỗi 2");
+        var root = ((log4net.Repository.Hierarchy.Hierarchy)LogManager.GetRepository(typeof(Logger).Assembly)).Root;
+        AppDomain.CurrentDomain.SetData("held", root.Appenders.OfType<MemoryAppender>().Sum(m => m.GetEvents().Length));
     }
 
     [Fact]
     public void LogInfoLogErr_WriteConfAndLogFiles()
     {
-        var dir = RunLogger(null);
+        int held;
+        var dir = RunLogger(null, out held);
         Assert.Contains("VNLogError", File.ReadAllText(Path.Combine(dir, "log4netConf.xml")));
         var info = File.ReadAllText(Path.Combine(dir, "VNLogs", "VNLog.txt"));
         Assert.Contains("INFO  VNLog - thông tin 1", info);
@@ -40,6 +53,8 @@ public class LoggerTests
         Assert.DoesNotContain("thông tin 1", err);
         // ConfigMyLog's code configuration adds a rolling file on the root.
         Assert.Contains("INFO  VNLog - thông tin 1", File.ReadAllText(Path.Combine(dir, "VNLogs", "Log.txt")));
+        // and keeps no event in memory, where nothing would read or clear it
+        Assert.Equal(0, held);
     }
 
     [Fact]

@@ -58,7 +58,10 @@ namespace TELLAREX.LOGGER
             hierarchy.Root.AddAppender(roller);
 
             //Memory
+            // Nothing reads or clears its events, so it keeps none: at any level it would hold
+            // every event for the life of the process.
             MemoryAppender memory = new MemoryAppender();
+            memory.Threshold = log4net.Core.Level.Off;
             memory.ActivateOptions();
             hierarchy.Root.AddAppender(memory);
 
