@@ -69,6 +69,9 @@ namespace Microsoft.Office.Interop.Excel
     public class Workbook
     {
         public object ActiveSheet { get; internal set; }
+
+        // Open has already read the cells and closed the file: nothing is left to close.
+        public void Close(object SaveChanges) { }
     }
 
     public class Worksheet

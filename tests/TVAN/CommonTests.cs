@@ -118,6 +118,33 @@ protected void Page_Load(object sender, EventArgs e) {
         }
     }
 
+    // A failing page event handler, or traced procedure, throws to its caller, also outside debug mode.
+    [Fact]
+    public void Executor_and_tracer_pass_failures_on_in_a_page()
+    {
+        string site = TestCerts.TempDir();
+        Directory.CreateDirectory(site + "bin");
+        foreach (string dll in new[] { typeof(SessionUtility).Assembly.Location, typeof(Logger).Assembly.Location })
+            File.Copy(dll, site + "bin/" + Path.GetFileName(dll));
+        File.WriteAllText(site + "web.config", "<configuration><appSettings><add key=\"Debug_Mode\" value=\"RELEASE\" /></appSettings></configuration>");
+        File.WriteAllText(site + "Default.aspx", @"<%@ Page Language=""C#"" %>
+<script runat=""server"">
+protected void Page_Load(object sender, EventArgs e) {
+    TVAN.Common.Procedure fail = () => { throw new InvalidOperationException(""lỗi""); };
+    var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+    foreach (var run in new[] { new object[] { ""WebFormEventHandlerExecutor"", ""ExecuteWebFormEventHandler"", fail }, new object[] { ""InOutTracer"", ""TraceInOut"", fail, null } }) {
+        Type type = typeof(TVAN.Common.Procedure).Assembly.GetType(""TVAN.Common."" + run[0]);
+        object executor = Activator.CreateInstance(type, flags, null, System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Skip(run, 2)), null);
+        try { type.GetMethod((string)run[1], flags).Invoke(executor, null); Response.Write(""[ok]""); }
+        catch (System.Reflection.TargetInvocationException ex) { Response.Write(""["" + ex.InnerException.Message + ""]""); }
+    }
+}
+</script>", Encoding.UTF8);
+        int port = AspNetSite.FreePort();
+        using (new AspNetSite(port, "/", site))
+            Assert.StartsWith("[lỗi][lỗi]", new WebClient { Encoding = Encoding.UTF8 }.DownloadString($"http://127.0.0.1:{port}/Default.aspx"));
+    }
+
     [Fact]
     public void ServiceFromBank_gets_transactions_between_dates()
     {

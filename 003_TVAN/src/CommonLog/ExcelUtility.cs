@@ -69,7 +69,12 @@ namespace CommonLog
 
             try
             {
+                if (_workBook != null) _workBook.Close(false);
                 if (_app != null) _app.Quit();
+                // Released now, so the Excel process ends and frees the file at once.
+                foreach (object com in new object[] { _workSheet, _workBook, _app })
+                    if (com != null && System.Runtime.InteropServices.Marshal.IsComObject(com))
+                        System.Runtime.InteropServices.Marshal.ReleaseComObject(com);
             }
             catch (Exception)
             {

@@ -586,10 +586,11 @@ namespace CommonLog
                 System.IO.FileStream stream = null;
 
                 bytes = Convert.FromBase64String(imgbase64);
-                stream = new FileStream(savetoDirectory + "\\" + fileName, FileMode.Create);
-
-                stream.Write(bytes, 0, bytes.Length);
-                stream.Close();
+                using (stream = new FileStream(savetoDirectory + "\\" + fileName, FileMode.Create))
+                {
+                    stream.Write(bytes, 0, bytes.Length);
+                    stream.Close();
+                }
                 stream = null;
 
                 return true;
@@ -623,11 +624,12 @@ namespace CommonLog
         {
             byte[] filearray = null;
             string strBase64 = null;
-            System.IO.FileStream fileIN = new FileStream(srcFile, System.IO.FileMode.Open);
-
-            filearray = new byte[fileIN.Length];
-            fileIN.Read(filearray, 0, (int)fileIN.Length);
-            fileIN.Close();
+            using (System.IO.FileStream fileIN = new FileStream(srcFile, System.IO.FileMode.Open))
+            {
+                filearray = new byte[fileIN.Length];
+                fileIN.Read(filearray, 0, (int)fileIN.Length);
+                fileIN.Close();
+            }
 
             strBase64 = EncodeByte(filearray);
 

@@ -32,6 +32,7 @@ namespace TVAN.Common
             catch (Exception ex)
             {
                 NLogLogger.Info(InOutTracer.GetCalleeString() + "\t" + ex.Message);
+                throw;
             }
         }
         #endregion
@@ -43,7 +44,7 @@ namespace TVAN.Common
             System.Diagnostics.StackFrame[] stackFrames = new System.Diagnostics.StackTrace().GetFrames();
             foreach (var frame in stackFrames)
             {
-                if (frame.GetMethod().ReflectedType.Namespace != "QuariLix.Utility")
+                if (frame.GetMethod().ReflectedType.Namespace != "TVAN.Common")
                 {
                     return string.Format("{0}.{1}", frame.GetMethod().ReflectedType.Name, frame.GetMethod().Name);
                 }

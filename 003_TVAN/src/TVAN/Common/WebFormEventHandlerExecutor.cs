@@ -28,8 +28,8 @@ namespace TVAN.Common
             }
 
             // ThreadAbortException (from Response.End or Redirect) is swallowed without logging;
-            // the runtime re-raises it after the catch. Other exceptions are only logged, never
-            // rethrown, so the page keeps running.
+            // the runtime re-raises it after the catch. Other exceptions are logged (in debug
+            // mode) and rethrown, so the page does not go on as if the handler had succeeded.
             try
             {
                 procedure();
@@ -40,6 +40,7 @@ namespace TVAN.Common
             catch (Exception ex)
             {
                 NLogLogger.Info(GetCalleeString() + "\t" + ex.Message);
+                throw;
             }
         }
 
@@ -53,9 +54,9 @@ namespace TVAN.Common
             {
                 targetFrame = stackFrames[i];
 
-                // Returns the first stack frame whose type lies outside the VTCeBank.Utility
+                // Returns the first stack frame whose type lies outside the TVAN.Common
                 // namespace, or empty when every frame lies inside it.
-                if (targetFrame.GetMethod().ReflectedType.Namespace != "VTCeBank.Utility")
+                if (targetFrame.GetMethod().ReflectedType.Namespace != "TVAN.Common")
                 {
                     return string.Format("{0}.{1}", targetFrame.GetMethod().ReflectedType.Name, targetFrame.GetMethod().Name);
                 }
