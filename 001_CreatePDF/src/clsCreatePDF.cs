@@ -51,7 +51,7 @@ namespace CreatePDF
                     {
                         if (!item.MapEtax_XMLFieldType.ContainsKey(fieName[i]))
                         {
-                            item.MapEtax_XMLFieldType.Add(fieName[i], fieType[i]);
+                            item.MapEtax_XMLFieldType.Add(fieName[i], strFieldType.Length > 0 ? fieType[i] : "");
                         }
                     }
                 }                                
@@ -738,7 +738,7 @@ namespace CreatePDF
                         {
                             if (!item.MapEtax_XMLFieldType.ContainsKey(fieName[i]))
                             {
-                                item.MapEtax_XMLFieldType.Add(fieName[i], fieType[i]);
+                                item.MapEtax_XMLFieldType.Add(fieName[i], strFieldType.Length > 0 ? fieType[i] : "");
                             }
                         }
                     }

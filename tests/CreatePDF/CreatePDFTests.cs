@@ -282,5 +282,16 @@ public class CreatePDFTests
     {
         Assert.Equal("Thông báo phát hành hóa đơn|D|106_PL|N", Run(new clsCreatePDF { sPathDatabase = Root + "/T5/tk", sKey_MADN = "106" }, "tk")[0]);
         Assert.Equal("none", Run(new clsCreatePDF { sPathDatabase = Root + "/T5/tk", sKey_MADN = "999" }, "tk")[0]);
+        // field names listed without their types
+        string cfg = Root + "/Config/HoSoThue.xml", shipped = File.ReadAllText(cfg);
+        try
+        {
+            File.WriteAllText(cfg, shipped.Replace("S,S,D", "").Replace("S,N", ""));
+            Assert.Equal("Thông báo phát hành hóa đơn||106_PL|", Run(new clsCreatePDF { sPathDatabase = Root + "/T5/tk", sKey_MADN = "106" }, "tk")[0]);
+        }
+        finally
+        {
+            File.WriteAllText(cfg, shipped);
+        }
     }
 }
