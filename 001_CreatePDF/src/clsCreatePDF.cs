@@ -281,7 +281,6 @@ namespace CreatePDF
                         {
                             strFileDinhKem = listAttachHD.Split(new char[] { '#' });
                             sHoaDonName = listHoaDonName.Split(new char[] { '#' });
-                            iStartAttaxPage = writer.PageNumber + 1;
                         }
                     }
                     catch (Exception ex)
@@ -360,6 +359,7 @@ namespace CreatePDF
                     }
                     //ghep barcode phu luc
                 }
+                iStartAttaxPage = writer.PageNumber + 1;//file dinh kem sau cac phu luc
                 int cLastPage = document.PageNumber;
                 document.Close();
                 fsPDF.Dispose();

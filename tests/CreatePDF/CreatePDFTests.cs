@@ -31,6 +31,7 @@ public class CreatePDFTests
         Directory.CreateDirectory(dir);
         File.WriteAllText(dir + "/tk.xml", Data("0100109106", "HD01|5", "HD02|7"));
         File.WriteAllText(dir + "/tk.htm", Form);
+        File.WriteAllText(Root + "/HtmFile/T5_pl.htm", "$HEADER$<p>PHULUC $mst$</p><table><!--TABLE1--><tr><td>$tenHD_$</td></tr><!--TABLE1_END--></table>$FOOTER$");
         string[] f = { "id", "1", "filePath", "", "status", "0", "sendType", sendType, "type", "106", "typeIn", typeIn, "year", "2026",
             "xmlName", "tk.xml", "xmlPath", rel + @"\tk.xml", "pathHTM", pathHTM ?? rel + @"\tk.htm", "listItem", listItem, "listTypeIn", "0",
             "listType", "106_PL", "listItemHTM", "T5_pl.htm", "addition", "", "listAttachHD", attach, "listHoaDonName", "Mau 1#Mau 2",
@@ -136,7 +137,6 @@ public class CreatePDFTests
     [Fact]
     public void CreateFilePDF_LandscapeWithAppendix_ReturnsFile()
     {
-        File.WriteAllText(Root + "/HtmFile/T5_pl.htm", "$HEADER$<p>PHULUC $mst$</p><table><!--TABLE1--><tr><td>$tenHD_$</td></tr><!--TABLE1_END--></table>$FOOTER$");
         clsCreatePDF c = Setup("l", "G01", "1", "pl.xml");
         File.WriteAllText(Root + "/T5/l/pl.xml", Data("0100109106", "PL99|1"));
         Assert.Equal("", Run(c, "create")[0]);
@@ -167,19 +167,20 @@ public class CreatePDFTests
         }
     }
 
+    // the picture gets its own page after the appendix
     [Fact]
     public void FilePDF_G10_AddsPictureAndMergesPdf()
     {
-        clsCreatePDF c = Setup("g", "G10", "0", attach: @"\T5\g\mau.png#\T5\g\att.pdf");
+        clsCreatePDF c = Setup("g", "G10", "0", "pl.xml", @"\T5\g\mau.png#\T5\g\att.pdf");
+        File.WriteAllText(Root + "/T5/g/pl.xml", Data("0100109106", "PL99|1"));
         using (var bmp = new System.Drawing.Bitmap(40, 30, System.Drawing.Imaging.PixelFormat.Format24bppRgb)) bmp.Save(Root + "/T5/g/mau.png", System.Drawing.Imaging.ImageFormat.Png);
         Pdf(Root + "/T5/g/att.pdf", "ATTACHED");
         string[] o = Run(c, "pdf");
         Assert.Equal("", o[0]);
         var r = new PdfReader(Root + o[1]);
-        Assert.Equal(3, r.NumberOfPages);
-        Assert.Equal(1, Images(r, 1));
-        Assert.Equal(1, Images(r, 2));
-        Assert.Contains("ATTACHED", Text(r, 3));
+        Assert.Equal(4, r.NumberOfPages);
+        Assert.Equal(new[] { 1, 1, 1 }, new[] { Images(r, 1), Images(r, 2), Images(r, 3) });
+        Assert.Contains("ATTACHED", Text(r, 4));
     }
 
     // barcode chunks, joined, give back the data, one entry per page, header cut to 38 after the first page
