@@ -489,6 +489,7 @@ namespace CreatePDF
                     strTagHTMLEnd = "<!--TABLE" + iTableID + "_END-->";
 
                     iStt = 0;
+                    isExsitTableHTML = false;
                     if (sHMTLContent.Contains(strTagHTMLStart))
                     {
                         isExsitTableHTML = true;
@@ -615,6 +616,7 @@ namespace CreatePDF
                     strTagHTMLEnd = "<!--TABLE" + iTableID + "_END-->";
 
                     iStt = 0;
+                    isExsitTableHTML = false;
                     if (sHMTLContent.Contains(strTagHTMLStart))
                     {
                         isExsitTableHTML = true;
@@ -780,6 +782,7 @@ namespace CreatePDF
 
                 for (int i = 0; i < sarrFieldValue.Length; i++)
                 {
+                    if (i < sarrFieldName.Length)
                     {
                         string sPositionHTML = "$" + sarrFieldName[i] + "$";
                         sValue = sarrFieldValue[i];
