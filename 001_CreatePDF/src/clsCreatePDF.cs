@@ -140,6 +140,7 @@ namespace CreatePDF
         public string FilePDF(string sId, ref string sPathSave)
         {
             Document document = new Document();
+            FileStream fsPDF = null;
             try
             {
                 XmlNode xmlNode = getNodeFileHTML(sId, sPathDatabase);
@@ -172,7 +173,7 @@ namespace CreatePDF
                 {
                     return "File " + sPathPDF + " đang mở." + Environment.NewLine + "Bạn phải đóng các file đang mở trước khi thực hiện";
                 }
-                FileStream fsPDF = new FileStream(sPathPDF, FileMode.Create);
+                fsPDF = new FileStream(sPathPDF, FileMode.Create);
                 PdfWriter writer = PdfWriter.GetInstance(document, fsPDF);
                 PageEventHelper PageEventHelper = new PageEventHelper();
                 writer.PageEvent = PageEventHelper;
@@ -428,6 +429,10 @@ namespace CreatePDF
                 if (document.IsOpen() && document.PageNumber > 0)
                 {
                     document.Close();
+                }
+                if (fsPDF != null)
+                {
+                    fsPDF.Dispose();
                 }
                 document = null;
             }
@@ -897,8 +902,10 @@ namespace CreatePDF
         public XmlDocument loadXML(string sXmlPath)
         {
             XmlDocument doc = new XmlDocument();
-            FileStream fileStream = new FileStream(sXmlPath, FileMode.Open, FileAccess.Read);
-            doc.Load(fileStream);
+            using (FileStream fileStream = new FileStream(sXmlPath, FileMode.Open, FileAccess.Read))
+            {
+                doc.Load(fileStream);
+            }
             return doc;
         }
         public XmlNodeList getNodeList(XmlDocument oXml, string sNodePath)
@@ -1340,9 +1347,10 @@ namespace CreatePDF
         {
 
             PdfReader reader = new PdfReader(fileName);
+            FileStream fsTemp = null;
             try
             {
-                FileStream fsTemp = new FileStream("temp.pdf", FileMode.Create);
+                fsTemp = new FileStream("temp.pdf", FileMode.Create);
                 PdfStamper stamper = new PdfStamper(reader, fsTemp);
 
                 int page = 1;
@@ -1401,6 +1409,11 @@ namespace CreatePDF
             }
             catch
             {
+                if (fsTemp != null)
+                {
+                    fsTemp.Dispose();
+                }
+                reader.Close();
                 return false;
             }
 
@@ -1408,15 +1421,17 @@ namespace CreatePDF
         public static bool AddImageMauHD(string fontPath, string fileName, int pageNumber, string pathIMG, string tenHD)
         {
             PdfReader reader = new PdfReader(fileName);
+            FileStream fsTemp = null;
             try
             {
-                FileStream fsTemp = new FileStream("temp.pdf", FileMode.Create);
+                fsTemp = new FileStream("temp.pdf", FileMode.Create);
                 PdfStamper stamper = new PdfStamper(reader, fsTemp);
                 if (reader.NumberOfPages < pageNumber)
                 {
                     AddNewPageWithText(fontPath, "temp1.pdf", fileName, tenHD);
-                    reader = new PdfReader("temp1.pdf");
                     stamper.Close();
+                    reader.Close();
+                    reader = new PdfReader("temp1.pdf");
                     fsTemp.Dispose();
                     stamper = new PdfStamper(reader, fsTemp = new FileStream("temp.pdf", FileMode.Create));
                 }
@@ -1456,7 +1471,11 @@ namespace CreatePDF
             }
             catch
             {
-
+                if (fsTemp != null)
+                {
+                    fsTemp.Dispose();
+                }
+                reader.Close();
                 return false;
             }
 
@@ -1509,6 +1528,7 @@ namespace CreatePDF
                 document.Add(new Chunk());
                 document.Close();
                 fsDest.Dispose();
+                reader.Close();
             }
             catch (Exception ex)
             {
