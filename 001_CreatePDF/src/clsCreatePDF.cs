@@ -890,6 +890,7 @@ namespace CreatePDF
             catch (Exception ex)
             {
                 SignLog.ErrorLog.WriteToErrorLog(fileLog, ex.Message, ex.StackTrace, "Loi AddFieldToPDF:");
+                throw;
             }
         }
         public XmlNode getNodeFileHTML(string sId, string pathFile)
@@ -1534,6 +1535,7 @@ namespace CreatePDF
             {
                 Console.Error.WriteLine(ex.Message);
                 Console.Error.WriteLine(ex.StackTrace);
+                throw;
             }
         }
         //hàm kiểm tra (jpg, bmp, jpeg, gif, png, tiff) hay PDF
