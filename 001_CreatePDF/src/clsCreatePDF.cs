@@ -51,7 +51,7 @@ namespace CreatePDF
                     {
                         if (!item.MapEtax_XMLFieldType.ContainsKey(fieName[i]))
                         {
-                            item.MapEtax_XMLFieldType.Add(fieName[i], fieType[i]);
+                            item.MapEtax_XMLFieldType.Add(fieName[i], strFieldType.Length > 0 ? fieType[i] : "");
                         }
                     }
                 }                                
@@ -140,6 +140,7 @@ namespace CreatePDF
         public string FilePDF(string sId, ref string sPathSave)
         {
             Document document = new Document();
+            FileStream fsPDF = null;
             try
             {
                 XmlNode xmlNode = getNodeFileHTML(sId, sPathDatabase);
@@ -172,7 +173,7 @@ namespace CreatePDF
                 {
                     return "File " + sPathPDF + " đang mở." + Environment.NewLine + "Bạn phải đóng các file đang mở trước khi thực hiện";
                 }
-                FileStream fsPDF = new FileStream(sPathPDF, FileMode.Create);
+                fsPDF = new FileStream(sPathPDF, FileMode.Create);
                 PdfWriter writer = PdfWriter.GetInstance(document, fsPDF);
                 PageEventHelper PageEventHelper = new PageEventHelper();
                 writer.PageEvent = PageEventHelper;
@@ -281,7 +282,6 @@ namespace CreatePDF
                         {
                             strFileDinhKem = listAttachHD.Split(new char[] { '#' });
                             sHoaDonName = listHoaDonName.Split(new char[] { '#' });
-                            iStartAttaxPage = writer.PageNumber + 1;
                         }
                     }
                     catch (Exception ex)
@@ -360,6 +360,7 @@ namespace CreatePDF
                     }
                     //ghep barcode phu luc
                 }
+                iStartAttaxPage = writer.PageNumber + 1;//file dinh kem sau cac phu luc
                 int cLastPage = document.PageNumber;
                 document.Close();
                 fsPDF.Dispose();
@@ -429,6 +430,10 @@ namespace CreatePDF
                 {
                     document.Close();
                 }
+                if (fsPDF != null)
+                {
+                    fsPDF.Dispose();
+                }
                 document = null;
             }
         }
@@ -489,6 +494,7 @@ namespace CreatePDF
                     strTagHTMLEnd = "<!--TABLE" + iTableID + "_END-->";
 
                     iStt = 0;
+                    isExsitTableHTML = false;
                     if (sHMTLContent.Contains(strTagHTMLStart))
                     {
                         isExsitTableHTML = true;
@@ -615,6 +621,7 @@ namespace CreatePDF
                     strTagHTMLEnd = "<!--TABLE" + iTableID + "_END-->";
 
                     iStt = 0;
+                    isExsitTableHTML = false;
                     if (sHMTLContent.Contains(strTagHTMLStart))
                     {
                         isExsitTableHTML = true;
@@ -738,7 +745,7 @@ namespace CreatePDF
                         {
                             if (!item.MapEtax_XMLFieldType.ContainsKey(fieName[i]))
                             {
-                                item.MapEtax_XMLFieldType.Add(fieName[i], fieType[i]);
+                                item.MapEtax_XMLFieldType.Add(fieName[i], strFieldType.Length > 0 ? fieType[i] : "");
                             }
                         }
                     }
@@ -780,6 +787,7 @@ namespace CreatePDF
 
                 for (int i = 0; i < sarrFieldValue.Length; i++)
                 {
+                    if (i < sarrFieldName.Length)
                     {
                         string sPositionHTML = "$" + sarrFieldName[i] + "$";
                         sValue = sarrFieldValue[i];
@@ -882,6 +890,7 @@ namespace CreatePDF
             catch (Exception ex)
             {
                 SignLog.ErrorLog.WriteToErrorLog(fileLog, ex.Message, ex.StackTrace, "Loi AddFieldToPDF:");
+                throw;
             }
         }
         public XmlNode getNodeFileHTML(string sId, string pathFile)
@@ -894,8 +903,10 @@ namespace CreatePDF
         public XmlDocument loadXML(string sXmlPath)
         {
             XmlDocument doc = new XmlDocument();
-            FileStream fileStream = new FileStream(sXmlPath, FileMode.Open, FileAccess.Read);
-            doc.Load(fileStream);
+            using (FileStream fileStream = new FileStream(sXmlPath, FileMode.Open, FileAccess.Read))
+            {
+                doc.Load(fileStream);
+            }
             return doc;
         }
         public XmlNodeList getNodeList(XmlDocument oXml, string sNodePath)
@@ -1337,9 +1348,10 @@ namespace CreatePDF
         {
 
             PdfReader reader = new PdfReader(fileName);
+            FileStream fsTemp = null;
             try
             {
-                FileStream fsTemp = new FileStream("temp.pdf", FileMode.Create);
+                fsTemp = new FileStream("temp.pdf", FileMode.Create);
                 PdfStamper stamper = new PdfStamper(reader, fsTemp);
 
                 int page = 1;
@@ -1398,6 +1410,11 @@ namespace CreatePDF
             }
             catch
             {
+                if (fsTemp != null)
+                {
+                    fsTemp.Dispose();
+                }
+                reader.Close();
                 return false;
             }
 
@@ -1405,15 +1422,17 @@ namespace CreatePDF
         public static bool AddImageMauHD(string fontPath, string fileName, int pageNumber, string pathIMG, string tenHD)
         {
             PdfReader reader = new PdfReader(fileName);
+            FileStream fsTemp = null;
             try
             {
-                FileStream fsTemp = new FileStream("temp.pdf", FileMode.Create);
+                fsTemp = new FileStream("temp.pdf", FileMode.Create);
                 PdfStamper stamper = new PdfStamper(reader, fsTemp);
                 if (reader.NumberOfPages < pageNumber)
                 {
                     AddNewPageWithText(fontPath, "temp1.pdf", fileName, tenHD);
-                    reader = new PdfReader("temp1.pdf");
                     stamper.Close();
+                    reader.Close();
+                    reader = new PdfReader("temp1.pdf");
                     fsTemp.Dispose();
                     stamper = new PdfStamper(reader, fsTemp = new FileStream("temp.pdf", FileMode.Create));
                 }
@@ -1453,7 +1472,11 @@ namespace CreatePDF
             }
             catch
             {
-
+                if (fsTemp != null)
+                {
+                    fsTemp.Dispose();
+                }
+                reader.Close();
                 return false;
             }
 
@@ -1506,11 +1529,13 @@ namespace CreatePDF
                 document.Add(new Chunk());
                 document.Close();
                 fsDest.Dispose();
+                reader.Close();
             }
             catch (Exception ex)
             {
                 Console.Error.WriteLine(ex.Message);
                 Console.Error.WriteLine(ex.StackTrace);
+                throw;
             }
         }
         //hàm kiểm tra (jpg, bmp, jpeg, gif, png, tiff) hay PDF
