@@ -680,7 +680,9 @@ namespace TruyenNhanTVAN
                     else
                         iSoLuong = SoLuongGui_400;
                     bool boTimXML = false;
-                    int iLanTaoXml = 0;
+                    // Pass numbers go on from the highest DaGui in the list, so a discarded pass
+                    // clears only its own records, not those of an earlier message of the call.
+                    int iLanTaoXml = GuiTDInput.DanhSachXML != null && GuiTDInput.DanhSachXML.Count > 0 ? GuiTDInput.DanhSachXML.Max(x => x.DaGui) : 0;
                     while (boTimXML == false)
                     {
                         iLanTaoXml = iLanTaoXml + 1;
