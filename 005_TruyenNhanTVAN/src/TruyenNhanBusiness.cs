@@ -1716,8 +1716,11 @@ namespace TruyenNhanTVAN
                     connection.Open();
                 }
                 string s1 = "";
+                // The "450" and "350" marker rows hold the summary-table or notice ID, not an
+                // invoice, so they are left out of the ID list.
                 for (int i = 0; i < DanhSachChiTiet.Count; i++)
-                    s1 = s1 + DanhSachChiTiet[i].IDNghiepVu.ToString() + ",";
+                    if (DanhSachChiTiet[i].GuidNghiepVu != "450" && DanhSachChiTiet[i].GuidNghiepVu != "350")
+                        s1 = s1 + DanhSachChiTiet[i].IDNghiepVu.ToString() + ",";
                 // Removes the trailing comma from the ID list.
                 s1 = s1.Substring(0, s1.Length - 1);
                 if (LoaiThongDiep == 100)/*Kh?p nh?n t? khai*/
@@ -1773,7 +1776,8 @@ namespace TruyenNhanTVAN
                 }
                 string s1 = "";
                 for (int i = 0; i < DanhSachChiTiet.Count; i++)
-                    s1 = s1 + DanhSachChiTiet[i].IDNghiepVu.ToString() + ",";
+                    if (DanhSachChiTiet[i].GuidNghiepVu != "450" && DanhSachChiTiet[i].GuidNghiepVu != "350")
+                        s1 = s1 + DanhSachChiTiet[i].IDNghiepVu.ToString() + ",";
                 s1 = s1.Substring(0, s1.Length - 1);
                 string sThongBaoLoiSQL = ChuanHoaChuoiSQL(sThongBaoLoi);
                 if (LoaiThongDiep == 100)/*Kh?p nh?n t? khai*/
