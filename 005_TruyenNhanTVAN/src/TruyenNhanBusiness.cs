@@ -2493,10 +2493,10 @@ namespace TruyenNhanTVAN
                                             sThongBao = sThongBao2;
                                             _sKQThongBaoSS = sThongBao2;
                                             // Rejected invoices are found by form, symbol and
-                                            // number, without a seller filter. Only the first
-                                            // match is updated.
-                                            string sSQLx = String.Format(" SELECT DHOADONID from DHOADON WHERE  MAU_SO='{0}' AND KY_HIEU='{1}' AND SO_HOA_DON='{2}'", ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("KHMSHDon").InnerText), ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("KHHDon").InnerText), ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("SHDon").InnerText));
-                                            DataTable dtDHD = SqlHelper.ExecuteDataset(tran, CommandType.Text, sSQLx).Tables[0];
+                                            // number among the unit's own invoices. Only the
+                                            // first match is updated.
+                                            string sSQLx = String.Format(" SELECT DHOADONID from DHOADON WHERE  MAU_SO='{0}' AND KY_HIEU='{1}' AND SO_HOA_DON='{2}' and BEN_BAN_MA_DV=@BEN_BAN_MA_DV", ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("KHMSHDon").InnerText), ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("KHHDon").InnerText), ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("SHDon").InnerText));
+                                            DataTable dtDHD = SqlHelper.ExecuteDataset(tran, CommandType.Text, sSQLx, new SqlParameter("@BEN_BAN_MA_DV", MaSoThue)).Tables[0];
                                             if (dtDHD.Rows.Count > 0)
                                             {
                                                 sDHoaDonId = sDHoaDonId + dtDHD.Rows[0]["DHOADONID"].ToString() + ",";
@@ -2619,8 +2619,8 @@ namespace TruyenNhanTVAN
                                                     sThongBao2 = sThongBao2 + (xNodeLoiBTH.SelectSingleNode("MTLoi") != null ? xNodeLoiBTH.SelectSingleNode("MTLoi").InnerText : "") + "-" + (xNodeLoiBTH.SelectSingleNode("HDXLy") != null ? xNodeLoiBTH.SelectSingleNode("HDXLy").InnerText : "");
                                                 }
                                                 sThongBao = sThongBao2;
-                                                string sSQLx = String.Format(" SELECT DHOADONID from DHOADON WHERE  MAU_SO='{0}' AND KY_HIEU='{1}' AND SO_HOA_DON='{2}'", ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("KHMSHDon").InnerText), ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("KHHDon").InnerText), ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("SHDon").InnerText));
-                                                DataTable dtDHD = SqlHelper.ExecuteDataset(tran, CommandType.Text, sSQLx).Tables[0];
+                                                string sSQLx = String.Format(" SELECT DHOADONID from DHOADON WHERE  MAU_SO='{0}' AND KY_HIEU='{1}' AND SO_HOA_DON='{2}' and BEN_BAN_MA_DV=@BEN_BAN_MA_DV", ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("KHMSHDon").InnerText), ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("KHHDon").InnerText), ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("SHDon").InnerText));
+                                                DataTable dtDHD = SqlHelper.ExecuteDataset(tran, CommandType.Text, sSQLx, new SqlParameter("@BEN_BAN_MA_DV", MaSoThue)).Tables[0];
                                                 if (dtDHD.Rows.Count > 0)
                                                 {
                                                     sDHoaDonId = sDHoaDonId + dtDHD.Rows[0]["DHOADONID"].ToString() + ",";
@@ -2976,8 +2976,8 @@ namespace TruyenNhanTVAN
                                             sThongBao1 = sThongBao1 + xNodeLoiBTH.SelectSingleNode("MTa").InnerText;
                                         }
                                         sThongBao = sThongBao1;
-                                        string sSQLx = String.Format(" SELECT DHOADONID from DHOADON WHERE  MAU_SO='{0}' AND KY_HIEU='{1}' AND SO_HOA_DON='{2}'", ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("KHMSHDon").InnerText), ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("KHHDon").InnerText), ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("SHDon").InnerText));
-                                        DataTable dtDHD = SqlHelper.ExecuteDataset(tran, CommandType.Text, sSQLx).Tables[0];
+                                        string sSQLx = String.Format(" SELECT DHOADONID from DHOADON WHERE  MAU_SO='{0}' AND KY_HIEU='{1}' AND SO_HOA_DON='{2}' and BEN_BAN_MA_DV=@BEN_BAN_MA_DV", ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("KHMSHDon").InnerText), ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("KHHDon").InnerText), ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("SHDon").InnerText));
+                                        DataTable dtDHD = SqlHelper.ExecuteDataset(tran, CommandType.Text, sSQLx, new SqlParameter("@BEN_BAN_MA_DV", MaSoThue)).Tables[0];
                                         if (dtDHD.Rows.Count > 0)
                                         {
                                             sDHoaDonId = sDHoaDonId + dtDHD.Rows[0]["DHOADONID"].ToString() + ",";
