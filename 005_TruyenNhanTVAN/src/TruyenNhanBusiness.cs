@@ -2981,7 +2981,7 @@ namespace TruyenNhanTVAN
                                         if (dtDHD.Rows.Count > 0)
                                         {
                                             sDHoaDonId = sDHoaDonId + dtDHD.Rows[0]["DHOADONID"].ToString() + ",";
-                                            sSQL1 = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN_SAI_SOT =-9 ,THONG_BAO_TRUYEN_NHAN_SAI_SOT=N'{0}',THOI_GIAN_TRUYEN_NHAN ='{1}',SO_THONG_BAO_TRUYEN_NHAN_SAI_SOT='{2}',NGAY_THONG_BAO_TRUYEN_NHAN_SAI_SOT='{3}' where DHOADONID in ({4})", ChuanHoaChuoiSQL(sThongBao1), dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), ChuanHoaChuoiSQL(sSoThongBaoSS), ChuanHoaChuoiSQL(sNgayThongSS), dtDHD.Rows[0]["DHOADONID"].ToString());
+                                            sSQL1 = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN_SAI_SOT =-9 ,THONG_BAO_TRUYEN_NHAN_SAI_SOT=N'{0}',THOI_GIAN_TRUYEN_NHAN_SAI_SOT ='{1}',SO_THONG_BAO_TRUYEN_NHAN_SAI_SOT='{2}',NGAY_THONG_BAO_TRUYEN_NHAN_SAI_SOT='{3}' where DHOADONID in ({4})", ChuanHoaChuoiSQL(sThongBao1), dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), ChuanHoaChuoiSQL(sSoThongBaoSS), ChuanHoaChuoiSQL(sNgayThongSS), dtDHD.Rows[0]["DHOADONID"].ToString());
                                             SqlHelper.ExecuteNonQuery(tran, CommandType.Text, sSQL1);
 
                                         }
@@ -3013,7 +3013,7 @@ namespace TruyenNhanTVAN
                                                 if (dtDHD.Rows.Count > 0)
                                                 {
                                                     sDHoaDonId = sDHoaDonId + dtDHD.Rows[0]["DHOADONID"].ToString() + ",";
-                                                    sSQL1 = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN_SAI_SOT =-9 ,THONG_BAO_TRUYEN_NHAN_SAI_SOT=N'{0}',THOI_GIAN_TRUYEN_NHAN ='{1}',SO_THONG_BAO_TRUYEN_NHAN_SAI_SOT='{2}',NGAY_THONG_BAO_TRUYEN_NHAN_SAI_SOT='{3}' where DHOADONID in ({4})", ChuanHoaChuoiSQL(sThongBao1), dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), ChuanHoaChuoiSQL(sSoThongBaoSS), ChuanHoaChuoiSQL(sNgayThongSS), dtDHD.Rows[0]["DHOADONID"].ToString());
+                                                    sSQL1 = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN_SAI_SOT =-9 ,THONG_BAO_TRUYEN_NHAN_SAI_SOT=N'{0}',THOI_GIAN_TRUYEN_NHAN_SAI_SOT ='{1}',SO_THONG_BAO_TRUYEN_NHAN_SAI_SOT='{2}',NGAY_THONG_BAO_TRUYEN_NHAN_SAI_SOT='{3}' where DHOADONID in ({4})", ChuanHoaChuoiSQL(sThongBao1), dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), ChuanHoaChuoiSQL(sSoThongBaoSS), ChuanHoaChuoiSQL(sNgayThongSS), dtDHD.Rows[0]["DHOADONID"].ToString());
                                                     SqlHelper.ExecuteNonQuery(tran, CommandType.Text, sSQL1);
                                                 }
                                             }
