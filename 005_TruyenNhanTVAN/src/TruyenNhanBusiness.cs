@@ -3135,7 +3135,7 @@ namespace TruyenNhanTVAN
                 {
                     byte[] bThongDiep = clsLZ4.GiaiNenDuLieu(rMsgReceive.TDiep);
                     objNoiDung = DocDanhSachThongDiepTraVe(Encoding.UTF8.GetString(bThongDiep), ref error);
-                    return 1;
+                    return objNoiDung != null ? 1 : -1;
                 }
                 else
                 {
