@@ -680,7 +680,9 @@ namespace TruyenNhanTVAN
                     else
                         iSoLuong = SoLuongGui_400;
                     bool boTimXML = false;
-                    int iLanTaoXml = 0;
+                    // Pass numbers go on from the highest DaGui in the list, so a discarded pass
+                    // clears only its own records, not those of an earlier message of the call.
+                    int iLanTaoXml = GuiTDInput.DanhSachXML != null && GuiTDInput.DanhSachXML.Count > 0 ? GuiTDInput.DanhSachXML.Max(x => x.DaGui) : 0;
                     while (boTimXML == false)
                     {
                         iLanTaoXml = iLanTaoXml + 1;
@@ -1714,8 +1716,11 @@ namespace TruyenNhanTVAN
                     connection.Open();
                 }
                 string s1 = "";
+                // The "450" and "350" marker rows hold the summary-table or notice ID, not an
+                // invoice, so they are left out of the ID list.
                 for (int i = 0; i < DanhSachChiTiet.Count; i++)
-                    s1 = s1 + DanhSachChiTiet[i].IDNghiepVu.ToString() + ",";
+                    if (DanhSachChiTiet[i].GuidNghiepVu != "450" && DanhSachChiTiet[i].GuidNghiepVu != "350")
+                        s1 = s1 + DanhSachChiTiet[i].IDNghiepVu.ToString() + ",";
                 // Removes the trailing comma from the ID list.
                 s1 = s1.Substring(0, s1.Length - 1);
                 if (LoaiThongDiep == 100)/*Kh?p nh?n t? khai*/
@@ -1771,7 +1776,8 @@ namespace TruyenNhanTVAN
                 }
                 string s1 = "";
                 for (int i = 0; i < DanhSachChiTiet.Count; i++)
-                    s1 = s1 + DanhSachChiTiet[i].IDNghiepVu.ToString() + ",";
+                    if (DanhSachChiTiet[i].GuidNghiepVu != "450" && DanhSachChiTiet[i].GuidNghiepVu != "350")
+                        s1 = s1 + DanhSachChiTiet[i].IDNghiepVu.ToString() + ",";
                 s1 = s1.Substring(0, s1.Length - 1);
                 string sThongBaoLoiSQL = ChuanHoaChuoiSQL(sThongBaoLoi);
                 if (LoaiThongDiep == 100)/*Kh?p nh?n t? khai*/
@@ -2487,10 +2493,10 @@ namespace TruyenNhanTVAN
                                             sThongBao = sThongBao2;
                                             _sKQThongBaoSS = sThongBao2;
                                             // Rejected invoices are found by form, symbol and
-                                            // number, without a seller filter. Only the first
-                                            // match is updated.
-                                            string sSQLx = String.Format(" SELECT DHOADONID from DHOADON WHERE  MAU_SO='{0}' AND KY_HIEU='{1}' AND SO_HOA_DON='{2}'", ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("KHMSHDon").InnerText), ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("KHHDon").InnerText), ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("SHDon").InnerText));
-                                            DataTable dtDHD = SqlHelper.ExecuteDataset(tran, CommandType.Text, sSQLx).Tables[0];
+                                            // number among the unit's own invoices. Only the
+                                            // first match is updated.
+                                            string sSQLx = String.Format(" SELECT DHOADONID from DHOADON WHERE  MAU_SO='{0}' AND KY_HIEU='{1}' AND SO_HOA_DON='{2}' and BEN_BAN_MA_DV=@BEN_BAN_MA_DV", ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("KHMSHDon").InnerText), ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("KHHDon").InnerText), ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("SHDon").InnerText));
+                                            DataTable dtDHD = SqlHelper.ExecuteDataset(tran, CommandType.Text, sSQLx, new SqlParameter("@BEN_BAN_MA_DV", MaSoThue)).Tables[0];
                                             if (dtDHD.Rows.Count > 0)
                                             {
                                                 sDHoaDonId = sDHoaDonId + dtDHD.Rows[0]["DHOADONID"].ToString() + ",";
@@ -2613,8 +2619,8 @@ namespace TruyenNhanTVAN
                                                     sThongBao2 = sThongBao2 + (xNodeLoiBTH.SelectSingleNode("MTLoi") != null ? xNodeLoiBTH.SelectSingleNode("MTLoi").InnerText : "") + "-" + (xNodeLoiBTH.SelectSingleNode("HDXLy") != null ? xNodeLoiBTH.SelectSingleNode("HDXLy").InnerText : "");
                                                 }
                                                 sThongBao = sThongBao2;
-                                                string sSQLx = String.Format(" SELECT DHOADONID from DHOADON WHERE  MAU_SO='{0}' AND KY_HIEU='{1}' AND SO_HOA_DON='{2}'", ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("KHMSHDon").InnerText), ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("KHHDon").InnerText), ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("SHDon").InnerText));
-                                                DataTable dtDHD = SqlHelper.ExecuteDataset(tran, CommandType.Text, sSQLx).Tables[0];
+                                                string sSQLx = String.Format(" SELECT DHOADONID from DHOADON WHERE  MAU_SO='{0}' AND KY_HIEU='{1}' AND SO_HOA_DON='{2}' and BEN_BAN_MA_DV=@BEN_BAN_MA_DV", ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("KHMSHDon").InnerText), ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("KHHDon").InnerText), ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("SHDon").InnerText));
+                                                DataTable dtDHD = SqlHelper.ExecuteDataset(tran, CommandType.Text, sSQLx, new SqlParameter("@BEN_BAN_MA_DV", MaSoThue)).Tables[0];
                                                 if (dtDHD.Rows.Count > 0)
                                                 {
                                                     sDHoaDonId = sDHoaDonId + dtDHD.Rows[0]["DHOADONID"].ToString() + ",";
@@ -2970,12 +2976,12 @@ namespace TruyenNhanTVAN
                                             sThongBao1 = sThongBao1 + xNodeLoiBTH.SelectSingleNode("MTa").InnerText;
                                         }
                                         sThongBao = sThongBao1;
-                                        string sSQLx = String.Format(" SELECT DHOADONID from DHOADON WHERE  MAU_SO='{0}' AND KY_HIEU='{1}' AND SO_HOA_DON='{2}'", ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("KHMSHDon").InnerText), ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("KHHDon").InnerText), ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("SHDon").InnerText));
-                                        DataTable dtDHD = SqlHelper.ExecuteDataset(tran, CommandType.Text, sSQLx).Tables[0];
+                                        string sSQLx = String.Format(" SELECT DHOADONID from DHOADON WHERE  MAU_SO='{0}' AND KY_HIEU='{1}' AND SO_HOA_DON='{2}' and BEN_BAN_MA_DV=@BEN_BAN_MA_DV", ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("KHMSHDon").InnerText), ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("KHHDon").InnerText), ChuanHoaChuoiSQL(xNodeHD.SelectSingleNode("SHDon").InnerText));
+                                        DataTable dtDHD = SqlHelper.ExecuteDataset(tran, CommandType.Text, sSQLx, new SqlParameter("@BEN_BAN_MA_DV", MaSoThue)).Tables[0];
                                         if (dtDHD.Rows.Count > 0)
                                         {
                                             sDHoaDonId = sDHoaDonId + dtDHD.Rows[0]["DHOADONID"].ToString() + ",";
-                                            sSQL1 = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN_SAI_SOT =-9 ,THONG_BAO_TRUYEN_NHAN_SAI_SOT=N'{0}',THOI_GIAN_TRUYEN_NHAN ='{1}',SO_THONG_BAO_TRUYEN_NHAN_SAI_SOT='{2}',NGAY_THONG_BAO_TRUYEN_NHAN_SAI_SOT='{3}' where DHOADONID in ({4})", ChuanHoaChuoiSQL(sThongBao1), dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), ChuanHoaChuoiSQL(sSoThongBaoSS), ChuanHoaChuoiSQL(sNgayThongSS), dtDHD.Rows[0]["DHOADONID"].ToString());
+                                            sSQL1 = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN_SAI_SOT =-9 ,THONG_BAO_TRUYEN_NHAN_SAI_SOT=N'{0}',THOI_GIAN_TRUYEN_NHAN_SAI_SOT ='{1}',SO_THONG_BAO_TRUYEN_NHAN_SAI_SOT='{2}',NGAY_THONG_BAO_TRUYEN_NHAN_SAI_SOT='{3}' where DHOADONID in ({4})", ChuanHoaChuoiSQL(sThongBao1), dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), ChuanHoaChuoiSQL(sSoThongBaoSS), ChuanHoaChuoiSQL(sNgayThongSS), dtDHD.Rows[0]["DHOADONID"].ToString());
                                             SqlHelper.ExecuteNonQuery(tran, CommandType.Text, sSQL1);
 
                                         }
@@ -3007,7 +3013,7 @@ namespace TruyenNhanTVAN
                                                 if (dtDHD.Rows.Count > 0)
                                                 {
                                                     sDHoaDonId = sDHoaDonId + dtDHD.Rows[0]["DHOADONID"].ToString() + ",";
-                                                    sSQL1 = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN_SAI_SOT =-9 ,THONG_BAO_TRUYEN_NHAN_SAI_SOT=N'{0}',THOI_GIAN_TRUYEN_NHAN ='{1}',SO_THONG_BAO_TRUYEN_NHAN_SAI_SOT='{2}',NGAY_THONG_BAO_TRUYEN_NHAN_SAI_SOT='{3}' where DHOADONID in ({4})", ChuanHoaChuoiSQL(sThongBao1), dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), ChuanHoaChuoiSQL(sSoThongBaoSS), ChuanHoaChuoiSQL(sNgayThongSS), dtDHD.Rows[0]["DHOADONID"].ToString());
+                                                    sSQL1 = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN_SAI_SOT =-9 ,THONG_BAO_TRUYEN_NHAN_SAI_SOT=N'{0}',THOI_GIAN_TRUYEN_NHAN_SAI_SOT ='{1}',SO_THONG_BAO_TRUYEN_NHAN_SAI_SOT='{2}',NGAY_THONG_BAO_TRUYEN_NHAN_SAI_SOT='{3}' where DHOADONID in ({4})", ChuanHoaChuoiSQL(sThongBao1), dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), ChuanHoaChuoiSQL(sSoThongBaoSS), ChuanHoaChuoiSQL(sNgayThongSS), dtDHD.Rows[0]["DHOADONID"].ToString());
                                                     SqlHelper.ExecuteNonQuery(tran, CommandType.Text, sSQL1);
                                                 }
                                             }
@@ -3129,7 +3135,7 @@ namespace TruyenNhanTVAN
                 {
                     byte[] bThongDiep = clsLZ4.GiaiNenDuLieu(rMsgReceive.TDiep);
                     objNoiDung = DocDanhSachThongDiepTraVe(Encoding.UTF8.GetString(bThongDiep), ref error);
-                    return 1;
+                    return objNoiDung != null ? 1 : -1;
                 }
                 else
                 {
