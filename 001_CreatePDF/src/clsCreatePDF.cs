@@ -420,7 +420,7 @@ namespace CreatePDF
             {
                 SignLog.ErrorLog.WriteToErrorLog(fileLog, ex.Message, ex.StackTrace, "Loi tao file PDF FilePDF");
                 TVANClientXmlDBUtility.ErrorBox(ex, "Lỗi tạo file pdf (FilePDF)");
-                string err = ex.ToString() + Environment.NewLine + ex.StackTrace; ;
+                string err = ex.ToString() + Environment.NewLine + ex.StackTrace;
                 sPathSave = "";
                 return err;
             }
