@@ -1394,10 +1394,9 @@ namespace CreatePDF
                         
                         iTextSharp.text.Image img = pdf417.GetImage();
                         img.ScaleAbsolute(imgW, 50);
-                        iTextSharp.text.Image img2 = img;
-                        img2.SetAbsolutePosition(w - 20 - narrowStart, h - 4 - img2.ScaledHeight);
-                        over.AddImage(img2);
-                        narrowStart = narrowStart - img2.ScaledWidth - space;
+                        img.SetAbsolutePosition(w - 20 - narrowStart, h - 4 - img.ScaledHeight);
+                        over.AddImage(img);
+                        narrowStart = narrowStart - img.ScaledWidth - space;
                     }
                     over.ClosePath();
                 }
