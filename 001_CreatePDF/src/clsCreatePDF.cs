@@ -897,8 +897,7 @@ namespace CreatePDF
         {
             XmlDocument xmlDB = new XmlDocument();
             xmlDB.Load(pathFile);
-            XmlNode line = xmlDB.SelectSingleNode("/Envelope/Database").SelectSingleNode("/Envelope/Database/Years/File[id ='" + sId + "']");
-            return line;
+            return xmlDB.SelectSingleNode("/Envelope/Database").SelectSingleNode("/Envelope/Database/Years/File[id ='" + sId + "']");
         }
         public XmlDocument loadXML(string sXmlPath)
         {
@@ -911,18 +910,15 @@ namespace CreatePDF
         }
         public XmlNodeList getNodeList(XmlDocument oXml, string sNodePath)
         {
-            XmlNodeList xnlNode = oXml.SelectNodes(sNodePath);
-            return xnlNode;
+            return oXml.SelectNodes(sNodePath);
         }
         public XmlNode getNode(XmlDocument oXml, string sNodePath)
         {
-            XmlNode xnlNode = oXml.SelectSingleNode(sNodePath);
-            return xnlNode;
+            return oXml.SelectSingleNode(sNodePath);
         }
         public XmlNode getNode(XmlNode sNode, string sNodePath)
         {
-            XmlNode xnlNode = sNode.SelectSingleNode(sNodePath);
-            return xnlNode;
+            return sNode.SelectSingleNode(sNodePath);
         }
         public string getContentFileHTML(string sFilePath)
         {
@@ -1054,14 +1050,12 @@ namespace CreatePDF
 
         public string PathFolderPDF(string sMaSoThue, string sNam)
         {
-            string strTemp = StartupPath + 
+            return StartupPath + 
                 (KhaiThu ? @"\DataDemo\" : @"\Data\") + sMaSoThue + @"\FilePDF\" + sNam;
-            return strTemp;
         }
         public void createFolder(string sPath)
         {
-            bool e = Directory.Exists(sPath);
-            if (!e)
+            if (!Directory.Exists(sPath))
             {
                 Directory.CreateDirectory(sPath);
             }
@@ -1111,8 +1105,7 @@ namespace CreatePDF
             {
                 if (s[s.Length - 1].Certificate.Length > 0)
                 {
-                    string _MST = s[s.Length - 1].Certificate[s[s.Length - 1].Certificate.Length - 1].DN_MST;
-                    return _MST;
+                    return s[s.Length - 1].Certificate[s[s.Length - 1].Certificate.Length - 1].DN_MST;
                 }
             }
             return "";
