@@ -1235,7 +1235,7 @@ namespace CreatePDF
         }
         public static bool CreateBarcode(string barCode, string header, int maxBarcodeLength, int soTrang, ref List<PDFBarCodeValue> barCodeValue)
         {
-            int nuomBarcode = 0;
+            int soBarcode = 0;
             int[] soTrangBarcode = new int[soTrang];
             for (int i = 0; i < soTrang; i++)
             {
@@ -1243,41 +1243,41 @@ namespace CreatePDF
             }
             int headerLen = header.Length;
             int barcodeLen = barCode.Length;
-            nuomBarcode = barcodeLen / (maxBarcodeLength - headerLen);
-            if (nuomBarcode * (maxBarcodeLength - headerLen) < barcodeLen)
+            soBarcode = barcodeLen / (maxBarcodeLength - headerLen);
+            if (soBarcode * (maxBarcodeLength - headerLen) < barcodeLen)
             {
-                nuomBarcode++;
+                soBarcode++;
             }
-            if (nuomBarcode < soTrang)
+            if (soBarcode < soTrang)
             {
                 maxBarcodeLength = (barcodeLen + soTrang - 1) / soTrang + headerLen;
-                nuomBarcode = soTrang;
+                soBarcode = soTrang;
             }
             else
             {
-                int mpfpp1 = nuomBarcode / soTrang;
-                int mpfpp2 = nuomBarcode - mpfpp1 * soTrang;
+                int soBarcodeMoiTrang = soBarcode / soTrang;
+                int soBarcodeDu = soBarcode - soBarcodeMoiTrang * soTrang;
                 for (int i = 0; i < soTrang; i++)
                 {
-                    soTrangBarcode[i] = mpfpp1;
+                    soTrangBarcode[i] = soBarcodeMoiTrang;
                 }
 
-                for (int i = 0; i < mpfpp2; i++)
+                for (int i = 0; i < soBarcodeDu; i++)
                 {
                     soTrangBarcode[i] = soTrangBarcode[i] + 1;
                 }
 
             }
-            int tempValue = barCodeValue.Count;
+            int soTrangDaCo = barCodeValue.Count;
             int n = 0;//so thu tu barcode
-            for (int i = tempValue + 1; i <= soTrang + tempValue; i++)
+            for (int i = soTrangDaCo + 1; i <= soTrang + soTrangDaCo; i++)
             {
                 PDFBarCodeValue iTransferBarCodeValue;
                 iTransferBarCodeValue.Page = i;
                 iTransferBarCodeValue.Value = new List<BarCodeImage>();
 
                 string strBarCode = "";
-                for (int j = 0; j < soTrangBarcode[i - 1 - tempValue]; j++)
+                for (int j = 0; j < soTrangBarcode[i - 1 - soTrangDaCo]; j++)
                 {
 
                     strBarCode = "";
