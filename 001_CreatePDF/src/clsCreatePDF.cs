@@ -1474,11 +1474,11 @@ namespace CreatePDF
 
         }
 
-        public static void AddNewPageWithText(string fontPath, string destinationFile, string sourceFiles, string text)
+        public static void AddNewPageWithText(string fontPath, string destinationFile, string sourceFile, string text)
         {
             try
             {
-                PdfReader reader = new PdfReader(sourceFiles);
+                PdfReader reader = new PdfReader(sourceFile);
 
                 int n = reader.NumberOfPages;
 
