@@ -420,7 +420,7 @@ namespace CreatePDF
             {
                 SignLog.ErrorLog.WriteToErrorLog(fileLog, ex.Message, ex.StackTrace, "Loi tao file PDF FilePDF");
                 TVANClientXmlDBUtility.ErrorBox(ex, "Lỗi tạo file pdf (FilePDF)");
-                string err = ex.ToString() + Environment.NewLine + ex.StackTrace; ;
+                string err = ex.ToString() + Environment.NewLine + ex.StackTrace;
                 sPathSave = "";
                 return err;
             }
@@ -897,8 +897,7 @@ namespace CreatePDF
         {
             XmlDocument xmlDB = new XmlDocument();
             xmlDB.Load(pathFile);
-            XmlNode line = xmlDB.SelectSingleNode("/Envelope/Database").SelectSingleNode("/Envelope/Database/Years/File[id ='" + sId + "']");
-            return line;
+            return xmlDB.SelectSingleNode("/Envelope/Database").SelectSingleNode("/Envelope/Database/Years/File[id ='" + sId + "']");
         }
         public XmlDocument loadXML(string sXmlPath)
         {
@@ -911,18 +910,15 @@ namespace CreatePDF
         }
         public XmlNodeList getNodeList(XmlDocument oXml, string sNodePath)
         {
-            XmlNodeList xnlNode = oXml.SelectNodes(sNodePath);
-            return xnlNode;
+            return oXml.SelectNodes(sNodePath);
         }
         public XmlNode getNode(XmlDocument oXml, string sNodePath)
         {
-            XmlNode xnlNode = oXml.SelectSingleNode(sNodePath);
-            return xnlNode;
+            return oXml.SelectSingleNode(sNodePath);
         }
         public XmlNode getNode(XmlNode sNode, string sNodePath)
         {
-            XmlNode xnlNode = sNode.SelectSingleNode(sNodePath);
-            return xnlNode;
+            return sNode.SelectSingleNode(sNodePath);
         }
         public string getContentFileHTML(string sFilePath)
         {
@@ -1054,14 +1050,12 @@ namespace CreatePDF
 
         public string PathFolderPDF(string sMaSoThue, string sNam)
         {
-            string strTemp = StartupPath + 
+            return StartupPath + 
                 (KhaiThu ? @"\DataDemo\" : @"\Data\") + sMaSoThue + @"\FilePDF\" + sNam;
-            return strTemp;
         }
         public void createFolder(string sPath)
         {
-            bool e = Directory.Exists(sPath);
-            if (!e)
+            if (!Directory.Exists(sPath))
             {
                 Directory.CreateDirectory(sPath);
             }
@@ -1111,8 +1105,7 @@ namespace CreatePDF
             {
                 if (s[s.Length - 1].Certificate.Length > 0)
                 {
-                    string _MST = s[s.Length - 1].Certificate[s[s.Length - 1].Certificate.Length - 1].DN_MST;
-                    return _MST;
+                    return s[s.Length - 1].Certificate[s[s.Length - 1].Certificate.Length - 1].DN_MST;
                 }
             }
             return "";
@@ -1242,7 +1235,7 @@ namespace CreatePDF
         }
         public static bool CreateBarcode(string barCode, string header, int maxBarcodeLength, int soTrang, ref List<PDFBarCodeValue> barCodeValue)
         {
-            int nuomBarcode = 0;
+            int soBarcode = 0;
             int[] soTrangBarcode = new int[soTrang];
             for (int i = 0; i < soTrang; i++)
             {
@@ -1250,41 +1243,41 @@ namespace CreatePDF
             }
             int headerLen = header.Length;
             int barcodeLen = barCode.Length;
-            nuomBarcode = barcodeLen / (maxBarcodeLength - headerLen);
-            if (nuomBarcode * (maxBarcodeLength - headerLen) < barcodeLen)
+            soBarcode = barcodeLen / (maxBarcodeLength - headerLen);
+            if (soBarcode * (maxBarcodeLength - headerLen) < barcodeLen)
             {
-                nuomBarcode++;
+                soBarcode++;
             }
-            if (nuomBarcode < soTrang)
+            if (soBarcode < soTrang)
             {
                 maxBarcodeLength = (barcodeLen + soTrang - 1) / soTrang + headerLen;
-                nuomBarcode = soTrang;
+                soBarcode = soTrang;
             }
             else
             {
-                int mpfpp1 = nuomBarcode / soTrang;
-                int mpfpp2 = nuomBarcode - mpfpp1 * soTrang;
+                int soBarcodeMoiTrang = soBarcode / soTrang;
+                int soBarcodeDu = soBarcode - soBarcodeMoiTrang * soTrang;
                 for (int i = 0; i < soTrang; i++)
                 {
-                    soTrangBarcode[i] = mpfpp1;
+                    soTrangBarcode[i] = soBarcodeMoiTrang;
                 }
 
-                for (int i = 0; i < mpfpp2; i++)
+                for (int i = 0; i < soBarcodeDu; i++)
                 {
                     soTrangBarcode[i] = soTrangBarcode[i] + 1;
                 }
 
             }
-            int tempValue = barCodeValue.Count;
+            int soTrangDaCo = barCodeValue.Count;
             int n = 0;//so thu tu barcode
-            for (int i = tempValue + 1; i <= soTrang + tempValue; i++)
+            for (int i = soTrangDaCo + 1; i <= soTrang + soTrangDaCo; i++)
             {
                 PDFBarCodeValue iTransferBarCodeValue;
                 iTransferBarCodeValue.Page = i;
                 iTransferBarCodeValue.Value = new List<BarCodeImage>();
 
                 string strBarCode = "";
-                for (int j = 0; j < soTrangBarcode[i - 1 - tempValue]; j++)
+                for (int j = 0; j < soTrangBarcode[i - 1 - soTrangDaCo]; j++)
                 {
 
                     strBarCode = "";
@@ -1394,10 +1387,9 @@ namespace CreatePDF
                         
                         iTextSharp.text.Image img = pdf417.GetImage();
                         img.ScaleAbsolute(imgW, 50);
-                        iTextSharp.text.Image img2 = img;
-                        img2.SetAbsolutePosition(w - 20 - narrowStart, h - 4 - img2.ScaledHeight);
-                        over.AddImage(img2);
-                        narrowStart = narrowStart - img2.ScaledWidth - space;
+                        img.SetAbsolutePosition(w - 20 - narrowStart, h - 4 - img.ScaledHeight);
+                        over.AddImage(img);
+                        narrowStart = narrowStart - img.ScaledWidth - space;
                     }
                     over.ClosePath();
                 }
@@ -1482,11 +1474,11 @@ namespace CreatePDF
 
         }
 
-        public static void AddNewPageWithText(string fontPath, string destinationFile, string sourceFiles, string text)
+        public static void AddNewPageWithText(string fontPath, string destinationFile, string sourceFile, string text)
         {
             try
             {
-                PdfReader reader = new PdfReader(sourceFiles);
+                PdfReader reader = new PdfReader(sourceFile);
 
                 int n = reader.NumberOfPages;
 
