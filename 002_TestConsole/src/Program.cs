@@ -9,8 +9,8 @@ namespace TestConsole
 
             // Settings must load before signing, which runs on them.
             EINVOICENET.SERVICE.SIGNING.Common.LoadApp();
-            clsKySo obj = new clsKySo();
-            obj.KySo();
+            clsKySo objKySo = new clsKySo();
+            objKySo.KySo();
         }
     }
 }
