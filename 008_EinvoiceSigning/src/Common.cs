@@ -59,11 +59,11 @@ namespace EINVOICENET.SERVICE.SIGNING
         {
             try
             {
-                string sCauHinh = System.Configuration.ConfigurationManager.AppSettings["Customize_" + mst];
+                string sCauHinh = ConfigurationManager.AppSettings["Customize_" + mst];
                 if (string.IsNullOrEmpty(sCauHinh))
                     return null;
                 string[] sPhan = sCauHinh.Split(';');
-                System.Reflection.Assembly asm = System.Reflection.Assembly.LoadFrom(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, sPhan[0].Trim()));
+                System.Reflection.Assembly asm = System.Reflection.Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, sPhan[0].Trim()));
                 return (ICustomize)Activator.CreateInstance(asm.GetType(sPhan[1].Trim(), true));
             }
             catch (Exception ex) { error = ex.Message + "_GetInstanceObject"; }
