@@ -12,10 +12,10 @@ namespace TVAN.Common
 
         public static void Message(Page page, string message, string Title)
         {
-            string ssss = "alert('" + HttpUtility.JavaScriptStringEncode(message) + "', '" + HttpUtility.JavaScriptStringEncode(Title) + "');";
+            string script = "alert('" + HttpUtility.JavaScriptStringEncode(message) + "', '" + HttpUtility.JavaScriptStringEncode(Title) + "');";
             // The fixed key means that only the first message registered for a page type during a
             // request is shown; later calls are ignored.
-            ScriptManager.RegisterClientScriptBlock(page, page.GetType(), "validationAlert", ssss, true);
+            ScriptManager.RegisterClientScriptBlock(page, page.GetType(), "validationAlert", script, true);
         }
     }
 }
