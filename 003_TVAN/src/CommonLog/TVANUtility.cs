@@ -100,7 +100,7 @@ namespace CommonLog
             template.SelectSingleNode("Declaration/reference").InnerText = toRef;
             template.SelectSingleNode("Declaration/function").InnerText = functionin;
 
-            template.SelectSingleNode("Declaration/issue").InnerText = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss"); ;
+            template.SelectSingleNode("Declaration/issue").InnerText = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss");
             template.SelectSingleNode("Declaration/AdditionalInformation/content").InnerText = content;
 
             return template.InnerXml;
@@ -253,7 +253,7 @@ namespace CommonLog
                     objPdf.htmlFile = htmlFile;
                     objPdf.maGD = toRef.ToUpper();
                     objPdf.maLoaiGD = function;
-                    objPdf.ngayTN = DateTime.Now.ToString("dd/MM/yyyy"); ;
+                    objPdf.ngayTN = DateTime.Now.ToString("dd/MM/yyyy");
                     objPdf.noiDungGD = "";
                     switch (function)
                     {
@@ -361,7 +361,7 @@ namespace CommonLog
                 objPdf.htmlFile = htmlFile;
                 objPdf.maGD = toRef.ToUpper();
                 objPdf.maLoaiGD = function;
-                objPdf.ngayTN = DateTime.Now.ToString("dd/MM/yyyy"); ;
+                objPdf.ngayTN = DateTime.Now.ToString("dd/MM/yyyy");
                 objPdf.noiDungGD = "";
                 switch (function)
                 {
