@@ -654,14 +654,14 @@ namespace CommonLog
         public static bool TrustCertVerify2_Sign(string FileCer)
         {
             string FilePath = null;
-            bool testHelper = false;
+            bool Xacnhan = false;
 
             //<Mỗi lần update sửa đường dân Đính kèm>
             FilePath = CertsFolder + @"vnptca.cer"; //Chữ ký số thuộc Root CA 
 
-            testHelper = VNPT_CA.CryptokiLib.ServerSide.VerifyTrustCertificate(FileCer, FilePath);
+            Xacnhan = VNPT_CA.CryptokiLib.ServerSide.VerifyTrustCertificate(FileCer, FilePath);
 
-            return testHelper;
+            return Xacnhan;
         }
 
         public static bool Verify_Sign(string strSign, string Msg, string MsgFrom)
@@ -669,7 +669,7 @@ namespace CommonLog
             string strMsg = null;
             byte[] objText = null;
             byte[] objSige = null;
-            bool testHelper = false;
+            bool Xacnhan = false;
             int tmpi_KQ = 1;
 
             //<Mỗi lần update sửa đường dân Đính kèm>
@@ -682,14 +682,14 @@ namespace CommonLog
             //KÝ SỐ THUẾ vs CERT 
             if (System.IO.File.Exists(FilePath))
             {
-                testHelper = VNPT_CA.CryptokiLib.ServerSide.Verify(objText, objSige, FilePath);
+                Xacnhan = VNPT_CA.CryptokiLib.ServerSide.Verify(objText, objSige, FilePath);
             }
             else
             {
-                testHelper = false;
+                Xacnhan = false;
             }
 
-            return testHelper;
+            return Xacnhan;
         }
         #endregion
 
