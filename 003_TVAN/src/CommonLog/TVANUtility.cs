@@ -670,7 +670,6 @@ namespace CommonLog
             byte[] objText = null;
             byte[] objSige = null;
             bool Xacnhan = false;
-            int tmpi_KQ = 1;
 
             //<Mỗi lần update sửa đường dân Đính kèm>
             strMsg = Msg;
