@@ -496,29 +496,17 @@ namespace CommonLog
 
         public static string DaNhanDuocMSG(string reference)
         {
-            string gContent = null;
-
-            gContent = "TVAN-Bình An thông báo: Đang xử lý";
-
-            return gContent;
+            return "TVAN-Bình An thông báo: Đang xử lý";
         }
 
         public static string DaXuLyMSG(string reference)
         {
-            string gContent = null;
-
-            gContent = "TVAN đã xử lý xong. Message hợp lệ.";
-
-            return gContent;
+            return "TVAN đã xử lý xong. Message hợp lệ.";
         }
 
         public static string ChuaCoPhanHoi(string reference)
         {
-            string gContent = null;
-
-            gContent = "Chưa có phản hồi.";
-
-            return gContent;
+            return "Chưa có phản hồi.";
         }
 
         public static string ResponseInvalidMST(string strX)
@@ -549,11 +537,7 @@ namespace CommonLog
 
         public static string LoiSaiFunction(string reference, string MessageFunction)
         {
-            string gContent = null;
-
-            gContent = "Không có function này:" + MessageFunction;
-
-            return gContent;
+            return "Không có function này:" + MessageFunction;
         }
 
         public static bool TrustCertVerify_Sign(string FileCer)
@@ -609,11 +593,7 @@ namespace CommonLog
 
         public static string EncodeByte(byte[] bt)
         {
-            string enc = null;
-
-            enc = Convert.ToBase64String(bt);
-
-            return enc;
+            return Convert.ToBase64String(bt);
         }
 
         public static byte[] GetBase64(string s)
