@@ -695,16 +695,14 @@ namespace CommonLog
         public static string SinhNgauNhien(string chuoiGiaTri, int maxSize)
         {
             char[] chars = new char[62];
-            string a;
-            a = chuoiGiaTri;
-            chars = a.ToCharArray();
+            chars = chuoiGiaTri.ToCharArray();
             System.Security.Cryptography.RNGCryptoServiceProvider crypto = new System.Security.Cryptography.RNGCryptoServiceProvider();
             byte[] data = new byte[maxSize];
             crypto.GetNonZeroBytes(data);
             System.Text.StringBuilder result = new System.Text.StringBuilder(maxSize);
             foreach (byte b in data)
             {
-                result.Append(chars[b % (a.Length)]);
+                result.Append(chars[b % (chuoiGiaTri.Length)]);
             }
             return result.ToString().ToUpper();
         }
