@@ -12,18 +12,18 @@ namespace TVAN.Common
             try
             {
                 string res = "";
-                double a = Convert.ToDouble(value);
+                double number = Convert.ToDouble(value);
                 if (!string.IsNullOrEmpty(value))
                 {
-                    res = string.Format("{0:#,0}", a);//EG = 1,005
+                    res = string.Format("{0:#,0}", number);//EG = 1,005
                     
-                    int tmp = res.LastIndexOf('.');
+                    int lastDot = res.LastIndexOf('.');
                     //Thay thế dấu , thành .
                     res = res.Replace(',', '.');
-                    if (tmp > 0)
+                    if (lastDot > 0)
                     {
-                        res = res.Insert(tmp, ".");
-                        res = res.Remove(tmp + 1,1);
+                        res = res.Insert(lastDot, ".");
+                        res = res.Remove(lastDot + 1,1);
                     }
                     return res;
                 }
