@@ -42,11 +42,11 @@ namespace ESignLibrary
         }
 
         // Fills the receipt template, renders it to PDF and signs the PDF with the certificate in the .pfx.
-        public static byte[] CreateTVAN_TO_DN_PDF(TVAN_To_DN_Pdf obj, string pfxPath, string pfxPass)
+        public static byte[] CreateTVAN_TO_DN_PDF(TVAN_To_DN_Pdf receipt, string pfxPath, string pfxPass)
         {
-            string html = File.ReadAllText(obj.htmlFile);
-            foreach (FieldInfo f in obj.GetType().GetFields())
-                html = html.Replace("{" + f.Name + "}", HttpUtility.HtmlEncode((string)f.GetValue(obj) ?? ""));
+            string html = File.ReadAllText(receipt.htmlFile);
+            foreach (FieldInfo f in receipt.GetType().GetFields())
+                html = html.Replace("{" + f.Name + "}", HttpUtility.HtmlEncode((string)f.GetValue(receipt) ?? ""));
             return Sign(Render(html), pfxPath, pfxPass);
         }
 
