@@ -100,7 +100,7 @@ namespace CommonLog
             template.SelectSingleNode("Declaration/reference").InnerText = toRef;
             template.SelectSingleNode("Declaration/function").InnerText = functionin;
 
-            template.SelectSingleNode("Declaration/issue").InnerText = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss"); ;
+            template.SelectSingleNode("Declaration/issue").InnerText = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss");
             template.SelectSingleNode("Declaration/AdditionalInformation/content").InnerText = content;
 
             return template.InnerXml;
@@ -253,7 +253,7 @@ namespace CommonLog
                     objPdf.htmlFile = htmlFile;
                     objPdf.maGD = toRef.ToUpper();
                     objPdf.maLoaiGD = function;
-                    objPdf.ngayTN = DateTime.Now.ToString("dd/MM/yyyy"); ;
+                    objPdf.ngayTN = DateTime.Now.ToString("dd/MM/yyyy");
                     objPdf.noiDungGD = "";
                     switch (function)
                     {
@@ -361,7 +361,7 @@ namespace CommonLog
                 objPdf.htmlFile = htmlFile;
                 objPdf.maGD = toRef.ToUpper();
                 objPdf.maLoaiGD = function;
-                objPdf.ngayTN = DateTime.Now.ToString("dd/MM/yyyy"); ;
+                objPdf.ngayTN = DateTime.Now.ToString("dd/MM/yyyy");
                 objPdf.noiDungGD = "";
                 switch (function)
                 {
@@ -496,29 +496,17 @@ namespace CommonLog
 
         public static string DaNhanDuocMSG(string reference)
         {
-            string gContent = null;
-
-            gContent = "TVAN-Bình An thông báo: Đang xử lý";
-
-            return gContent;
+            return "TVAN-Bình An thông báo: Đang xử lý";
         }
 
         public static string DaXuLyMSG(string reference)
         {
-            string gContent = null;
-
-            gContent = "TVAN đã xử lý xong. Message hợp lệ.";
-
-            return gContent;
+            return "TVAN đã xử lý xong. Message hợp lệ.";
         }
 
         public static string ChuaCoPhanHoi(string reference)
         {
-            string gContent = null;
-
-            gContent = "Chưa có phản hồi.";
-
-            return gContent;
+            return "Chưa có phản hồi.";
         }
 
         public static string ResponseInvalidMST(string strX)
@@ -549,11 +537,7 @@ namespace CommonLog
 
         public static string LoiSaiFunction(string reference, string MessageFunction)
         {
-            string gContent = null;
-
-            gContent = "Không có function này:" + MessageFunction;
-
-            return gContent;
+            return "Không có function này:" + MessageFunction;
         }
 
         public static bool TrustCertVerify_Sign(string FileCer)
@@ -609,11 +593,7 @@ namespace CommonLog
 
         public static string EncodeByte(byte[] bt)
         {
-            string enc = null;
-
-            enc = Convert.ToBase64String(bt);
-
-            return enc;
+            return Convert.ToBase64String(bt);
         }
 
         public static byte[] GetBase64(string s)
@@ -654,14 +634,14 @@ namespace CommonLog
         public static bool TrustCertVerify2_Sign(string FileCer)
         {
             string FilePath = null;
-            bool testHelper = false;
+            bool Xacnhan = false;
 
             //<Mỗi lần update sửa đường dân Đính kèm>
             FilePath = CertsFolder + @"vnptca.cer"; //Chữ ký số thuộc Root CA 
 
-            testHelper = VNPT_CA.CryptokiLib.ServerSide.VerifyTrustCertificate(FileCer, FilePath);
+            Xacnhan = VNPT_CA.CryptokiLib.ServerSide.VerifyTrustCertificate(FileCer, FilePath);
 
-            return testHelper;
+            return Xacnhan;
         }
 
         public static bool Verify_Sign(string strSign, string Msg, string MsgFrom)
@@ -669,8 +649,7 @@ namespace CommonLog
             string strMsg = null;
             byte[] objText = null;
             byte[] objSige = null;
-            bool testHelper = false;
-            int tmpi_KQ = 1;
+            bool Xacnhan = false;
 
             //<Mỗi lần update sửa đường dân Đính kèm>
             strMsg = Msg;
@@ -682,14 +661,14 @@ namespace CommonLog
             //KÝ SỐ THUẾ vs CERT 
             if (System.IO.File.Exists(FilePath))
             {
-                testHelper = VNPT_CA.CryptokiLib.ServerSide.Verify(objText, objSige, FilePath);
+                Xacnhan = VNPT_CA.CryptokiLib.ServerSide.Verify(objText, objSige, FilePath);
             }
             else
             {
-                testHelper = false;
+                Xacnhan = false;
             }
 
-            return testHelper;
+            return Xacnhan;
         }
         #endregion
 
@@ -716,16 +695,14 @@ namespace CommonLog
         public static string SinhNgauNhien(string chuoiGiaTri, int maxSize)
         {
             char[] chars = new char[62];
-            string a;
-            a = chuoiGiaTri;
-            chars = a.ToCharArray();
+            chars = chuoiGiaTri.ToCharArray();
             System.Security.Cryptography.RNGCryptoServiceProvider crypto = new System.Security.Cryptography.RNGCryptoServiceProvider();
             byte[] data = new byte[maxSize];
             crypto.GetNonZeroBytes(data);
             System.Text.StringBuilder result = new System.Text.StringBuilder(maxSize);
             foreach (byte b in data)
             {
-                result.Append(chars[b % (a.Length)]);
+                result.Append(chars[b % (chuoiGiaTri.Length)]);
             }
             return result.ToString().ToUpper();
         }
