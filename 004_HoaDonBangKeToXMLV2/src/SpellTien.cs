@@ -36,7 +36,7 @@ namespace HoaDonBangKeToXML_V2
             }
             else
             {
-                bool m = false;
+                bool daCoNhomDau = false;
                 string n = sMa.ToUpper();
                 if (n != "VND")
                 {
@@ -81,9 +81,9 @@ namespace HoaDonBangKeToXML_V2
                 bool first = true;
                 if (ab != "000")
                 {
-                    if (!m)
+                    if (!daCoNhomDau)
                     {
-                        m = true;
+                        daCoNhomDau = true;
                         first = false;
                     }
                 }
@@ -93,9 +93,9 @@ namespace HoaDonBangKeToXML_V2
                 first = true;
                 if (ab != "000")
                 {
-                    if (!m)
+                    if (!daCoNhomDau)
                     {
-                        m = true;
+                        daCoNhomDau = true;
                         first = false;
                     }
                 }
@@ -107,9 +107,9 @@ namespace HoaDonBangKeToXML_V2
                 first = true;
                 if (ab != "000")
                 {
-                    if (!m)
+                    if (!daCoNhomDau)
                     {
-                        m = true;
+                        daCoNhomDau = true;
                         first = false;
                     }
                 }
@@ -119,9 +119,9 @@ namespace HoaDonBangKeToXML_V2
                 first = true;
                 if (ab != "000")
                 {
-                    if (!m)
+                    if (!daCoNhomDau)
                     {
-                        m = true;
+                        daCoNhomDau = true;
                         first = false;
                     }
                 }
@@ -131,7 +131,7 @@ namespace HoaDonBangKeToXML_V2
                 first = true;
                 if (ab != "000")
                 {
-                    if (!m)
+                    if (!daCoNhomDau)
                         first = false;
                 }
                 string str1 = SubSpellVN(Tiennguyen.Substring(0, 3), "", glbDocZeroVND, glbDocSo4VND, first);
