@@ -37,8 +37,8 @@ namespace HoaDonBangKeToXML_V2
             else
             {
                 bool daCoNhomDau = false;
-                string n = sMa.ToUpper();
-                if (n != "VND")
+                string sMaUpper = sMa.ToUpper();
+                if (sMaUpper != "VND")
                 {
                     // Foreign amounts are rounded to glbLamTronDocTien decimals before the sign
                     // test, so the spoken cents match the rounded value; one that rounds to zero
@@ -48,7 +48,7 @@ namespace HoaDonBangKeToXML_V2
                         return "Không " + sTen;
                 }
 
-                if (n == "VND")
+                if (sMaUpper == "VND")
                 {
                     // When glbIsSoLeVAT is nonzero the fraction is kept, but only foreign
                     // currencies speak a fraction, so 1500.7 VND still reads one thousand five
@@ -137,7 +137,7 @@ namespace HoaDonBangKeToXML_V2
                 string str1 = SubSpellVN(Tiennguyen.Substring(0, 3), "", glbDocZeroVND, glbDocSo4VND, first);
                 str = str + str1;
                 string donviNguyen;
-                if (n == "VND")
+                if (sMaUpper == "VND")
                     donviNguyen = "đồng";
                 else
                     donviNguyen = sTen;
@@ -145,7 +145,7 @@ namespace HoaDonBangKeToXML_V2
                 // Every foreign currency uses "cents" for the fraction unless glbDocNgoaiTePhanLe
                 // is set.
                 string donviLe;
-                if (n == "USD")
+                if (sMaUpper == "USD")
                 {
                     donviLe = "cents";
                     if (!string.IsNullOrEmpty(glbDocNgoaiTePhanLe))
@@ -162,7 +162,7 @@ namespace HoaDonBangKeToXML_V2
                 // "Năm mươi cents" with no currency name.
                 if (str != "")
                     str = str + " " + donviNguyen;
-                if (n != "VND")
+                if (sMaUpper != "VND")
                 {
                     Tiennguyen = Tiennguyen.Substring(4, Tiennguyen.Length - 4);
                     // The leading "0" makes the decimals a three-digit group whose last digit is
