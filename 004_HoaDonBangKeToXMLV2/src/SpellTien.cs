@@ -74,12 +74,12 @@ namespace HoaDonBangKeToXML_V2
                 // below skips one group and its separator, whatever the culture's decimal
                 // character; the fixed offsets hold only below 10^15.
                 string Tiennguyen = string.Format("{0:000^000^000^000^000.000}", Number);
-                string ab = Tiennguyen.Substring(0, 3);
+                string nhomSo = Tiennguyen.Substring(0, 3);
                 // Only the leading non-zero group gets first=false, so its zero hundreds stay
                 // silent while later groups read "không trăm": 1005000 reads "một triệu không trăm
                 // linh năm nghìn".
                 bool first = true;
-                if (ab != "000")
+                if (nhomSo != "000")
                 {
                     if (!daCoNhomDau)
                     {
@@ -87,11 +87,11 @@ namespace HoaDonBangKeToXML_V2
                         first = false;
                     }
                 }
-                string str = SubSpellVN(ab, "nghìn ", glbDocZeroVND, glbDocSo4VND, first);
+                string str = SubSpellVN(nhomSo, "nghìn ", glbDocZeroVND, glbDocSo4VND, first);
                 Tiennguyen = Tiennguyen.Substring(4, Tiennguyen.Length - 4);
-                ab = Tiennguyen.Substring(0, 3);
+                nhomSo = Tiennguyen.Substring(0, 3);
                 first = true;
-                if (ab != "000")
+                if (nhomSo != "000")
                 {
                     if (!daCoNhomDau)
                     {
@@ -100,12 +100,12 @@ namespace HoaDonBangKeToXML_V2
                     }
                 }
                 str = str + SubSpellVN(Tiennguyen.Substring(0, 3), "tỷ ", glbDocZeroVND, glbDocSo4VND, first);
-                if (str != "" && ab == "000")
+                if (str != "" && nhomSo == "000")
                     str = str + "tỷ ";
                 Tiennguyen = Tiennguyen.Substring(4, Tiennguyen.Length - 4);
-                ab = Tiennguyen.Substring(0, 3);
+                nhomSo = Tiennguyen.Substring(0, 3);
                 first = true;
-                if (ab != "000")
+                if (nhomSo != "000")
                 {
                     if (!daCoNhomDau)
                     {
@@ -115,9 +115,9 @@ namespace HoaDonBangKeToXML_V2
                 }
                 str = str + SubSpellVN(Tiennguyen.Substring(0, 3), "triệu ", glbDocZeroVND, glbDocSo4VND, first);
                 Tiennguyen = Tiennguyen.Substring(4, Tiennguyen.Length - 4);
-                ab = Tiennguyen.Substring(0, 3);
+                nhomSo = Tiennguyen.Substring(0, 3);
                 first = true;
-                if (ab != "000")
+                if (nhomSo != "000")
                 {
                     if (!daCoNhomDau)
                     {
@@ -127,9 +127,9 @@ namespace HoaDonBangKeToXML_V2
                 }
                 str = str + SubSpellVN(Tiennguyen.Substring(0, 3), "nghìn ", glbDocZeroVND, glbDocSo4VND, first);
                 Tiennguyen = Tiennguyen.Substring(4, Tiennguyen.Length - 4);
-                ab = Tiennguyen.Substring(0, 3);
+                nhomSo = Tiennguyen.Substring(0, 3);
                 first = true;
-                if (ab != "000")
+                if (nhomSo != "000")
                 {
                     if (!daCoNhomDau)
                         first = false;
