@@ -299,24 +299,24 @@ namespace HoaDonBangKeToXML_V2
                     break;
                 case "4":
 
-                    string bb = "";
+                    string docSo4 = "";
 
                     // A non-blank glbDocSo4VND replaces the word for a units 4 everywhere;
                     // otherwise "bốn" is used when the group is just 4 or after "mười", and "tư"
                     // in all other cases.
                     if (!Common.CheckNullString(glbDocSo4VND).Trim().Equals(""))
-                        bb = glbDocSo4VND.Trim();
+                        docSo4 = glbDocSo4VND.Trim();
                     else
                     {
                         if ((vStr.Substring(0, 1) == "0" && vStr.Substring(1, 1) == "0") || (vStr.Substring(1, 1) == "1"))
-                            bb = "bốn";
+                            docSo4 = "bốn";
                         else
-                            bb = "tư";
+                            docSo4 = "tư";
                     }
 
-                    bb = bb.Trim();
+                    docSo4 = docSo4.Trim();
 
-                    s = s + string.Format("{0} ", bb);
+                    s = s + string.Format("{0} ", docSo4);
                     break;
                 case "5":
                     // Units 5 becomes "lăm" after any non-zero tens.
