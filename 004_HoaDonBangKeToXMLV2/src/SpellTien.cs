@@ -191,9 +191,7 @@ namespace HoaDonBangKeToXML_V2
         /// </summary>
         private string SubSpellVN(string vStr, string donvi, string glbDocZeroVND, string glbDocSo4VND, bool isDocSoKhong = false)
         {
-            string functionReturnValue = null;
             string s = "";
-            functionReturnValue = "";
             //--------
             string strTemp = vStr.Substring(0, 1);
             switch (strTemp)
@@ -341,8 +339,7 @@ namespace HoaDonBangKeToXML_V2
 
             s = s + ((s == "") ? "" : donvi);
 
-            functionReturnValue = s;
-            return functionReturnValue;
+            return s;
         }
 
     }
