@@ -36,9 +36,9 @@ namespace HoaDonBangKeToXML_V2
             }
             else
             {
-                bool m = false;
-                string n = sMa.ToUpper();
-                if (n != "VND")
+                bool daCoNhomDau = false;
+                string sMaUpper = sMa.ToUpper();
+                if (sMaUpper != "VND")
                 {
                     // Foreign amounts are rounded to glbLamTronDocTien decimals before the sign
                     // test, so the spoken cents match the rounded value; one that rounds to zero
@@ -48,7 +48,7 @@ namespace HoaDonBangKeToXML_V2
                         return "Không " + sTen;
                 }
 
-                if (n == "VND")
+                if (sMaUpper == "VND")
                 {
                     // When glbIsSoLeVAT is nonzero the fraction is kept, but only foreign
                     // currencies speak a fraction, so 1500.7 VND still reads one thousand five
@@ -74,70 +74,70 @@ namespace HoaDonBangKeToXML_V2
                 // below skips one group and its separator, whatever the culture's decimal
                 // character; the fixed offsets hold only below 10^15.
                 string Tiennguyen = string.Format("{0:000^000^000^000^000.000}", Number);
-                string ab = Tiennguyen.Substring(0, 3);
+                string nhomSo = Tiennguyen.Substring(0, 3);
                 // Only the leading non-zero group gets first=false, so its zero hundreds stay
                 // silent while later groups read "không trăm": 1005000 reads "một triệu không trăm
                 // linh năm nghìn".
                 bool first = true;
-                if (ab != "000")
+                if (nhomSo != "000")
                 {
-                    if (!m)
+                    if (!daCoNhomDau)
                     {
-                        m = true;
+                        daCoNhomDau = true;
                         first = false;
                     }
                 }
-                string str = SubSpellVN(ab, "nghìn ", glbDocZeroVND, glbDocSo4VND, first);
+                string str = SubSpellVN(nhomSo, "nghìn ", glbDocZeroVND, glbDocSo4VND, first);
                 Tiennguyen = Tiennguyen.Substring(4, Tiennguyen.Length - 4);
-                ab = Tiennguyen.Substring(0, 3);
+                nhomSo = Tiennguyen.Substring(0, 3);
                 first = true;
-                if (ab != "000")
+                if (nhomSo != "000")
                 {
-                    if (!m)
+                    if (!daCoNhomDau)
                     {
-                        m = true;
+                        daCoNhomDau = true;
                         first = false;
                     }
                 }
                 str = str + SubSpellVN(Tiennguyen.Substring(0, 3), "tỷ ", glbDocZeroVND, glbDocSo4VND, first);
-                if (str != "" && ab == "000")
+                if (str != "" && nhomSo == "000")
                     str = str + "tỷ ";
                 Tiennguyen = Tiennguyen.Substring(4, Tiennguyen.Length - 4);
-                ab = Tiennguyen.Substring(0, 3);
+                nhomSo = Tiennguyen.Substring(0, 3);
                 first = true;
-                if (ab != "000")
+                if (nhomSo != "000")
                 {
-                    if (!m)
+                    if (!daCoNhomDau)
                     {
-                        m = true;
+                        daCoNhomDau = true;
                         first = false;
                     }
                 }
                 str = str + SubSpellVN(Tiennguyen.Substring(0, 3), "triệu ", glbDocZeroVND, glbDocSo4VND, first);
                 Tiennguyen = Tiennguyen.Substring(4, Tiennguyen.Length - 4);
-                ab = Tiennguyen.Substring(0, 3);
+                nhomSo = Tiennguyen.Substring(0, 3);
                 first = true;
-                if (ab != "000")
+                if (nhomSo != "000")
                 {
-                    if (!m)
+                    if (!daCoNhomDau)
                     {
-                        m = true;
+                        daCoNhomDau = true;
                         first = false;
                     }
                 }
                 str = str + SubSpellVN(Tiennguyen.Substring(0, 3), "nghìn ", glbDocZeroVND, glbDocSo4VND, first);
                 Tiennguyen = Tiennguyen.Substring(4, Tiennguyen.Length - 4);
-                ab = Tiennguyen.Substring(0, 3);
+                nhomSo = Tiennguyen.Substring(0, 3);
                 first = true;
-                if (ab != "000")
+                if (nhomSo != "000")
                 {
-                    if (!m)
+                    if (!daCoNhomDau)
                         first = false;
                 }
                 string str1 = SubSpellVN(Tiennguyen.Substring(0, 3), "", glbDocZeroVND, glbDocSo4VND, first);
                 str = str + str1;
                 string donviNguyen;
-                if (n == "VND")
+                if (sMaUpper == "VND")
                     donviNguyen = "đồng";
                 else
                     donviNguyen = sTen;
@@ -145,7 +145,7 @@ namespace HoaDonBangKeToXML_V2
                 // Every foreign currency uses "cents" for the fraction unless glbDocNgoaiTePhanLe
                 // is set.
                 string donviLe;
-                if (n == "USD")
+                if (sMaUpper == "USD")
                 {
                     donviLe = "cents";
                     if (!string.IsNullOrEmpty(glbDocNgoaiTePhanLe))
@@ -162,7 +162,7 @@ namespace HoaDonBangKeToXML_V2
                 // "Năm mươi cents" with no currency name.
                 if (str != "")
                     str = str + " " + donviNguyen;
-                if (n != "VND")
+                if (sMaUpper != "VND")
                 {
                     Tiennguyen = Tiennguyen.Substring(4, Tiennguyen.Length - 4);
                     // The leading "0" makes the decimals a three-digit group whose last digit is
@@ -191,9 +191,7 @@ namespace HoaDonBangKeToXML_V2
         /// </summary>
         private string SubSpellVN(string vStr, string donvi, string glbDocZeroVND, string glbDocSo4VND, bool isDocSoKhong = false)
         {
-            string functionReturnValue = null;
             string s = "";
-            functionReturnValue = "";
             //--------
             string strTemp = vStr.Substring(0, 1);
             switch (strTemp)
@@ -299,24 +297,24 @@ namespace HoaDonBangKeToXML_V2
                     break;
                 case "4":
 
-                    string bb = "";
+                    string docSo4 = "";
 
                     // A non-blank glbDocSo4VND replaces the word for a units 4 everywhere;
                     // otherwise "bốn" is used when the group is just 4 or after "mười", and "tư"
                     // in all other cases.
                     if (!Common.CheckNullString(glbDocSo4VND).Trim().Equals(""))
-                        bb = glbDocSo4VND.Trim();
+                        docSo4 = glbDocSo4VND.Trim();
                     else
                     {
                         if ((vStr.Substring(0, 1) == "0" && vStr.Substring(1, 1) == "0") || (vStr.Substring(1, 1) == "1"))
-                            bb = "bốn";
+                            docSo4 = "bốn";
                         else
-                            bb = "tư";
+                            docSo4 = "tư";
                     }
 
-                    bb = bb.Trim();
+                    docSo4 = docSo4.Trim();
 
-                    s = s + string.Format("{0} ", bb);
+                    s = s + string.Format("{0} ", docSo4);
                     break;
                 case "5":
                     // Units 5 becomes "lăm" after any non-zero tens.
@@ -341,8 +339,7 @@ namespace HoaDonBangKeToXML_V2
 
             s = s + ((s == "") ? "" : donvi);
 
-            functionReturnValue = s;
-            return functionReturnValue;
+            return s;
         }
 
     }
