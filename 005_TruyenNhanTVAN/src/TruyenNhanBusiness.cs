@@ -864,14 +864,14 @@ namespace TruyenNhanTVAN
                 {
                     connection.Open();
                 }
-                string s1 = "";
+                string sDanhSachID = "";
                 if (DanhSachID != null)
                 {
                     for (int i = 0; i < DanhSachID.Count; i++)
-                        s1 = s1 + DanhSachID[i].ToString() + ",";
+                        sDanhSachID = sDanhSachID + DanhSachID[i].ToString() + ",";
                     // When DanhSachID is empty this Substring throws, and the catch turns it into
                     // an error. Callers pass a non-empty list or null.
-                    s1 = s1.Substring(0, s1.Length - 1);
+                    sDanhSachID = sDanhSachID.Substring(0, sDanhSachID.Length - 1);
                 }
                 lstPhienBan = new List<clsPhienBan>();
                 if (LoaiThongDiep == 203)
@@ -937,7 +937,7 @@ namespace TruyenNhanTVAN
                         else
                             sSQL1 = String.Format(" Where BEN_BAN_MA_DV ='{0}' and TRANG_THAI_HOA_DON=3 and  isnull(TRANG_THAI_TRUYEN_NHAN,0)=0 ", ChuanHoaChuoiSQL(MaSoThue));
                         if (DanhSachID != null)
-                            sSQL1 += String.Format(" and hd.DHOADONID in ({0})", s1);
+                            sSQL1 += String.Format(" and hd.DHOADONID in ({0})", sDanhSachID);
                         if (GuiTDInput != null && GuiTDInput.PhienBanXML == 1)
                             sSQL = String.Format("SELECT top {0} hd.DHOADONID,hd.GUID_DHOADON,NOI_DUNG,hd.IS_ZIP,fe.NOI_DUNG_ZIP  from DHOADON_DIEN_TU fe inner join DHOADON hd on fe.DHOADONID =hd.DHOADONID {1}", SoLuong, sSQL1);
                         else
@@ -1007,7 +1007,7 @@ namespace TruyenNhanTVAN
                 {
                     // A registration declaration takes only the first matching row. One
                     // declaration is sent per message.
-                    sSQL = string.Format("Select NOI_DUNG_XML,DDKSD_VOI_CQTHUEID From DDKSD_VOI_CQTHUE Where MA_DV ='{0}' And isnull(TRANG_THAI_TRUYEN_NHAN,0)=0 And NOI_DUNG_XML is not null And DDKSD_VOI_CQTHUEID in ({1}) ", ChuanHoaChuoiSQL(MaSoThue), s1);
+                    sSQL = string.Format("Select NOI_DUNG_XML,DDKSD_VOI_CQTHUEID From DDKSD_VOI_CQTHUE Where MA_DV ='{0}' And isnull(TRANG_THAI_TRUYEN_NHAN,0)=0 And NOI_DUNG_XML is not null And DDKSD_VOI_CQTHUEID in ({1}) ", ChuanHoaChuoiSQL(MaSoThue), sDanhSachID);
                     ds = SqlHelper.ExecuteDataset(connection, CommandType.Text, sSQL);
                     if (ds.Tables[0].Rows.Count == 0)
                     {
@@ -1032,7 +1032,7 @@ namespace TruyenNhanTVAN
                         return "";
                     }
                     //Load bang TH
-                    sSQL = String.Format("SELECT * FROM TRUYEN_NHAN_BANG_TONG_HOP where TRUYEN_NHAN_BANG_TONG_HOPID ={0}",s1);
+                    sSQL = String.Format("SELECT * FROM TRUYEN_NHAN_BANG_TONG_HOP where TRUYEN_NHAN_BANG_TONG_HOPID ={0}",sDanhSachID);
                     DataTable dtTH = SqlHelper.ExecuteDataset(connection, CommandType.Text, sSQL).Tables[0];
                     SqlParameter iSoLuongParam = new SqlParameter("@SoLuong", SqlDbType.Int);
                     SqlParameter IDBangTHParam = new SqlParameter("@IDBangTH", SqlDbType.Decimal);
@@ -1041,9 +1041,9 @@ namespace TruyenNhanTVAN
                     SqlParameter SoLuongTTParam = new SqlParameter("@SoLuongTT", SqlDbType.Int);
                     SoLuongTTParam.Direction = ParameterDirection.Output;
                     iSoLuongParam.Value = SoLuong;
-                    // s1 must hold exactly one ID here. It is passed as the decimal table ID, and
+                    // sDanhSachID must hold exactly one ID here. It is passed as the decimal table ID, and
                     // Convert.ToDecimal below relies on it too.
-                    IDBangTHParam.Value = s1;
+                    IDBangTHParam.Value = sDanhSachID;
                     MSTParam.Value = MaSoThue;
                     LoaiHDParam.Value = GuiTDInput.LoaiHoaDonGui;
                     SqlParameter[] Params = {iSoLuongParam,IDBangTHParam, MSTParam, LoaiHDParam, SoLuongTTParam };
@@ -1078,7 +1078,7 @@ namespace TruyenNhanTVAN
                     if (lstPhienBan.Count(x => x.MaLoaiHoaDon == objPB.MaLoaiHoaDon && x.PhienBan == objPB.PhienBan) == 0)
                         lstPhienBan.Add(objPB);
                     clsChiTietThongDiep ChiTietTN = new clsChiTietThongDiep();
-                    ChiTietTN.IDNghiepVu = Convert.ToDecimal(s1);
+                    ChiTietTN.IDNghiepVu = Convert.ToDecimal(sDanhSachID);
                     // Marker "450" tags the detail row that holds the summary-table ID instead of
                     // an invoice. Queries that update invoices filter it out, and
                     // LayKetQuaThongDiep uses it to find the table.
@@ -1134,7 +1134,7 @@ namespace TruyenNhanTVAN
                     }
                     // Type 200 sends the XML supplied by the caller. The database is used only to
                     // confirm the invoice has not been sent yet.
-                    sSQL = String.Format(@"SELECT top 1 DHOADONID from DHOADON WHERE isnull(TRANG_THAI_TRUYEN_NHAN,0)=0 and DHOADONID in({0})   ", s1);
+                    sSQL = String.Format(@"SELECT top 1 DHOADONID from DHOADON WHERE isnull(TRANG_THAI_TRUYEN_NHAN,0)=0 and DHOADONID in({0})   ", sDanhSachID);
                     ds = SqlHelper.ExecuteDataset(connection, CommandType.Text, sSQL);
                     if (ds.Tables[0].Rows.Count == 0)
                     {
@@ -1174,7 +1174,7 @@ namespace TruyenNhanTVAN
                             error = "Không có nội dung thông báo sai sót";
                             return "";
                         }
-                        sSQL = String.Format(@"SELECT  DHOADONID from DTHONG_BAO_SAI_SOT_CHI_TIET a inner join DTHONG_BAO_SAI_SOT b on a.DTHONG_BAO_SAI_SOTID=b.DTHONG_BAO_SAI_SOTID WHERE isnull(b.TRANG_THAI_TRUYEN_NHAN,0)=0 and b.DTHONG_BAO_SAI_SOTID in({0})   ", s1);
+                        sSQL = String.Format(@"SELECT  DHOADONID from DTHONG_BAO_SAI_SOT_CHI_TIET a inner join DTHONG_BAO_SAI_SOT b on a.DTHONG_BAO_SAI_SOTID=b.DTHONG_BAO_SAI_SOTID WHERE isnull(b.TRANG_THAI_TRUYEN_NHAN,0)=0 and b.DTHONG_BAO_SAI_SOTID in({0})   ", sDanhSachID);
                         ds = SqlHelper.ExecuteDataset(connection, CommandType.Text, sSQL);
                         if (ds.Tables[0].Rows.Count == 0)
                         {
@@ -1191,7 +1191,7 @@ namespace TruyenNhanTVAN
                         if (lstPhienBan.Count(x => x.MaLoaiHoaDon == objPB.MaLoaiHoaDon && x.PhienBan == objPB.PhienBan) == 0)
                             lstPhienBan.Add(objPB);
                         clsChiTietThongDiep ChiTietTNBT = new clsChiTietThongDiep();
-                        ChiTietTNBT.IDNghiepVu = Convert.ToDecimal(s1);
+                        ChiTietTNBT.IDNghiepVu = Convert.ToDecimal(sDanhSachID);
                         // Marker "350" tags the detail row holding the notice ID. Invoice updates
                         // and LayDanhSachIDNghiepVu skip it, and LayKetQuaThongDiep and
                         // GuiLai_ThongDiep use it to find the notice.
@@ -1206,13 +1206,13 @@ namespace TruyenNhanTVAN
                     else
                     {
                         /// chọn DS tất cả các bản ghi đủ điều kiên gửi ưu tiên bản ghi gốc
-                        if (string.IsNullOrEmpty(s1))
+                        if (string.IsNullOrEmpty(sDanhSachID))
                         {
                             error = "Đã đồng bộ hết thông báo sai sót";
                             return "";
                         }
                         // Only invoices whose error-notice state is 0 or 100 are eligible.
-                        sSQL1 = String.Format(" Where BEN_BAN_MA_DV ='{0}' and isnull(hd.TRANG_THAI_TRUYEN_NHAN_SAI_SOT,0) in(0,100) and hd.DHOADONID in({1}) ", ChuanHoaChuoiSQL(MaSoThue), s1);
+                        sSQL1 = String.Format(" Where BEN_BAN_MA_DV ='{0}' and isnull(hd.TRANG_THAI_TRUYEN_NHAN_SAI_SOT,0) in(0,100) and hd.DHOADONID in({1}) ", ChuanHoaChuoiSQL(MaSoThue), sDanhSachID);
                         if (GuiTDInput.PhienBanXML == 2)
                             sSQL = String.Format(@"SELECT hd.DHOADONID,hd.GUID_DHOADON,hd.MAU_SO,hd.KY_HIEU,hd.SO_HOA_DON,hd.NGAY_HOA_DON,hd.TRANG_THAI_DIEU_CHINH,hd.TRANG_THAI,SO_XAC_THUC,isnull(c.SO_THONG_BAO,'')SO_THONG_BAO,c.NGAY_THONG_BAO,hd.IS_TT68,0 as GIAI_TRINH,hd.LY_DO_XU_LY,hd.SO_HOA_DON_GOC, hd.MAU_SO_GOC,hd.KY_HIEU_GOC,hd.NGAY_HOA_DON_GOC,hd.DHOADONID_GOC FROM DHOADON hd left join DTHONGBAO_HOADON_RASOAT_CHITIET b
                                                 on hd.DHOADONID=b.DHOADONID left join DTHONGBAO_HOADON_RASOAT c on b.DTHONGBAO_HOADON_RASOATID=c.DTHONGBAO_HOADON_RASOATID {0}", sSQL1);
@@ -1228,10 +1228,10 @@ namespace TruyenNhanTVAN
                         }
                         string sSQLGiaiTrinh = "";
                         if(GuiTDInput.PhienBanXML == 2)
-                             sSQLGiaiTrinh = String.Format(@"select hd.DHOADONID,hd.LI_DO_DIEU_CHINH,hd.LOAI_BIEN_BAN,b.DHOADON_BIEN_BAN_CHI_TIETID from  DHOADON_BIENBAN hd left join DHOADON_BIENBAN_CHITIET b on hd.DHOADON_BIENBANID = b.DHOADON_BIEN_BANID  where BEN_BAN_MA_DV = '{0}' and hd.DHOADONID in({1}) ", ChuanHoaChuoiSQL(MaSoThue), s1);
+                             sSQLGiaiTrinh = String.Format(@"select hd.DHOADONID,hd.LI_DO_DIEU_CHINH,hd.LOAI_BIEN_BAN,b.DHOADON_BIEN_BAN_CHI_TIETID from  DHOADON_BIENBAN hd left join DHOADON_BIENBAN_CHITIET b on hd.DHOADON_BIENBANID = b.DHOADON_BIEN_BANID  where BEN_BAN_MA_DV = '{0}' and hd.DHOADONID in({1}) ", ChuanHoaChuoiSQL(MaSoThue), sDanhSachID);
                         else
                              sSQLGiaiTrinh = String.Format(@"select hd.DHOADONID,hd.LI_DO_DIEU_CHINH,hd.LOAI_BIEN_BAN,b.DHOADON_BIEN_BAN_CHI_TIETID from  DHOADON_BIENBAN hd left join DHOADON_BIENBAN_CHITIET b on hd.DHOADON_BIENBANID = b.DHOADON_BIEN_BANID  where   BEN_BAN_MA_DV = '{0}' and hd.DHOADONID in({1})  
-                                    union select a.DHOADONID,b.LI_DO_DIEU_CHINH,'DC' as LOAI_BIEN_BAN, null as DHOADON_BIEN_BAN_CHI_TIETID from DHOADON_BIENBAN_CHITIET a  inner join  DHOADON_BIENBAN b on  a.DHOADON_BIEN_BANID =b.DHOADON_BIENBANID  where b.LOAI_DIEU_CHINH=3 and b.BEN_BAN_MA_DV = '{0}' and  a.DHOADONID in({1})  ", ChuanHoaChuoiSQL(MaSoThue), s1);
+                                    union select a.DHOADONID,b.LI_DO_DIEU_CHINH,'DC' as LOAI_BIEN_BAN, null as DHOADON_BIEN_BAN_CHI_TIETID from DHOADON_BIENBAN_CHITIET a  inner join  DHOADON_BIENBAN b on  a.DHOADON_BIEN_BANID =b.DHOADON_BIENBANID  where b.LOAI_DIEU_CHINH=3 and b.BEN_BAN_MA_DV = '{0}' and  a.DHOADONID in({1})  ", ChuanHoaChuoiSQL(MaSoThue), sDanhSachID);
                         DataTable dtGiaiTrinh = SqlHelper.ExecuteDataset(connection, CommandType.Text, sSQLGiaiTrinh).Tables[0];
                         // GIAI_TRINH becomes 1 when the last matching record is an adjustment (DC)
                         // or replacement (TT) record with no detail row. A missing LY_DO_XU_LY is
@@ -1364,7 +1364,7 @@ namespace TruyenNhanTVAN
                     else
                         sSQL1 = String.Format(" Where BEN_BAN_MA_DV ='{0}' and TRANG_THAI_HOA_DON>=2 and  isnull(TRANG_THAI_TRUYEN_NHAN,0)=0 ", ChuanHoaChuoiSQL(MaSoThue));
                     if (DanhSachID != null)
-                        sSQL1 += String.Format(" and hd.DHOADONID in ({0})", s1);
+                        sSQL1 += String.Format(" and hd.DHOADONID in ({0})", sDanhSachID);
                     if (GuiTDInput != null && GuiTDInput.PhienBanXML == 1)
                         sSQL = String.Format("SELECT top {0} hd.DHOADONID,hd.GUID_DHOADON,NOI_DUNG,hd.IS_ZIP,fe.NOI_DUNG_ZIP  from DHOADON_DIEN_TU fe inner join DHOADON hd on fe.DHOADONID =hd.DHOADONID {1}", SoLuong, sSQL1);
                     else
@@ -1715,32 +1715,32 @@ namespace TruyenNhanTVAN
                 {
                     connection.Open();
                 }
-                string s1 = "";
+                string sDanhSachID = "";
                 // The "450" and "350" marker rows hold the summary-table or notice ID, not an
                 // invoice, so they are left out of the ID list.
                 for (int i = 0; i < DanhSachChiTiet.Count; i++)
                     if (DanhSachChiTiet[i].GuidNghiepVu != "450" && DanhSachChiTiet[i].GuidNghiepVu != "350")
-                        s1 = s1 + DanhSachChiTiet[i].IDNghiepVu.ToString() + ",";
+                        sDanhSachID = sDanhSachID + DanhSachChiTiet[i].IDNghiepVu.ToString() + ",";
                 // Removes the trailing comma from the ID list.
-                s1 = s1.Substring(0, s1.Length - 1);
+                sDanhSachID = sDanhSachID.Substring(0, sDanhSachID.Length - 1);
                 if (LoaiThongDiep == 100)/*Kh?p nh?n t? khai*/
                 {
-                    sSQL = String.Format("UPDATE DDKSD_VOI_CQTHUE set TRANG_THAI_TRUYEN_NHAN ={1}  where DDKSD_VOI_CQTHUEID in ({0})", s1, iTrangThaiGui);
+                    sSQL = String.Format("UPDATE DDKSD_VOI_CQTHUE set TRANG_THAI_TRUYEN_NHAN ={1}  where DDKSD_VOI_CQTHUEID in ({0})", sDanhSachID, iTrangThaiGui);
                 }
                 else if (LoaiThongDiep == 300 || LoaiThongDiep == 303)/*Thông báo sai sót*/
                 {
                     // Error notices write to the separate error-notice columns, so the invoice's
                     // own send state stays unchanged.
-                    sSQL = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN_SAI_SOT ={2},THOI_GIAN_TRUYEN_NHAN_SAI_SOT ='{0}' where DHOADONID in ({1})", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), s1, iTrangThaiGui);
+                    sSQL = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN_SAI_SOT ={2},THOI_GIAN_TRUYEN_NHAN_SAI_SOT ='{0}' where DHOADONID in ({1})", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), sDanhSachID, iTrangThaiGui);
                 }
                 else if (LoaiThongDiep == 400)/*Bang TH*/
                 {
                     // Summary tables also reset XAC_NHAN_GUI_LAI to 0.
-                    sSQL = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN ={2},XAC_NHAN_GUI_LAI=0,THOI_GIAN_TRUYEN_NHAN ='{0}' where DHOADONID in ({1})", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), s1, iTrangThaiGui);
+                    sSQL = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN ={2},XAC_NHAN_GUI_LAI=0,THOI_GIAN_TRUYEN_NHAN ='{0}' where DHOADONID in ({1})", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), sDanhSachID, iTrangThaiGui);
                 }
                 else
                 {
-                    sSQL = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN ={2},THOI_GIAN_TRUYEN_NHAN ='{0}' where DHOADONID in ({1})", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), s1, iTrangThaiGui);
+                    sSQL = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN ={2},THOI_GIAN_TRUYEN_NHAN ='{0}' where DHOADONID in ({1})", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), sDanhSachID, iTrangThaiGui);
                 }
                 SqlHelper.ExecuteNonQuery(connection, CommandType.Text, sSQL);
                 return 1;
@@ -1774,27 +1774,27 @@ namespace TruyenNhanTVAN
                 {
                     connection.Open();
                 }
-                string s1 = "";
+                string sDanhSachID = "";
                 for (int i = 0; i < DanhSachChiTiet.Count; i++)
                     if (DanhSachChiTiet[i].GuidNghiepVu != "450" && DanhSachChiTiet[i].GuidNghiepVu != "350")
-                        s1 = s1 + DanhSachChiTiet[i].IDNghiepVu.ToString() + ",";
-                s1 = s1.Substring(0, s1.Length - 1);
+                        sDanhSachID = sDanhSachID + DanhSachChiTiet[i].IDNghiepVu.ToString() + ",";
+                sDanhSachID = sDanhSachID.Substring(0, sDanhSachID.Length - 1);
                 string sThongBaoLoiSQL = ChuanHoaChuoiSQL(sThongBaoLoi);
                 if (LoaiThongDiep == 100)/*Kh?p nh?n t? khai*/
                 {
-                    sSQL = String.Format("UPDATE DDKSD_VOI_CQTHUE set TRANG_THAI_TRUYEN_NHAN ={1},THONG_BAO_TRUYEN_NHAN=N'{2}'  where DDKSD_VOI_CQTHUEID in ({0})", s1, iTrangThaiGui, sThongBaoLoiSQL);
+                    sSQL = String.Format("UPDATE DDKSD_VOI_CQTHUE set TRANG_THAI_TRUYEN_NHAN ={1},THONG_BAO_TRUYEN_NHAN=N'{2}'  where DDKSD_VOI_CQTHUEID in ({0})", sDanhSachID, iTrangThaiGui, sThongBaoLoiSQL);
                 }
                 else if (LoaiThongDiep == 300 || LoaiThongDiep == 303)/*Thông báo sai sót*/
                 {
-                    sSQL = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN_SAI_SOT ={2},THOI_GIAN_TRUYEN_NHAN_SAI_SOT ='{0}',THONG_BAO_TRUYEN_NHAN_SAI_SOT=N'{3}' where DHOADONID in ({1})", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), s1, iTrangThaiGui, sThongBaoLoiSQL);
+                    sSQL = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN_SAI_SOT ={2},THOI_GIAN_TRUYEN_NHAN_SAI_SOT ='{0}',THONG_BAO_TRUYEN_NHAN_SAI_SOT=N'{3}' where DHOADONID in ({1})", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), sDanhSachID, iTrangThaiGui, sThongBaoLoiSQL);
                 }
                 else if (LoaiThongDiep == 400)/*Bang TH*/
                 {
-                    sSQL = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN ={2},XAC_NHAN_GUI_LAI=0,THOI_GIAN_TRUYEN_NHAN ='{0}',THONG_BAO_TRUYEN_NHAN=N'{3}'  where DHOADONID in ({1})", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), s1, iTrangThaiGui, sThongBaoLoiSQL);
+                    sSQL = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN ={2},XAC_NHAN_GUI_LAI=0,THOI_GIAN_TRUYEN_NHAN ='{0}',THONG_BAO_TRUYEN_NHAN=N'{3}'  where DHOADONID in ({1})", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), sDanhSachID, iTrangThaiGui, sThongBaoLoiSQL);
                 }
                 else
                 {
-                    sSQL = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN ={2},THOI_GIAN_TRUYEN_NHAN ='{0}',THONG_BAO_TRUYEN_NHAN=N'{3}' where DHOADONID in ({1})", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), s1, iTrangThaiGui, sThongBaoLoiSQL);
+                    sSQL = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN ={2},THOI_GIAN_TRUYEN_NHAN ='{0}',THONG_BAO_TRUYEN_NHAN=N'{3}' where DHOADONID in ({1})", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), sDanhSachID, iTrangThaiGui, sThongBaoLoiSQL);
                 }
                 SqlHelper.ExecuteNonQuery(connection, CommandType.Text, sSQL);
                 return 1;
@@ -1978,10 +1978,10 @@ namespace TruyenNhanTVAN
                     string sWhere = string.Format(" Where BEN_BAN_MA_DV ='{0}' and  isnull(TRANG_THAI_TRUYEN_NHAN,0)=1 ", ChuanHoaChuoiSQL(MaSoThue));
                     if (DanhSachID != null)
                     {
-                        string s1 = "";
+                        string sDanhSachID = "";
                         for (int i = 0; i < DanhSachID.Count; i++)
-                            s1 = s1 + DanhSachID[i].ToString() + ",";
-                        sWhere += String.Format(" and hd.DHOADONID in ({0})", s1.Substring(0, s1.Length - 1));
+                            sDanhSachID = sDanhSachID + DanhSachID[i].ToString() + ",";
+                        sWhere += String.Format(" and hd.DHOADONID in ({0})", sDanhSachID.Substring(0, sDanhSachID.Length - 1));
                     }
                     string sSQL = string.Format("SELECT DHOADONID FROM DHOADON hd {0} ", sWhere);
                     DataTable dt = SqlHelper.ExecuteDataset(connection, CommandType.Text, sSQL).Tables[0];
@@ -2000,7 +2000,7 @@ namespace TruyenNhanTVAN
         {
             try
             {
-                string s1 = "", sSQL = "";
+                string sDanhSachID = "", sSQL = "";
                 List<string> DSMTD = null;
                 int iKetQua = 9; /// neu la 121,103 tro len chi so lan goi phan hoi
                 // Example: for 400 and 203 the limit is 7, so messages that already reached 7 are
@@ -2013,8 +2013,8 @@ namespace TruyenNhanTVAN
                 if (DanhSachID != null && DanhSachID.Count > 0)
                 {
                     for (int i = 0; i < DanhSachID.Count; i++)
-                        s1 = s1 + DanhSachID[i].ToString() + ",";
-                    sSQL = String.Format(" select MA_THONG_DIEP from TRUYEN_NHAN_THONG_BAO_GUI where TRUYEN_NHAN_THONG_BAO_GUIID in( SELECT  distinct TRUYEN_NHAN_THONG_BAO_GUIID from TRUYEN_NHAN_THONG_BAO_GUI_CHI_TIET where NGHIEP_VUID in ({0}) and MA_LOAI = {1}) and TRANG_THAI_GUI>=1 and TRANG_THAI_PHAN_HOI<{2} and TRANG_THAI_PHAN_HOI>0  order by THOI_GIAN_GUI ", s1.Substring(0, s1.Length - 1), (int)LoaiThongDiep, iKetQua);
+                        sDanhSachID = sDanhSachID + DanhSachID[i].ToString() + ",";
+                    sSQL = String.Format(" select MA_THONG_DIEP from TRUYEN_NHAN_THONG_BAO_GUI where TRUYEN_NHAN_THONG_BAO_GUIID in( SELECT  distinct TRUYEN_NHAN_THONG_BAO_GUIID from TRUYEN_NHAN_THONG_BAO_GUI_CHI_TIET where NGHIEP_VUID in ({0}) and MA_LOAI = {1}) and TRANG_THAI_GUI>=1 and TRANG_THAI_PHAN_HOI<{2} and TRANG_THAI_PHAN_HOI>0  order by THOI_GIAN_GUI ", sDanhSachID.Substring(0, sDanhSachID.Length - 1), (int)LoaiThongDiep, iKetQua);
                 }
                 else
                 {
@@ -2292,10 +2292,10 @@ namespace TruyenNhanTVAN
                     sError = "Không lấy được thông tin thông báo gửi chi tiết _LayVaCapNhatThongDiep";
                     return 0;
                 }
-                string s1 = "";
+                string sDanhSachID = "";
                 for (int i = 0; i < DSNghiepVuID.Count; i++)
-                    s1 = s1 + DSNghiepVuID[i].ToString() + ",";
-                s1 = s1.Substring(0, s1.Length - 1);
+                    sDanhSachID = sDanhSachID + DSNghiepVuID[i].ToString() + ",";
+                sDanhSachID = sDanhSachID.Substring(0, sDanhSachID.Length - 1);
                 int iTrangThai = 0, iTrangThaiHD = 0;
                 string sThongBao = "",sSQL1 = "", sSQLNghiepVu = "";
                 List<clsThongTinHoaDon> DanhSachLoi = new List<clsThongTinHoaDon>();
@@ -2345,11 +2345,11 @@ namespace TruyenNhanTVAN
                                 ds.Tables[0].Rows[0]["NOI_DUNG_PH_THUE_KT"] = clsLZ4.NenDuLieu(Encoding.UTF8.GetBytes(objNoiDung.ThongDiep[iI].XmlData));
                                 sThongBao = xDoc.SelectSingleNode("TDiep/DLieu/MTa").InnerText;
                                 if (LoaiThongDiep == EnumLoaiThongDiep.GuiToKhaiDangKy)
-                                    sSQL1 = String.Format("UPDATE DDKSD_VOI_CQTHUE set TRANG_THAI_TRUYEN_NHAN ={0} ,THONG_BAO_TRUYEN_NHAN=N'{1}' where DDKSD_VOI_CQTHUEID in ({2})", iTrangThai, ChuanHoaChuoiSQL(sThongBao), s1);
+                                    sSQL1 = String.Format("UPDATE DDKSD_VOI_CQTHUE set TRANG_THAI_TRUYEN_NHAN ={0} ,THONG_BAO_TRUYEN_NHAN=N'{1}' where DDKSD_VOI_CQTHUEID in ({2})", iTrangThai, ChuanHoaChuoiSQL(sThongBao), sDanhSachID);
                                 else if (LoaiThongDiep == EnumLoaiThongDiep.ThongBaoSaiSot || LoaiThongDiep == EnumLoaiThongDiep.ThongBaoSaiSot_MayTinhTien)
-                                    sSQL1 = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN_SAI_SOT ={0} ,THONG_BAO_TRUYEN_NHAN_SAI_SOT=N'{1}',THOI_GIAN_TRUYEN_NHAN_SAI_SOT ='{2}' where DHOADONID in ({3})", iTrangThai, ChuanHoaChuoiSQL(sThongBao), dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), s1);
+                                    sSQL1 = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN_SAI_SOT ={0} ,THONG_BAO_TRUYEN_NHAN_SAI_SOT=N'{1}',THOI_GIAN_TRUYEN_NHAN_SAI_SOT ='{2}' where DHOADONID in ({3})", iTrangThai, ChuanHoaChuoiSQL(sThongBao), dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), sDanhSachID);
                                 else
-                                    sSQL1 = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN ={0} ,THONG_BAO_TRUYEN_NHAN=N'{1}',THOI_GIAN_TRUYEN_NHAN ='{2}' where DHOADONID in ({3})", iTrangThai, ChuanHoaChuoiSQL(sThongBao), dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), s1);
+                                    sSQL1 = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN ={0} ,THONG_BAO_TRUYEN_NHAN=N'{1}',THOI_GIAN_TRUYEN_NHAN ='{2}' where DHOADONID in ({3})", iTrangThai, ChuanHoaChuoiSQL(sThongBao), dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), sDanhSachID);
                                 SqlHelper.ExecuteNonQuery(tran, CommandType.Text, sSQL1);
                             }
                             else if (objNoiDung.ThongDiep[iI].MLTDiep == 999)
@@ -2384,11 +2384,11 @@ namespace TruyenNhanTVAN
                                         TDNhanOut.DanhSachLoi.Add(objLoiChung);
                                     }
                                     if (LoaiThongDiep == EnumLoaiThongDiep.GuiToKhaiDangKy)
-                                        sSQL1 = String.Format("UPDATE DDKSD_VOI_CQTHUE set TRANG_THAI_TRUYEN_NHAN ={0} ,THONG_BAO_TRUYEN_NHAN=N'{1}' where DDKSD_VOI_CQTHUEID in ({2})", iTrangThai, ChuanHoaChuoiSQL(sThongBao), s1);
+                                        sSQL1 = String.Format("UPDATE DDKSD_VOI_CQTHUE set TRANG_THAI_TRUYEN_NHAN ={0} ,THONG_BAO_TRUYEN_NHAN=N'{1}' where DDKSD_VOI_CQTHUEID in ({2})", iTrangThai, ChuanHoaChuoiSQL(sThongBao), sDanhSachID);
                                     else if (LoaiThongDiep == EnumLoaiThongDiep.ThongBaoSaiSot || LoaiThongDiep == EnumLoaiThongDiep.ThongBaoSaiSot_MayTinhTien)
-                                        sSQL1 = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN_SAI_SOT ={0} ,THONG_BAO_TRUYEN_NHAN_SAI_SOT=N'{1}',THOI_GIAN_TRUYEN_NHAN_SAI_SOT ='{2}' where DHOADONID in ({3})", iTrangThai, ChuanHoaChuoiSQL(sThongBao), dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), s1);
+                                        sSQL1 = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN_SAI_SOT ={0} ,THONG_BAO_TRUYEN_NHAN_SAI_SOT=N'{1}',THOI_GIAN_TRUYEN_NHAN_SAI_SOT ='{2}' where DHOADONID in ({3})", iTrangThai, ChuanHoaChuoiSQL(sThongBao), dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), sDanhSachID);
                                     else
-                                        sSQL1 = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN ={0} ,THONG_BAO_TRUYEN_NHAN=N'{1}',THOI_GIAN_TRUYEN_NHAN ='{2}' where DHOADONID in ({3})", iTrangThai, ChuanHoaChuoiSQL(sThongBao), dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), s1);
+                                        sSQL1 = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN ={0} ,THONG_BAO_TRUYEN_NHAN=N'{1}',THOI_GIAN_TRUYEN_NHAN ='{2}' where DHOADONID in ({3})", iTrangThai, ChuanHoaChuoiSQL(sThongBao), dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), sDanhSachID);
                                     SqlHelper.ExecuteNonQuery(tran, CommandType.Text, sSQL1);
                                 }
                             }
@@ -2398,7 +2398,7 @@ namespace TruyenNhanTVAN
                                 iTrangThai = 7;
                                 ds.Tables[0].Rows[0]["THOI_GIAN_PH_THUE_TIEP_NHAN"] = dNgayTao;
                                 ds.Tables[0].Rows[0]["NOI_DUNG_PH_THUE_TIEP_NHAN"] = clsLZ4.NenDuLieu(Encoding.UTF8.GetBytes(objNoiDung.ThongDiep[iI].XmlData));
-                                sSQLNghiepVu = String.Format("SELECT * FROM DDKSD_VOI_CQTHUE where DDKSD_VOI_CQTHUEID in( {0}) and MA_DV='{1}'", s1, ChuanHoaChuoiSQL(MaSoThue));
+                                sSQLNghiepVu = String.Format("SELECT * FROM DDKSD_VOI_CQTHUE where DDKSD_VOI_CQTHUEID in( {0}) and MA_DV='{1}'", sDanhSachID, ChuanHoaChuoiSQL(MaSoThue));
                                 DataSet dtTKhai = SqlHelper.ExecuteDataset(tran, sSQLNghiepVu, "DDKSD_VOI_CQTHUE");
                                 XmlNode xNode = xDoc.SelectSingleNode("TDiep/DLieu/TBao");
                                 dtTKhai.Tables[0].Rows[0]["NOI_DUNG_XML_THUE_TIEP_NHAN"] = xNode.OuterXml;
@@ -2469,7 +2469,7 @@ namespace TruyenNhanTVAN
                                         // DHOADON_CAPMA_LOI and marks it -7. Both statements run
                                         // in one batch.
                                         sSQL1 = string.Format(@" insert into DHOADON_CAPMA_LOI(DHOADONID,MAU_SO,KY_HIEU,BEN_BAN_MA_DV,SO_HOA_DON, NGAY_HOA_DON,NGAY_LOI,TRANG_THAI_TRUYEN_NHAN)
-                                             select DHOADONID,MAU_SO,KY_HIEU,BEN_BAN_MA_DV,SO_HOA_DON, NGAY_HOA_DON, getdate(),-7 from DHOADON where  DHOADONID in ({2}); UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN =-7,THONG_BAO_TRUYEN_NHAN=N'{0}',THOI_GIAN_TRUYEN_NHAN ='{1}' where DHOADONID in ({2}) ", ChuanHoaChuoiSQL(sThongBao), dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), s1);
+                                             select DHOADONID,MAU_SO,KY_HIEU,BEN_BAN_MA_DV,SO_HOA_DON, NGAY_HOA_DON, getdate(),-7 from DHOADON where  DHOADONID in ({2}); UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN =-7,THONG_BAO_TRUYEN_NHAN=N'{0}',THOI_GIAN_TRUYEN_NHAN ='{1}' where DHOADONID in ({2}) ", ChuanHoaChuoiSQL(sThongBao), dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), sDanhSachID);
                                         SqlHelper.ExecuteNonQuery(tran, CommandType.Text, sSQL1);
                                     }
                                 }
@@ -2517,11 +2517,11 @@ namespace TruyenNhanTVAN
                                             break;
                                         }
                                         _sKQThongBaoSS = sThongBao2;
-                                        sSQL1 = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN_SAI_SOT =-7 ,THONG_BAO_TRUYEN_NHAN_SAI_SOT=N'{0}',THOI_GIAN_TRUYEN_NHAN_SAI_SOT ='{1}' where DHOADONID in ({2})", ChuanHoaChuoiSQL(sThongBao2), dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), s1);
+                                        sSQL1 = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN_SAI_SOT =-7 ,THONG_BAO_TRUYEN_NHAN_SAI_SOT=N'{0}',THOI_GIAN_TRUYEN_NHAN_SAI_SOT ='{1}' where DHOADONID in ({2})", ChuanHoaChuoiSQL(sThongBao2), dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), sDanhSachID);
                                         SqlHelper.ExecuteNonQuery(tran, CommandType.Text, sSQL1);
                                         // After this, every invoice of the message counts as
                                         // failed and is excluded from the final success update.
-                                        sDHoaDonId = s1 + ",";
+                                        sDHoaDonId = sDanhSachID + ",";
                                     }
                                 }
                                 else if (LoaiThongDiep == EnumLoaiThongDiep.ChuyenDuLieuDHKhongMa)
@@ -2552,20 +2552,20 @@ namespace TruyenNhanTVAN
                                             else
                                             {
                                                 iTrangThai = -7;
-                                                sSQL1 = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN =-7 ,THONG_BAO_TRUYEN_NHAN=N'{0}',THOI_GIAN_TRUYEN_NHAN ='{1}' where DHOADONID in ({2})", ChuanHoaChuoiSQL(sThongBao), dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), s1);
+                                                sSQL1 = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN =-7 ,THONG_BAO_TRUYEN_NHAN=N'{0}',THOI_GIAN_TRUYEN_NHAN ='{1}' where DHOADONID in ({2})", ChuanHoaChuoiSQL(sThongBao), dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), sDanhSachID);
                                                 SqlHelper.ExecuteNonQuery(tran, CommandType.Text, sSQL1);
-                                                sDHoaDonId = s1 + ",";
+                                                sDHoaDonId = sDanhSachID + ",";
                                             }
                                         }
                                         // All-failed check: -7 is returned only when every invoice
                                         // ID in the message appears in the failed list. Example:
-                                        // s1 "5,6" with failed list "5" keeps 7, while failed list
+                                        // sDanhSachID "5,6" with failed list "5" keeps 7, while failed list
                                         // "5,6" gives -7.
                                         if (sDHoaDonId.Length > 1)
                                         {
                                             /// nếu có 2 tôkhai, 1 cái lỗi => return -7, 1 cái thành công => return 7
                                             string[] DSName = sDHoaDonId.Substring(0, sDHoaDonId.Length - 1).Split(',');
-                                            string[] DSName2 = s1.Split(',');
+                                            string[] DSName2 = sDanhSachID.Split(',');
                                             bool bKiemTra = true;
                                             for (int i1 = 0; i1 < DSName2.Length; i1++)
                                             {
@@ -2633,7 +2633,7 @@ namespace TruyenNhanTVAN
                                         {
                                             iTrangThai = -7;
                                             _iKetQuaThongBaoBangTH = -7;
-                                            sDHoaDonId = s1;
+                                            sDHoaDonId = sDanhSachID;
                                             sSQL1 = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN =-7 ,THONG_BAO_TRUYEN_NHAN=N'{0}',THOI_GIAN_TRUYEN_NHAN ='{1}' where DHOADONID in ({2})", ChuanHoaChuoiSQL(sThongBao2), objNoiDung.ThongDiep[iI].NgayNhan.ToString("yyyy-MM-dd HH:mm:ss"), sDHoaDonId);
                                             SqlHelper.ExecuteNonQuery(tran, CommandType.Text, sSQL1);
                                             sDHoaDonId += ",";
@@ -2672,7 +2672,7 @@ namespace TruyenNhanTVAN
                                         if (bKhongCoDL)
                                         {
                                             // thông điệp -7
-                                            sSQL1 = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN =-7,THONG_BAO_TRUYEN_NHAN=N'{0}',THOI_GIAN_TRUYEN_NHAN ='{1}' where DHOADONID in ({2})", ChuanHoaChuoiSQL(sThongBao), dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), s1);
+                                            sSQL1 = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN =-7,THONG_BAO_TRUYEN_NHAN=N'{0}',THOI_GIAN_TRUYEN_NHAN ='{1}' where DHOADONID in ({2})", ChuanHoaChuoiSQL(sThongBao), dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), sDanhSachID);
                                             SqlHelper.ExecuteNonQuery(tran, CommandType.Text, sSQL1);
                                         }
                                         else
@@ -2682,7 +2682,7 @@ namespace TruyenNhanTVAN
                                             {
                                                 sSQL1 = "UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN=-7,"
                                                         + "THONG_BAO_TRUYEN_NHAN=N'" + ChuanHoaChuoiSQL(objData.MoTaLoi) + "',"
-                                                        + "THOI_GIAN_TRUYEN_NHAN ='" + dNgayTao.ToString("yyyy-MM-dd HH:mm:ss") + "' where DHOADONID in (" + s1 + ") and BEN_BAN_MA_DV='" + ChuanHoaChuoiSQL(MaSoThue) + "'"
+                                                        + "THOI_GIAN_TRUYEN_NHAN ='" + dNgayTao.ToString("yyyy-MM-dd HH:mm:ss") + "' where DHOADONID in (" + sDanhSachID + ") and BEN_BAN_MA_DV='" + ChuanHoaChuoiSQL(MaSoThue) + "'"
                                                         + " and MAU_SO='" + ChuanHoaChuoiSQL(objData.MauSo) + "' and KY_HIEU='" + ChuanHoaChuoiSQL(objData.KyHieu) + "' and SO_HOA_DON='" + ChuanHoaChuoiSQL(objData.SoHoaDon) + "'";
                                                 SqlHelper.ExecuteNonQuery(tran, CommandType.Text, sSQL1);
                                             }
@@ -2696,7 +2696,7 @@ namespace TruyenNhanTVAN
                                 iTrangThai = 9;
                                 ds.Tables[0].Rows[0]["THOI_GIAN_PH_THUE_CHAP_NHAN"] = objNoiDung.ThongDiep[iI].NgayNhan;
                                 ds.Tables[0].Rows[0]["NOI_DUNG_PH_THUE_CHAP_NHAN"] = clsLZ4.NenDuLieu(Encoding.UTF8.GetBytes(objNoiDung.ThongDiep[iI].XmlData));
-                                sSQLNghiepVu = String.Format("SELECT * FROM DDKSD_VOI_CQTHUE where DDKSD_VOI_CQTHUEID in( {0}) and MA_DV='{1}'", s1, ChuanHoaChuoiSQL(MaSoThue));
+                                sSQLNghiepVu = String.Format("SELECT * FROM DDKSD_VOI_CQTHUE where DDKSD_VOI_CQTHUEID in( {0}) and MA_DV='{1}'", sDanhSachID, ChuanHoaChuoiSQL(MaSoThue));
                                 DataSet dtTKhai = SqlHelper.ExecuteDataset(tran, sSQLNghiepVu, "DDKSD_VOI_CQTHUE");
                                 XmlNode xNode = xDoc.SelectSingleNode("TDiep/DLieu/TBao");
                                 dtTKhai.Tables[0].Rows[0]["NOI_DUNG_XML_THUE_CHAP_NHAN"] = xNode.OuterXml;
@@ -2755,7 +2755,7 @@ namespace TruyenNhanTVAN
                                     string sqlDN = string.Format("update SDONVI set DIA_CHI = ds.DIA_CHI_LIEN_HE,TEN_DV= ds.TEN_NNT,EMAIL= ds.DIA_CHI_THU_DIEN_TU,NGUOI_LIEN_HE= ds.NGUOI_LIEN_HE, DIEN_THOAI = ds.DIEN_THOAI_LIEN_HE "
                                     + "from DDKSD_VOI_CQTHUE as ds where SDONVI.MA_DV = ds.MA_DV and ds.DDKSD_VOI_CQTHUEID in ({0})"
                                     + "\r\n;update DPHATHANH_KHOITAO set DIA_CHI = ds.DIA_CHI_LIEN_HE, TEN_DV = ds.TEN_NNT, DIEN_THOAI = ds.DIEN_THOAI_LIEN_HE"
-                                    + " from DDKSD_VOI_CQTHUE as ds where DPHATHANH_KHOITAO.MA_DV = ds.MA_DV and ds.DDKSD_VOI_CQTHUEID in ({0})", s1);
+                                    + " from DDKSD_VOI_CQTHUE as ds where DPHATHANH_KHOITAO.MA_DV = ds.MA_DV and ds.DDKSD_VOI_CQTHUEID in ({0})", sDanhSachID);
                                     SqlHelper.ExecuteNonQuery(tran, CommandType.Text, sqlDN);
                                 }
                                 SqlHelper.UpdateDataSet(sSQLNghiepVu, "DDKSD_VOI_CQTHUE", dtTKhai, tran);
@@ -2837,7 +2837,7 @@ namespace TruyenNhanTVAN
                                 }
                                 if (iPhienBan == 2)
                                 {
-                                    sSQLNghiepVu = String.Format("SELECT * FROM DHOADON WHERE DHOADONID in ({0}) ", s1);
+                                    sSQLNghiepVu = String.Format("SELECT * FROM DHOADON WHERE DHOADONID in ({0}) ", sDanhSachID);
                                     DataSet ds1 = SqlHelper.ExecuteDataset(tran, sSQLNghiepVu, "DHOADON");
                                     sGuidHoaDon = ds1.Tables[0].Rows[0]["GUID_DHOADON"].ToString();
                                     dNgayHoaDon = Convert.ToDateTime(ds1.Tables[0].Rows[0]["NGAY_HOA_DON"]);
@@ -2879,13 +2879,13 @@ namespace TruyenNhanTVAN
                                     }
                                     if (iKhongLuuXMLHoaDon == 0)
                                     {
-                                        sSQLNghiepVu = String.Format("SELECT * FROM DHOADON_DIENTU_FILE WHERE DHOADONID in ({0} )", s1);
+                                        sSQLNghiepVu = String.Format("SELECT * FROM DHOADON_DIENTU_FILE WHERE DHOADONID in ({0} )", sDanhSachID);
                                         ds1 = SqlHelper.ExecuteDataset(tran, sSQLNghiepVu, "DHOADON_DIENTU_FILE");
                                         if (ds1.Tables[0].Rows.Count == 0)
                                             ds1.Tables[0].Rows.Add();
                                         // A new file row takes the ID list as its key. This works
-                                        // because s1 holds a single ID here.
-                                        ds1.Tables[0].Rows[0]["DHOADONID"] = s1;
+                                        // because sDanhSachID holds a single ID here.
+                                        ds1.Tables[0].Rows[0]["DHOADONID"] = sDanhSachID;
                                         ds1.Tables[0].Rows[0]["NOI_DUNG"] = CommonFunction.ConvertCompress(xNode.OuterXml);
                                         SqlHelper.UpdateDataSet(sSQLNghiepVu, "DHOADON_DIENTU_FILE", ds1, tran);
 
@@ -2893,7 +2893,7 @@ namespace TruyenNhanTVAN
                                 }
                                 else if (iPhienBan == 1)
                                 {
-                                    sSQLNghiepVu = String.Format("SELECT * FROM DHOADON WHERE DHOADONID in ({0}) ", s1);
+                                    sSQLNghiepVu = String.Format("SELECT * FROM DHOADON WHERE DHOADONID in ({0}) ", sDanhSachID);
                                     DataSet ds1 = SqlHelper.ExecuteDataset(tran, sSQLNghiepVu, "DHOADON");
                                     sGuidHoaDon = ds1.Tables[0].Rows[0]["GUID_DHOADON"].ToString();
                                     dNgayHoaDon = Convert.ToDateTime(ds1.Tables[0].Rows[0]["NGAY_HOA_DON"]);
@@ -2904,7 +2904,7 @@ namespace TruyenNhanTVAN
                                     /// nếu phát hành xong chỉ lấy mã: status =1(xong sau 121), ntn (đã ký), chờ mã(2 đặt sau 121);
                                     ds1.Tables[0].Rows[0]["TRANG_THAI_TRUYEN_NHAN"] = 9;
                                     SqlHelper.UpdateDataSet(sSQLNghiepVu, "DHOADON", ds1, tran);
-                                    sSQLNghiepVu = String.Format("SELECT * FROM DHOADON_DIEN_TU WHERE DHOADONID in ({0}) ", s1);
+                                    sSQLNghiepVu = String.Format("SELECT * FROM DHOADON_DIEN_TU WHERE DHOADONID in ({0}) ", sDanhSachID);
                                     ds1 = SqlHelper.ExecuteDataset(tran, sSQLNghiepVu, "DHOADON_DIEN_TU");
                                     ds1.Tables[0].Rows[0]["SO_XAC_THUC"] = xNode.SelectSingleNode("MCCQT").InnerText;
                                     TDNhanOut.MaCQTCap = xNode.SelectSingleNode("MCCQT").InnerText;
@@ -3022,7 +3022,7 @@ namespace TruyenNhanTVAN
                                         {
                                             /// nếu có 2 tôkhai, 1 cái lỗi => return -7, 1 cái thành công => return 7
                                             string[] DSName = sDHoaDonId.Substring(0, sDHoaDonId.Length - 1).Split(',');
-                                            string[] DSName2 = s1.Split(',');
+                                            string[] DSName2 = sDanhSachID.Split(',');
                                             bool bKiemTra = true;
                                             for (int i1 = 0; i1 < DSName2.Length; i1++)
                                             {
@@ -3062,16 +3062,16 @@ namespace TruyenNhanTVAN
                             sMA_DIEU_KIEN  = String.Format(" AND DHOADONID not in({0})", sDHoaDonId);
                         }
                         if (LoaiThongDiep == EnumLoaiThongDiep.ChuyenDuLieuDHKhongMa || LoaiThongDiep == EnumLoaiThongDiep.GuiHoaDon_MayTinhTien)
-                            sSQL = String.Format("UPDATE DHOADON SET TRANG_THAI_TRUYEN_NHAN ={0},THOI_GIAN_TRUYEN_NHAN='{1}',THONG_BAO_TRUYEN_NHAN ='' where DHOADONID in({2}) {3} ", iTrangThai, dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), s1, sMA_DIEU_KIEN);
-                        else if (LoaiThongDiep == EnumLoaiThongDiep.BangDuLieuTongHop && s1 != sDHoaDonId) // trường hợp đều gửi thành cống
-                            sSQL = String.Format("UPDATE DHOADON SET TRANG_THAI_TRUYEN_NHAN ={0},THOI_GIAN_TRUYEN_NHAN='{1}',THONG_BAO_TRUYEN_NHAN='' where DHOADONID in({2}) {3} ", iTrangThai, dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), s1, sMA_DIEU_KIEN);
+                            sSQL = String.Format("UPDATE DHOADON SET TRANG_THAI_TRUYEN_NHAN ={0},THOI_GIAN_TRUYEN_NHAN='{1}',THONG_BAO_TRUYEN_NHAN ='' where DHOADONID in({2}) {3} ", iTrangThai, dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), sDanhSachID, sMA_DIEU_KIEN);
+                        else if (LoaiThongDiep == EnumLoaiThongDiep.BangDuLieuTongHop && sDanhSachID != sDHoaDonId) // trường hợp đều gửi thành cống
+                            sSQL = String.Format("UPDATE DHOADON SET TRANG_THAI_TRUYEN_NHAN ={0},THOI_GIAN_TRUYEN_NHAN='{1}',THONG_BAO_TRUYEN_NHAN='' where DHOADONID in({2}) {3} ", iTrangThai, dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), sDanhSachID, sMA_DIEU_KIEN);
                         else if (LoaiThongDiep == EnumLoaiThongDiep.ThongBaoSaiSot || LoaiThongDiep == EnumLoaiThongDiep.ThongBaoSaiSot_MayTinhTien)
                         {
                             // Error notices use iTrangThaiHD. It is 9 after a 301 reply, 7 after a
                             // 204 reply, and 0 when neither arrived.
-                            sSQL = String.Format("UPDATE DHOADON SET TRANG_THAI_TRUYEN_NHAN_SAI_SOT ={0},THONG_BAO_TRUYEN_NHAN_SAI_SOT='',THOI_GIAN_TRUYEN_NHAN_SAI_SOT='{1}' where DHOADONID in({2}) {3} ", iTrangThaiHD, dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), s1, sMA_DIEU_KIEN);
+                            sSQL = String.Format("UPDATE DHOADON SET TRANG_THAI_TRUYEN_NHAN_SAI_SOT ={0},THONG_BAO_TRUYEN_NHAN_SAI_SOT='',THOI_GIAN_TRUYEN_NHAN_SAI_SOT='{1}' where DHOADONID in({2}) {3} ", iTrangThaiHD, dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), sDanhSachID, sMA_DIEU_KIEN);
                             if (sSoThongBaoSS != "")
-                                sSQL = String.Format("UPDATE DHOADON SET TRANG_THAI_TRUYEN_NHAN_SAI_SOT ={0},THONG_BAO_TRUYEN_NHAN_SAI_SOT='',THOI_GIAN_TRUYEN_NHAN_SAI_SOT='{1}',SO_THONG_BAO_TRUYEN_NHAN_SAI_SOT='{2}',NGAY_THONG_BAO_TRUYEN_NHAN_SAI_SOT='{3}' where DHOADONID in({4}) {5} ", iTrangThaiHD, dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), ChuanHoaChuoiSQL(sSoThongBaoSS), ChuanHoaChuoiSQL(sNgayThongSS), s1, sMA_DIEU_KIEN);
+                                sSQL = String.Format("UPDATE DHOADON SET TRANG_THAI_TRUYEN_NHAN_SAI_SOT ={0},THONG_BAO_TRUYEN_NHAN_SAI_SOT='',THOI_GIAN_TRUYEN_NHAN_SAI_SOT='{1}',SO_THONG_BAO_TRUYEN_NHAN_SAI_SOT='{2}',NGAY_THONG_BAO_TRUYEN_NHAN_SAI_SOT='{3}' where DHOADONID in({4}) {5} ", iTrangThaiHD, dNgayTao.ToString("yyyy-MM-dd HH:mm:ss"), ChuanHoaChuoiSQL(sSoThongBaoSS), ChuanHoaChuoiSQL(sNgayThongSS), sDanhSachID, sMA_DIEU_KIEN);
                         }
                         if (sSQL != "")
                             SqlHelper.ExecuteNonQuery(tran, CommandType.Text, sSQL);
