@@ -559,12 +559,12 @@ namespace TruyenNhanTVAN
                 string sChuoiDaTonTai = "";
                 for (int j = 0; j < DSNVU.Length; j++)
                 {
-                    bool flag = false;
+                    bool bDaTonTai = false;
                     for (int i = 0; i < ds.Tables[0].Rows.Count; i++)
                     {
                         if (DSNVU[j] == ds.Tables[0].Rows[i]["NGHIEP_VUID"].ToString())
                         {
-                            flag = true;
+                            bDaTonTai = true;
                             // Only messages still at -1 (send failed) or 0 (not confirmed) are
                             // queued for resending. Messages that already have a reply are just
                             // dropped from the list.
@@ -574,7 +574,7 @@ namespace TruyenNhanTVAN
                             break;
                         }
                     }
-                    if (flag == true)
+                    if (bDaTonTai == true)
                     {
                         sChuoiDaTonTai = sChuoiDaTonTai + DSNVU[j] + ",";
                         if (iChonDS == 1)
@@ -1294,10 +1294,10 @@ namespace TruyenNhanTVAN
                             drNew = dt.Select("GIAI_TRINH=1");
                             if (drNew.Length != 0)
                             {
-                                IEnumerable<string> ss = drNew.Select(x => x.Field<string>("SO_THONG_BAO")).Distinct();
-                                foreach (string item in ss)
+                                IEnumerable<string> DSSoThongBao = drNew.Select(x => x.Field<string>("SO_THONG_BAO")).Distinct();
+                                foreach (string sSoThongBao in DSSoThongBao)
                                 {
-                                    DataRow[] drNew2 = dt.Select("GIAI_TRINH=1 and SO_THONG_BAO='" + item + "'");
+                                    DataRow[] drNew2 = dt.Select("GIAI_TRINH=1 and SO_THONG_BAO='" + sSoThongBao + "'");
                                     sXMLChiTiet = Xml_ThongBaoHDDTCoSaiSot.TaoXML_ThongBaoHoaDonDienTuCoSaiSot(2,MaSoThue, drNew2, dtBenBan.Rows[0], dtKyHieu.Rows[0], LoaiThongDiep,glbDtLOAI_TD);
                                     for (int i = 0; i < drNew2.Length; i++)
                                     {
@@ -2564,19 +2564,19 @@ namespace TruyenNhanTVAN
                                         if (sDHoaDonId.Length > 1)
                                         {
                                             /// nếu có 2 tôkhai, 1 cái lỗi => return -7, 1 cái thành công => return 7
-                                            string[] DSName = sDHoaDonId.Substring(0, sDHoaDonId.Length - 1).Split(',');
-                                            string[] DSName2 = sDanhSachID.Split(',');
+                                            string[] DSIDLoi = sDHoaDonId.Substring(0, sDHoaDonId.Length - 1).Split(',');
+                                            string[] DSIDGui = sDanhSachID.Split(',');
                                             bool bKiemTra = true;
-                                            for (int i1 = 0; i1 < DSName2.Length; i1++)
+                                            for (int i1 = 0; i1 < DSIDGui.Length; i1++)
                                             {
-                                                bool bFlag = false;
-                                                for (int j = 0; j < DSName.Length; j++)
-                                                    if (DSName2[i1] == DSName[j])
+                                                bool bCoLoi = false;
+                                                for (int j = 0; j < DSIDLoi.Length; j++)
+                                                    if (DSIDGui[i1] == DSIDLoi[j])
                                                     {
-                                                        bFlag = true;
+                                                        bCoLoi = true;
                                                         break;
                                                     }
-                                                if (bFlag == false)
+                                                if (bCoLoi == false)
                                                 {
                                                     bKiemTra = false;
                                                     break;
@@ -3021,19 +3021,19 @@ namespace TruyenNhanTVAN
                                         if (sDHoaDonId.Length > 1)
                                         {
                                             /// nếu có 2 tôkhai, 1 cái lỗi => return -7, 1 cái thành công => return 7
-                                            string[] DSName = sDHoaDonId.Substring(0, sDHoaDonId.Length - 1).Split(',');
-                                            string[] DSName2 = sDanhSachID.Split(',');
+                                            string[] DSIDLoi = sDHoaDonId.Substring(0, sDHoaDonId.Length - 1).Split(',');
+                                            string[] DSIDGui = sDanhSachID.Split(',');
                                             bool bKiemTra = true;
-                                            for (int i1 = 0; i1 < DSName2.Length; i1++)
+                                            for (int i1 = 0; i1 < DSIDGui.Length; i1++)
                                             {
-                                                bool bFlag = false;
-                                                for (int j = 0; j < DSName.Length; j++)
-                                                    if (DSName2[i1] == DSName[j])
+                                                bool bCoLoi = false;
+                                                for (int j = 0; j < DSIDLoi.Length; j++)
+                                                    if (DSIDGui[i1] == DSIDLoi[j])
                                                     {
-                                                        bFlag = true;
+                                                        bCoLoi = true;
                                                         break;
                                                     }
-                                                if (bFlag == false)
+                                                if (bCoLoi == false)
                                                 {
                                                     bKiemTra = false;
                                                     break;
@@ -3503,10 +3503,10 @@ namespace TruyenNhanTVAN
                int iRetSend = GuiThongDiep_Tvan_GuiLai(bXmlThongDiep, MaSoThue, objThongDiep, ref sError);
                if (iRetSend <= 0)
                {
-                   string sgd = "";
+                   string sLoiCapNhat = "";
                    // A failed resend sets state -1 again, so the message stays eligible for
                    // another try.
-                   CapNhatTrangThaiGuiThongDiep(objThongDiep.MTDiep, -1, sError, connection, ref sgd);
+                   CapNhatTrangThaiGuiThongDiep(objThongDiep.MTDiep, -1, sError, connection, ref sLoiCapNhat);
                    return 0;
                }
                List<clsChiTietThongDiep> DanhSachOut = new List<clsChiTietThongDiep>();
