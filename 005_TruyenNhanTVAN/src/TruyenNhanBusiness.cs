@@ -1158,7 +1158,7 @@ namespace TruyenNhanTVAN
                     if (lstPhienBan.Count(x => x.MaLoaiHoaDon == objPB.MaLoaiHoaDon && x.PhienBan == objPB.PhienBan) == 0)
                         lstPhienBan.Add(objPB);
                     clsChiTietThongDiep ChiTietTN = new clsChiTietThongDiep();
-                    ChiTietTN.IDNghiepVu = Convert.ToDecimal(DanhSachID[0]);
+                    ChiTietTN.IDNghiepVu = DanhSachID[0];
                     DanhSachOut.Add(ChiTietTN);
                     builder.Append(GuiTDInput.XmlDuLieu);
                 }
@@ -1486,8 +1486,7 @@ namespace TruyenNhanTVAN
                 // XmlDuLieu is inserted as-is, and it already includes its own <DLieu> wrapper.
                 builder.Append(XmlDuLieu);
                 builder.Append("</TDiep>");
-                string sRet = builder.ToString();
-                return sRet;
+                return builder.ToString();
             }
             catch (Exception ex) { error = ex.Message + "_DongGoiThongDiep"; }
             return "";
@@ -1503,8 +1502,7 @@ namespace TruyenNhanTVAN
             try
             {
                 byte[] bThongDiep = Encoding.UTF8.GetBytes(XmlThongDiep);
-                byte[] bThongDiepNen = clsLZ4.NenDuLieu(bThongDiep);
-                return bThongDiepNen;
+                return clsLZ4.NenDuLieu(bThongDiep);
             }
             catch (Exception ex) { error = ex.Message + "_NenThongDiepLZ4"; }
             return null;
@@ -1513,8 +1511,7 @@ namespace TruyenNhanTVAN
         {
             try
             {
-                byte[] bThongDiepNen = clsLZ4.NenDuLieu(bThongDiep);
-                return bThongDiepNen;
+                return clsLZ4.NenDuLieu(bThongDiep);
             }
             catch (Exception ex) { error = ex.Message + "_NenThongDiepLZ4"; }
             return null;
@@ -3299,8 +3296,7 @@ namespace TruyenNhanTVAN
                builder.Append(XmlDuLieu);
                builder.Append("</DLieu>");
                builder.Append("</TDiep>");
-               string sRet = builder.ToString();
-               return sRet;
+               return builder.ToString();
            }
            catch (Exception ex) { error = ex.Message; }
            return "";
