@@ -672,10 +672,10 @@ namespace TruyenNhanTVAN
                 List<clsPhienBan> lstPhienBan = null;
                 // Types 203 and 400 are built in a loop that reduces the batch size until the
                 // message fits the size limit.
-                if (LoaiThongDiep == 203 || LoaiThongDiep == 400)
+                if (LoaiThongDiep == (int)EnumLoaiThongDiep.ChuyenDuLieuDHKhongMa || LoaiThongDiep == (int)EnumLoaiThongDiep.BangDuLieuTongHop)
                 {
                     iSoHoaDonTrongXML = 0;
-                    if (LoaiThongDiep == 203)
+                    if (LoaiThongDiep == (int)EnumLoaiThongDiep.ChuyenDuLieuDHKhongMa)
                         iSoLuong = SoLuongGui203;
                     else
                         iSoLuong = SoLuongGui_400;
@@ -732,7 +732,7 @@ namespace TruyenNhanTVAN
                         }
                     }
                 }
-                else if (LoaiThongDiep == 200 || LoaiThongDiep == 100 || LoaiThongDiep == 300 || LoaiThongDiep == 303)
+                else if (LoaiThongDiep == (int)EnumLoaiThongDiep.GuiHoaDonCapMa || LoaiThongDiep == (int)EnumLoaiThongDiep.GuiToKhaiDangKy || LoaiThongDiep == (int)EnumLoaiThongDiep.ThongBaoSaiSot || LoaiThongDiep == (int)EnumLoaiThongDiep.ThongBaoSaiSot_MayTinhTien)
                 {
                     /*L?y n?i dung theo t?ng lo?i giao d?ch*/
                     sXmlDuLieu = TaoXMLGui(LoaiThongDiep, iSoLuong, MaSoThue, connection, ref error, ref DanhSachOut, ref iSoHoaDonTrongXML, ref GuiTDInput, ref DanhSachID, ref lstPhienBan);
@@ -748,7 +748,7 @@ namespace TruyenNhanTVAN
                     if (nBThongDiep == null) return null;
                     objThongDiep.DungLuong = Math.Round(nBThongDiep.Length / 1026m, 3);
                 }
-                else if (LoaiThongDiep == 206)
+                else if (LoaiThongDiep == (int)EnumLoaiThongDiep.GuiHoaDon_MayTinhTien)
                 {
                     iSoHoaDonTrongXML = 0;
                     // Type 206 uses the 203 batch size and the same shrink-by-30 rule. The message
@@ -856,7 +856,7 @@ namespace TruyenNhanTVAN
                 StringBuilder builder = new StringBuilder("");
                 // The 206 body carries the Id "dataMTT" that the 206 signing step in TaoThongDiepGui
                 // signs.
-                if (LoaiThongDiep == 206)
+                if (LoaiThongDiep == (int)EnumLoaiThongDiep.GuiHoaDon_MayTinhTien)
                     builder.Append("<DLieu Id='dataMTT'>");
                 else
                     builder.Append("<DLieu>");
@@ -874,7 +874,7 @@ namespace TruyenNhanTVAN
                     sDanhSachID = sDanhSachID.Substring(0, sDanhSachID.Length - 1);
                 }
                 lstPhienBan = new List<clsPhienBan>();
-                if (LoaiThongDiep == 203)
+                if (LoaiThongDiep == (int)EnumLoaiThongDiep.ChuyenDuLieuDHKhongMa)
                 {
                     /*TH gửi từng hóa đơn*/
                     if (GuiTDInput.DanhSachXML != null && GuiTDInput.DanhSachXML.Count > 0)
@@ -1003,7 +1003,7 @@ namespace TruyenNhanTVAN
                         }
                     }
                 }
-                else if (LoaiThongDiep == 100)/*N?u là au ??ng k?*/
+                else if (LoaiThongDiep == (int)EnumLoaiThongDiep.GuiToKhaiDangKy)/*N?u là au ??ng k?*/
                 {
                     // A registration declaration takes only the first matching row. One
                     // declaration is sent per message.
@@ -1022,7 +1022,7 @@ namespace TruyenNhanTVAN
                     ChiTietTN.IDNghiepVu = Convert.ToDecimal(ds.Tables[0].Rows[0]["DDKSD_VOI_CQTHUEID"]);
                     DanhSachOut.Add(ChiTietTN);
                 }
-                else if (LoaiThongDiep == 400)
+                else if (LoaiThongDiep == (int)EnumLoaiThongDiep.BangDuLieuTongHop)
                 {
                     // A summary table must be signed, so either a certificate or a signing API is
                     // required before any data is read.
@@ -1124,7 +1124,7 @@ namespace TruyenNhanTVAN
                     }
                     builder.Append(sXmlBangTongHopDaKy);
                 }
-                else if (LoaiThongDiep == 200) /*Ch? dùng có 1 h?a ??n*/
+                else if (LoaiThongDiep == (int)EnumLoaiThongDiep.GuiHoaDonCapMa) /*Ch? dùng có 1 h?a ??n*/
                 {
                     /*Chi nhan thong diep theo kieu nay*/
                     if (GuiTDInput == null || (GuiTDInput != null && string.IsNullOrEmpty(GuiTDInput.XmlDuLieu)))
@@ -1162,7 +1162,7 @@ namespace TruyenNhanTVAN
                     DanhSachOut.Add(ChiTietTN);
                     builder.Append(GuiTDInput.XmlDuLieu);
                 }
-                else if (LoaiThongDiep == 300 || LoaiThongDiep == 303)
+                else if (LoaiThongDiep == (int)EnumLoaiThongDiep.ThongBaoSaiSot || LoaiThongDiep == (int)EnumLoaiThongDiep.ThongBaoSaiSot_MayTinhTien)
                 {
                     // Combined error notice: the caller supplies the XML, and every invoice listed
                     // in the notice is recorded as a detail row.
@@ -1357,7 +1357,7 @@ namespace TruyenNhanTVAN
                         builder.Append(sXMLChiTietKySo);
                     }
                 }
-                else if (LoaiThongDiep == 206)
+                else if (LoaiThongDiep == (int)EnumLoaiThongDiep.GuiHoaDon_MayTinhTien)
                 {
                     if(GuiTDInput != null && GuiTDInput.PhienBanXML == 1)
                            sSQL1 = String.Format(" Where BEN_BAN_MA_DV ='{0}' and isnull(SO_HOA_DON,0)>0 and  isnull(TRANG_THAI_TRUYEN_NHAN,0)=0 ", ChuanHoaChuoiSQL(MaSoThue));
@@ -1464,7 +1464,7 @@ namespace TruyenNhanTVAN
                 builder.Append("<TDiep><TTChung>");
                 // Default envelope version is 2.0.1 for 206 and 2.0.0 otherwise. A non-empty
                 // PHIEN_BAN_XML for the type replaces it.
-                if(LoaiThongDiep == 206)
+                if(LoaiThongDiep == (int)EnumLoaiThongDiep.GuiHoaDon_MayTinhTien)
                       objThongDiep.PBan = "2.0.1";
                 else
                      objThongDiep.PBan = "2.0.0";
@@ -1720,17 +1720,17 @@ namespace TruyenNhanTVAN
                         sDanhSachID = sDanhSachID + DanhSachChiTiet[i].IDNghiepVu.ToString() + ",";
                 // Removes the trailing comma from the ID list.
                 sDanhSachID = sDanhSachID.Substring(0, sDanhSachID.Length - 1);
-                if (LoaiThongDiep == 100)/*Kh?p nh?n t? khai*/
+                if (LoaiThongDiep == (int)EnumLoaiThongDiep.GuiToKhaiDangKy)/*Kh?p nh?n t? khai*/
                 {
                     sSQL = String.Format("UPDATE DDKSD_VOI_CQTHUE set TRANG_THAI_TRUYEN_NHAN ={1}  where DDKSD_VOI_CQTHUEID in ({0})", sDanhSachID, iTrangThaiGui);
                 }
-                else if (LoaiThongDiep == 300 || LoaiThongDiep == 303)/*Thông báo sai sót*/
+                else if (LoaiThongDiep == (int)EnumLoaiThongDiep.ThongBaoSaiSot || LoaiThongDiep == (int)EnumLoaiThongDiep.ThongBaoSaiSot_MayTinhTien)/*Thông báo sai sót*/
                 {
                     // Error notices write to the separate error-notice columns, so the invoice's
                     // own send state stays unchanged.
                     sSQL = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN_SAI_SOT ={2},THOI_GIAN_TRUYEN_NHAN_SAI_SOT ='{0}' where DHOADONID in ({1})", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), sDanhSachID, iTrangThaiGui);
                 }
-                else if (LoaiThongDiep == 400)/*Bang TH*/
+                else if (LoaiThongDiep == (int)EnumLoaiThongDiep.BangDuLieuTongHop)/*Bang TH*/
                 {
                     // Summary tables also reset XAC_NHAN_GUI_LAI to 0.
                     sSQL = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN ={2},XAC_NHAN_GUI_LAI=0,THOI_GIAN_TRUYEN_NHAN ='{0}' where DHOADONID in ({1})", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), sDanhSachID, iTrangThaiGui);
@@ -1777,15 +1777,15 @@ namespace TruyenNhanTVAN
                         sDanhSachID = sDanhSachID + DanhSachChiTiet[i].IDNghiepVu.ToString() + ",";
                 sDanhSachID = sDanhSachID.Substring(0, sDanhSachID.Length - 1);
                 string sThongBaoLoiSQL = ChuanHoaChuoiSQL(sThongBaoLoi);
-                if (LoaiThongDiep == 100)/*Kh?p nh?n t? khai*/
+                if (LoaiThongDiep == (int)EnumLoaiThongDiep.GuiToKhaiDangKy)/*Kh?p nh?n t? khai*/
                 {
                     sSQL = String.Format("UPDATE DDKSD_VOI_CQTHUE set TRANG_THAI_TRUYEN_NHAN ={1},THONG_BAO_TRUYEN_NHAN=N'{2}'  where DDKSD_VOI_CQTHUEID in ({0})", sDanhSachID, iTrangThaiGui, sThongBaoLoiSQL);
                 }
-                else if (LoaiThongDiep == 300 || LoaiThongDiep == 303)/*Thông báo sai sót*/
+                else if (LoaiThongDiep == (int)EnumLoaiThongDiep.ThongBaoSaiSot || LoaiThongDiep == (int)EnumLoaiThongDiep.ThongBaoSaiSot_MayTinhTien)/*Thông báo sai sót*/
                 {
                     sSQL = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN_SAI_SOT ={2},THOI_GIAN_TRUYEN_NHAN_SAI_SOT ='{0}',THONG_BAO_TRUYEN_NHAN_SAI_SOT=N'{3}' where DHOADONID in ({1})", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), sDanhSachID, iTrangThaiGui, sThongBaoLoiSQL);
                 }
-                else if (LoaiThongDiep == 400)/*Bang TH*/
+                else if (LoaiThongDiep == (int)EnumLoaiThongDiep.BangDuLieuTongHop)/*Bang TH*/
                 {
                     sSQL = String.Format("UPDATE DHOADON set TRANG_THAI_TRUYEN_NHAN ={2},XAC_NHAN_GUI_LAI=0,THOI_GIAN_TRUYEN_NHAN ='{0}',THONG_BAO_TRUYEN_NHAN=N'{3}'  where DHOADONID in ({1})", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), sDanhSachID, iTrangThaiGui, sThongBaoLoiSQL);
                 }
@@ -3491,7 +3491,7 @@ namespace TruyenNhanTVAN
                        int iPos2 = sThongDiepCu.IndexOf("</HDon>");
                      string  sThongDiep1 = sThongDiepCu.Substring(iPos1, iPos2 - iPos1 + 7);
                        List<clsPhienBan> lstPhienBan = new List<clsPhienBan>();
-                       clsPhienBan objPB = CommonFunction.Get_PhienBanXML(200, sThongDiep1);
+                       clsPhienBan objPB = CommonFunction.Get_PhienBanXML((int)EnumLoaiThongDiep.GuiHoaDonCapMa, sThongDiep1);
                        lstPhienBan.Add(objPB);
                        objThongDiep.PBanNoiDung = JsonConvert.SerializeObject(lstPhienBan);
                    }
@@ -3535,7 +3535,7 @@ namespace TruyenNhanTVAN
                }
                // A resent summary table moves every confirmed table of the unit in state 0, -1, -3
                // or -5 to 1.
-               if (objThongDiep.MLTDiep == 400)
+               if (objThongDiep.MLTDiep == (int)EnumLoaiThongDiep.BangDuLieuTongHop)
                {
                    sSQL = String.Format("Update TRUYEN_NHAN_BANG_TONG_HOP set TRANG_THAI_TRUYEN_NHAN =1 WHERE MA_DV ='{0}' and TRANG_THAI_XAC_NHAN_GUI >0 and isnull(TRANG_THAI_TRUYEN_NHAN,0) in(0,-1,-3,-5)  ", ChuanHoaChuoiSQL(MaSoThue));
                    SqlHelper.ExecuteNonQuery(connection, CommandType.Text, sSQL);

@@ -67,7 +67,7 @@ namespace TruyenNhanTVAN
             {
                 string sLanDau = XmlGhi.Cot(drBangTH, "LAN_DAU") == "0" ? "0" : "1";
                 XElement xTTChung = new XElement("TTChung",
-                    new XElement("PBan", XmlGhi.PhienBan(dtLoaiTD, 400)),
+                    new XElement("PBan", XmlGhi.PhienBan(dtLoaiTD, (int)EnumLoaiThongDiep.BangDuLieuTongHop)),
                     new XElement("MSo", "01/TH-HĐĐT"),
                     new XElement("Ten", "Bảng tổng hợp dữ liệu hóa đơn điện tử"),
                     new XElement("SBTHDLieu", XmlGhi.Cot(drBangTH, "SO_BANG_TONG_HOP")),
