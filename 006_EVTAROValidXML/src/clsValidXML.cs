@@ -1264,7 +1264,7 @@ namespace EVTARO.ValidXML
             TypeCode typeCode = Type.GetTypeCode(values.GetValue(0).GetType());
             if (value.IndexOf(',') != -1)
             {
-                if (((IEnumerable<Attribute>)Attribute.GetCustomAttributes(type, typeof(FlagsAttribute))).Count() == 0) return false;
+                if (Attribute.GetCustomAttributes(type, typeof(FlagsAttribute)).Count() == 0) return false;
                 else
                 {
                     var valueRefs = type.GetEnumNames();
