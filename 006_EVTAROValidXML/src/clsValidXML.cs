@@ -289,8 +289,8 @@ namespace EVTARO.ValidXML
         public static bool CheckDate(string strXML, string strKyHieu,ref string strError)
         {
             string value = "";
-            string value1 = "";
-            string value2 = "";
+            string namKyHieu = "";
+            string namLap = "";
             GetValueThe(strXML, "<NLap>", "</NLap>", ref value);
             if (string.IsNullOrEmpty(value))
             {
@@ -299,9 +299,9 @@ namespace EVTARO.ValidXML
             }
             else
             {
-                value2 = value.Substring(2, 2);
-                value1 = strKyHieu.Substring(1, 2);
-                if (value1 != value2)
+                namLap = value.Substring(2, 2);
+                namKyHieu = strKyHieu.Substring(1, 2);
+                if (namKyHieu != namLap)
                 {
                     strError = "Năm của ký hiệu hóa đơn không phù hợp.";
                     return false;
