@@ -73,8 +73,8 @@ public class CommonTests
         config.AddRuleForAllLevels(target);
         NLogLogger.Logger = new LogFactory(config).GetLogger("tvan");
         NLogLogger.Info("x");
-        NLogLogger.MIRALIO("m {0}");
-        NLogLogger.PELVORA("p {0}");
+        NLogLogger.InfoAlways("m {0}");
+        NLogLogger.InfoFormat("p {0}");
         NLogLogger.Fatal("f");
         AppDomain.CurrentDomain.SetData("logs", target.Logs.ToArray());
     }

@@ -32,13 +32,13 @@ namespace TVAN.Common
             }
         }
 
-        public static void MIRALIO(string message)
+        public static void InfoAlways(string message)
         {
             // This always logs, whatever Debug_Mode is, and without the caller prefix.
             Logger.Info(message);
         }
 
-        public static void PELVORA(string message)
+        public static void InfoFormat(string message)
         {
             // The message is treated as a format string with 1 as its argument, so "{0}" becomes
             // "1".
